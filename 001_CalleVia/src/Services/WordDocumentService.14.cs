@@ -1,0 +1,5 @@
+namespace CalleVia.Services;
+
+public sealed partial class WordDocumentService
+{
+}
