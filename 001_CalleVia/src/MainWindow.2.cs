@@ -82,6 +82,4 @@ public partial class MainWindow : Window
         if (!string.IsNullOrWhiteSpace(_settings.LastWorkspacePath)) await LoadWorkspaceAsync(_settings.LastWorkspacePath, false);
         FocusActiveSurface();
     }
-
-    private sealed record TypingSentence(string Text, Action<string> Apply);
 }

@@ -22,7 +22,7 @@ public partial class MainWindow
     /// Maps a file path to the adapter that opens it. OpenPathAsync rejects any path this registry
     /// has no adapter for.
     /// </summary>
-    private readonly DocumentFormatAdapterRegistry _documentFormatAdapters = new();
+    private readonly DocumentFormatAdapterRegistry _documentFormatAdapters;
 
     /// <summary>
     /// Registers every menu and keyboard command on the window. Each binding's CanExecute is polled

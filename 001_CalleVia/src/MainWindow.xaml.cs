@@ -30,6 +30,8 @@ using CalleVia.Theme;
 
 namespace CalleVia;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 public partial class MainWindow : Window
 {
     private const double DefaultDocumentFindPanelHeight = 228;
@@ -70,7 +72,6 @@ public partial class MainWindow : Window
     private readonly WordFlowFormattingService _wordFlowFormattingService =
         new(new DocxFlowFormattingValidationService(), new DocxReadService(new IxberexDocumentGraphService()));
     private readonly WordDocumentGraphFingerprintService _wordDocumentFingerprintService = new();
-    private readonly DocumentFormatAdapterRegistry _documentFormatAdapters = new();
     private readonly DocumentEditorControllerFactory _documentEditorControllerFactory = new();
     private readonly DispatcherTimer _previewTimer;
     private readonly DispatcherTimer _autoSaveTimer;

@@ -4,6 +4,8 @@ using CalleVia.Models;
 
 namespace CalleVia;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 internal sealed record MultiFormatExistingFile(
 	long Length,
 	DateTime LastWriteTimeUtc,

@@ -9,6 +9,8 @@ using CalleVia.Services;
 
 namespace CalleVia;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 internal partial class MultiFormatSaveDialog : Window {
 	/// <summary>
 	/// Copied in the constructor so later changes to the caller's collection do not reach the

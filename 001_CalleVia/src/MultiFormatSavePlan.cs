@@ -11,6 +11,8 @@ using CalleVia.Services;
 
 namespace CalleVia;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>The exact files a preflighted Editor › Save As will create.</summary>
 internal sealed record MultiFormatSavePlan(
     string Folder,

@@ -5,6 +5,8 @@ using CalleVia.Models;
 
 namespace CalleVia.Editor;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>Document-level save/edit format selector with visible tabbed and compact menu forms.</summary>
 public partial class DocumentFormatPicker : UserControl
 {

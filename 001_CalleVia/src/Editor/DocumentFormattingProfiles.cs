@@ -3,6 +3,8 @@ using CalleVia.Services;
 
 namespace CalleVia.Editor;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 internal static class DocumentFormattingProfiles
 {
     /// <summary>

@@ -5,6 +5,8 @@ using CalleVia.Services;
 
 namespace CalleVia.Editor;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 internal sealed class DocumentFormatMemory
 {
     internal Dictionary<DocumentFormat, ParkedDocumentFormat> Views { get; } = [];

@@ -26,13 +26,6 @@ public static class EmailAuthoringLimits
     public const int MaxEditableHeaderCharacters = 65536;
 }
 
-/// <summary>Address representation preserved by the email document model.</summary>
-public enum EmailAddressKind
-{
-    Mailbox,
-    Group
-}
-
 /// <summary>Primary body representation of an email message.</summary>
 public enum EmailBodyKind
 {

@@ -54,11 +54,5 @@ public sealed record WordHyperlink(
     IReadOnlyList<WordInline> Inlines)
     : WordInline;
 
-public enum WordBreakKind
-{
-    Line,
-    Page
-}
-
 public sealed record WordBreak(WordBreakKind Kind) : WordInline;
 public sealed record WordTab : WordInline;

@@ -5,9 +5,10 @@ using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
 using CalleVia.Models;
 using Ixberex.Documents;
-using DocumentFormat = CalleVia.Models.DocumentFormat;
 
 namespace CalleVia.Services;
+
+using DocumentFormat = CalleVia.Models.DocumentFormat;
 
 /// <summary>Produces an editable native file without changing document state.</summary>
 internal static class DocumentConversionOutput

@@ -3,6 +3,8 @@ using CalleVia.Models;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>Resolves the implementation responsible for opening or creating one supported format.</summary>
 public sealed class DocumentFormatAdapterRegistry
 {

@@ -4,6 +4,8 @@ using CalleVia.Models;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>Closed registry of supported and explicitly unsupported document formats.</summary>
 public static class DocumentFormatRegistry
 {

@@ -3,6 +3,8 @@ using CalleVia.Models;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>
 /// Holds what each export format needs, built from the editor buffer: native writers, a shared
 /// portable conversion source, and per-format notes or reasons a format cannot be produced.

@@ -3,6 +3,8 @@ using CalleVia.Models;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 internal sealed record MultiFormatPublication(IReadOnlyList<MultiFormatSaveFile> Saved, string? Error);
 
 /// <summary>

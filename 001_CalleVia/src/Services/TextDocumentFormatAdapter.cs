@@ -2,6 +2,8 @@ using CalleVia.Models;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>Adapts the existing safe full-text I/O seam to a specific text document workspace.</summary>
 public sealed class TextDocumentFormatAdapter : IDocumentFormatAdapter
 {
