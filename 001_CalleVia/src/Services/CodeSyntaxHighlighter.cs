@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 namespace CalleVia.Services;
-public static class CodeSyntaxHighlighter
+public static partial class CodeSyntaxHighlighter
 {
     /// <summary>
     /// At most this many characters from the start of a block are scanned; anything past it is left

@@ -42,6 +42,70 @@ internal sealed class EmojiGradientFont
         }
     }
 
+    /// <summary>Reads the font's COLR version 1 paint graph, or returns null when it has none.</summary>
+    internal static EmojiGradientFont? FromTypeface(GlyphTypeface face)
+    {
+        // A version 0 table has no paint graph; EmojiColorFont draws its layers instead.
+        if (ReadColorTables(face) is not { } tables || tables.Colr.Length < 34 || BinaryPrimitives.ReadUInt16BigEndian(tables.Colr) < 1) return null;
+        try
+        {
+            return new EmojiGradientFont(face, tables.Colr, tables.Palette, tables.UnitsPerEm);
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Reads the COLR table, the first CPAL palette and the units per em from the font file, or
+    /// returns null when a table is missing, truncated or larger than the table limit.
+    /// </summary>
+    internal static (byte[] Colr, Color[] Palette, ushort UnitsPerEm)? ReadColorTables(GlyphTypeface face)
+    {
+        try
+        {
+            using Stream stream = face.GetFontStream();
+            if (ReadTable(stream, "COLR") is not { } colr || ReadTable(stream, "CPAL") is not { } cpal || ReadTable(stream, "head") is not { } head) return null;
+            // CPAL: entries per palette at 2, colour records offset at 8, first palette's start index
+            // at 12; each record is blue, green, red, alpha.
+            int entries = BinaryPrimitives.ReadUInt16BigEndian(cpal.AsSpan(2, 2));
+            int records = (int)BinaryPrimitives.ReadUInt32BigEndian(cpal.AsSpan(8, 4)) + 4 * BinaryPrimitives.ReadUInt16BigEndian(cpal.AsSpan(12, 2));
+            Color[] palette = new Color[entries];
+            for (int index = 0; index < entries; index++)
+            {
+                ReadOnlySpan<byte> record = cpal.AsSpan(records + 4 * index, 4);
+                palette[index] = Color.FromArgb(record[3], record[2], record[1], record[0]);
+            }
+            return (colr, palette, BinaryPrimitives.ReadUInt16BigEndian(head.AsSpan(18, 2)));
+        }
+        catch (Exception exception) when (exception is ArgumentOutOfRangeException or EndOfStreamException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>Finds a table in the font's table directory and reads it whole.</summary>
+    private static byte[]? ReadTable(Stream stream, string tag)
+    {
+        byte[] header = new byte[12];
+        stream.Position = 0;
+        stream.ReadExactly(header);
+        byte[] directory = new byte[16 * BinaryPrimitives.ReadUInt16BigEndian(header.AsSpan(4, 2))];
+        stream.ReadExactly(directory);
+        for (int record = 0; record < directory.Length; record += 16)
+        {
+            if (System.Text.Encoding.ASCII.GetString(directory, record, 4) != tag) continue;
+            uint length = BinaryPrimitives.ReadUInt32BigEndian(directory.AsSpan(record + 12, 4));
+            if (length > MaximumTableBytes) return null;
+            stream.Position = BinaryPrimitives.ReadUInt32BigEndian(directory.AsSpan(record + 8, 4));
+            byte[] table = new byte[length];
+            stream.ReadExactly(table);
+            return table;
+        }
+        return null;
+    }
+
     /// <summary>Builds a fully resolved colour vector drawing for the glyph, or null when it has none.</summary>
     internal DrawingGroup? GetGlyphDrawing(ushort glyph, Brush foreground)
     {
