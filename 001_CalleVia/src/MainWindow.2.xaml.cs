@@ -60,7 +60,7 @@ public partial class MainWindow
         if (state.Controller is PdfDocumentEditorController pdfController) return pdfController.ReplaceUnavailableReason(hit);
         if (state.Controller is EmailDocumentEditorController emailController) return emailController.ReplaceUnavailableReason(hit);
         // HTML can only be replaced in Source mode. The visual view offers Find only.
-        if (state.Controller is HtmlDocumentEditorController && state.Controller.Mode != EditorMode.Source) return "Open HTML Source to replace.";
+        if (state.Controller is HtmlDocumentEditorController && state.Controller.Mode != EditorMode.Write) return "Open HTML Source to replace.";
         return null;
     }
 

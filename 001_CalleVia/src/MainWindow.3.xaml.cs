@@ -660,7 +660,7 @@ public partial class MainWindow : Window
         EmailEditCapabilities capabilities = workspace.EditCapabilities;
         FormatText.Text = GetFormatStatusText(DocumentFormat.EmailRfc822);
         EncodingText.Text = "Raw bytes";
-        CaretText.Text = controller.Mode == EditorMode.Source
+        CaretText.Text = controller.Mode == EditorMode.Write
             ? controller.IsDirty ? "Source · edited" : "Source"
             : capabilities.SaveDisposition == EmailSaveDisposition.Refused
                 ? "Message · protected"

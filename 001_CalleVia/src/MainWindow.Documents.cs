@@ -781,7 +781,7 @@ public partial class MainWindow
         // counts as Unsupported.
         session.IsReadOnly = false;
         session.CompatibilityLevel = compatibility.CanSaveLosslessly
-            ? DocumentCompatibilityLevel.Lossless
+            ? DocumentCompatibilityLevel.FullFidelity
             : DocumentCompatibilityLevel.Unsupported;
         session.CompatibilityWarnings = compatibility.Issues.Select(issue => issue.Message).ToArray();
     }

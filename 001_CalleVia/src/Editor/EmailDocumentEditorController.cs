@@ -113,7 +113,7 @@ internal sealed class EmailDocumentEditorController :
 
     public override bool CanRedo => _history.CanRedo;
 
-    public override bool SupportsMode(EditorMode mode) => mode == EditorMode.Source || mode == EditorMode.Visual;
+    public override bool SupportsMode(EditorMode mode) => mode == EditorMode.Write || mode == EditorMode.Visual;
 
     public override void SetMode(EditorMode mode)
     {
@@ -396,7 +396,7 @@ internal sealed class EmailDocumentEditorController :
 
     private bool CanReplaceField(string key, EmailEditCapabilities capabilities) => key switch
     {
-        "email-body-html" => _mode == EditorMode.Source && _view.SourceSubview == EmailSourceSubview.Html && capabilities.CanEditHtmlSource,
+        "email-body-html" => _mode == EditorMode.Write && _view.SourceSubview == EmailSourceSubview.Html && capabilities.CanEditHtmlSource,
         "email-body-plain" => capabilities.CanEditPlainText,
         _ => MutableHeaderFor(key) is { } header && capabilities.GetHeader(header).CanEdit
     };
@@ -488,7 +488,7 @@ internal sealed class EmailDocumentEditorController :
             return !string.IsNullOrEmpty(text) && TrySetClipboardText(text) && _view.ReplaceFocusedHeaderSelection(string.Empty);
         }
 
-        if (_mode == EditorMode.Source)
+        if (_mode == EditorMode.Write)
         {
             var text = _view.SelectedActiveSourceText;
             if (_view.IsActiveSourceReadOnly || string.IsNullOrEmpty(text) || !TrySetClipboardText(text))
@@ -521,7 +521,7 @@ internal sealed class EmailDocumentEditorController :
     public bool Paste()
     {
         if (!VisualClipboardText.TryReadSystem(
-                allowPlainText: _mode != EditorMode.Source || _view.IsHeaderInputFocused,
+                allowPlainText: _mode != EditorMode.Write || _view.IsHeaderInputFocused,
                 out var text)
             || text.Length == 0)
         {
@@ -533,7 +533,7 @@ internal sealed class EmailDocumentEditorController :
             return _view.ReplaceFocusedHeaderSelection(text);
         }
 
-        if (_mode == EditorMode.Source)
+        if (_mode == EditorMode.Write)
         {
             if (_view.IsActiveSourceReadOnly)
             {
@@ -568,7 +568,7 @@ internal sealed class EmailDocumentEditorController :
             return TrySetClipboardText(_view.SelectedHeaderText);
         }
 
-        if (_mode == EditorMode.Source)
+        if (_mode == EditorMode.Write)
         {
             return TrySetClipboardText(_view.SelectedActiveSourceText);
         }
@@ -589,7 +589,7 @@ internal sealed class EmailDocumentEditorController :
             return true;
         }
 
-        if (_mode == EditorMode.Source)
+        if (_mode == EditorMode.Write)
         {
             _view.SelectAllSource();
         }
@@ -613,7 +613,7 @@ internal sealed class EmailDocumentEditorController :
         {
             throw new InvalidOperationException("An uncommitted Visual email edit remains after the renderer stopped. The message was not saved.");
         }
-        if (Volatile.Read(ref _initialized) == 0 || _mode == EditorMode.Source)
+        if (Volatile.Read(ref _initialized) == 0 || _mode == EditorMode.Write)
         {
             return;
         }
@@ -1533,7 +1533,7 @@ internal sealed class EmailDocumentEditorController :
         if (_view.SourceSubview == EmailSourceSubview.RawMime)
         {
             _view.ShowSourceLoading();
-            if (_mode == EditorMode.Source)
+            if (_mode == EditorMode.Write)
             {
                 Observe(EnsureSourceLoadedAsync());
             }
@@ -1605,7 +1605,7 @@ internal sealed class EmailDocumentEditorController :
     {
         ArgumentNullException.ThrowIfNull(graph);
         var securityWarnings = graph.Diagnostics
-            .Where(diagnostic => diagnostic.Severity != EmailDiagnosticSeverity.Info
+            .Where(diagnostic => diagnostic.Severity != EmailDiagnosticSeverity.Information
                 || diagnostic.Code.EndsWith("BodyNotExpanded", StringComparison.Ordinal))
             .Select(FormatDiagnosticForReader)
             .ToList();

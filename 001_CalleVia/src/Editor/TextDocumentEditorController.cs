@@ -48,13 +48,13 @@ internal sealed class TextDocumentEditorController : DocumentEditorControllerBas
     public override bool IsDirty => _isDirty;
     public override bool CanUndo => _mode switch
     {
-        EditorMode.Source or EditorMode.Split => SourceDocument.UndoStack.CanUndo,
+        EditorMode.Write or EditorMode.Split => SourceDocument.UndoStack.CanUndo,
         EditorMode.Visual => VisualEditor.CanUndo,
         _ => false
     };
     public override bool CanRedo => _mode switch
     {
-        EditorMode.Source or EditorMode.Split => SourceDocument.UndoStack.CanRedo,
+        EditorMode.Write or EditorMode.Split => SourceDocument.UndoStack.CanRedo,
         EditorMode.Visual => VisualEditor.CanRedo,
         _ => false
     };
@@ -65,8 +65,8 @@ internal sealed class TextDocumentEditorController : DocumentEditorControllerBas
     public override bool SupportsMode(EditorMode mode) =>
         TypedWorkspace.Definition.Format switch
         {
-            Models.DocumentFormat.Markdown => mode is EditorMode.Visual or EditorMode.Split or EditorMode.Source or EditorMode.Read,
-            Models.DocumentFormat.PlainText => mode is EditorMode.Source or EditorMode.Visual or EditorMode.Read,
+            Models.DocumentFormat.Markdown => mode is EditorMode.Visual or EditorMode.Split or EditorMode.Write or EditorMode.Read,
+            Models.DocumentFormat.PlainText => mode is EditorMode.Write or EditorMode.Visual or EditorMode.Read,
             _ => false
         };
     public override void SetMode(EditorMode mode)
@@ -87,7 +87,7 @@ internal sealed class TextDocumentEditorController : DocumentEditorControllerBas
         }
         // Visual and Read both use the rich text box's undo stack; Source and Split share the text
         // document's.
-        if (_mode is EditorMode.Source or EditorMode.Split)
+        if (_mode is EditorMode.Write or EditorMode.Split)
         {
             SourceDocument.UndoStack.Undo();
         }
@@ -103,7 +103,7 @@ internal sealed class TextDocumentEditorController : DocumentEditorControllerBas
         {
             return false;
         }
-        if (_mode is EditorMode.Source or EditorMode.Split)
+        if (_mode is EditorMode.Write or EditorMode.Split)
         {
             SourceDocument.UndoStack.Redo();
         }
@@ -145,7 +145,7 @@ internal sealed class TextDocumentEditorController : DocumentEditorControllerBas
                 "text-source",
                 text,
                 null,
-                _mode == EditorMode.Split ? EditorMode.Split : EditorMode.Source,
+                _mode == EditorMode.Split ? EditorMode.Split : EditorMode.Write,
                 0,
                 1,
                 1)];

@@ -42,7 +42,7 @@ namespace CalleVia.Editor
         }
         private void OnSourceEdit(object? sender, DocumentChangeEventArgs change)
         {
-            if (_editor.Mode is not (EditorMode.Freeform or EditorMode.Formula)) return;
+            if (_editor.Mode is not (EditorMode.Write or EditorMode.Split)) return;
             // An incremental edit is used only when the removed text matches the map at that
             // offset; otherwise the map is rebuilt from the whole source text.
             if (change.Offset <= _map.Text.Length - change.RemovalLength &&

@@ -37,10 +37,10 @@ public sealed class DocumentSession : INotifyPropertyChanged
         _displayName = displayName;
         _format = format;
         _isReadOnly = false;
-        // Only Text and Markdown map exactly; every other format is marked CalleViaSuperset.
-        _compatibilityLevel = format is DocumentFormat.Text or DocumentFormat.Markdown
-            ? DocumentCompatibilityLevel.Exact
-            : DocumentCompatibilityLevel.CalleViaSuperset;
+        // Only plain text and Markdown map exactly; every other format is marked Limited.
+        _compatibilityLevel = format is DocumentFormat.PlainText or DocumentFormat.Markdown
+            ? DocumentCompatibilityLevel.FullFidelity
+            : DocumentCompatibilityLevel.Limited;
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

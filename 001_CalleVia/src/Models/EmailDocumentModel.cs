@@ -300,14 +300,14 @@ public sealed record EmailSecurityState
     /// Any state other than NotPresent counts, so this is true when a signature exists even if it
     /// was never verified.
     /// </summary>
-    public bool HasAnySignature => Dkim != EmailSignatureState.NotPresent
-        || Arc != EmailSignatureState.NotPresent
-        || SmimeSignature != EmailSignatureState.NotPresent
-        || OpenPgpSignature != EmailSignatureState.NotPresent
-        || OtherSignature != EmailSignatureState.NotPresent;
-    public bool HasAnyEncryption => SmimeEncryption != EmailEncryptionState.NotPresent
-        || OpenPgpEncryption != EmailEncryptionState.NotPresent
-        || OtherEncryption != EmailEncryptionState.NotPresent;
+    public bool HasAnySignature => Dkim != EmailSignatureState.None
+        || Arc != EmailSignatureState.None
+        || SmimeSignature != EmailSignatureState.None
+        || OpenPgpSignature != EmailSignatureState.None
+        || OtherSignature != EmailSignatureState.None;
+    public bool HasAnyEncryption => SmimeEncryption != EmailEncryptionState.None
+        || OpenPgpEncryption != EmailEncryptionState.None
+        || OtherEncryption != EmailEncryptionState.None;
 
     // No cryptographic verification or decryption is performed; these always report false.
     public bool WasCryptographicallyVerified => false;

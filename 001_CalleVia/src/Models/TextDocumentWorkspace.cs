@@ -40,7 +40,7 @@ public sealed class TextDocumentWorkspace : IDocumentWorkspace
         // Only Markdown or plain-text formats stored as plain text are accepted, so a Word or HTML
         // definition can never back this workspace.
         if (definition.Format is not (DocumentFormat.Markdown or DocumentFormat.PlainText)
-            || definition.StorageKind != DocumentStorageKind.PlainText)
+            || definition.StorageKind != DocumentStorageKind.Text)
             throw new ArgumentException("A text workspace requires a registered Markdown or plain-text definition.", nameof(definition));
         // Zero or negative code pages are rejected here and in AcceptContent, so EncodingCodePage
         // stays positive for the whole lifetime.
@@ -98,7 +98,7 @@ public sealed class TextDocumentWorkspace : IDocumentWorkspace
         // The reference check means an equal-looking copy is refused; the definition must be the
         // exact instance the registry holds.
         if (definition.Format is not (DocumentFormat.Markdown or DocumentFormat.PlainText)
-            || definition.StorageKind != DocumentStorageKind.PlainText
+            || definition.StorageKind != DocumentStorageKind.Text
             || !ReferenceEquals(DocumentFormatRegistry.Get(definition.Format), definition))
             throw new ArgumentException("A text workspace can adopt only a registered Markdown or plain-text definition.", nameof(definition));
 

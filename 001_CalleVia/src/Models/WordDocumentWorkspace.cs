@@ -37,7 +37,7 @@ public sealed class WordDocumentWorkspace : IDocumentWorkspace
     public DateTime? LastWriteTimeUtc => _document.LastWriteTimeUtc;
 
     /// <inheritdoc />
-    public DocumentCompatibilityLevel CompatibilityLevel => _document.Compatibility.State is DocxCompatibilityState.FullFidelity
+    public DocumentCompatibilityLevel CompatibilityLevel => _document.Compatibility.State is WordCompatibilityState.Editable
         ? DocumentCompatibilityLevel.FullFidelity
         : DocumentCompatibilityLevel.Limited;
 

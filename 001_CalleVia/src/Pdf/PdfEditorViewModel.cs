@@ -1151,7 +1151,7 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
                             pdfMatch.Start,
                             pdfMatch.Length,
                             textObject.Bounds),
-                        DestinationMode: EditorMode.WysiwygPdf,
+                        DestinationMode: EditorMode.Visual,
                         Ordinal: pageMatchGeneration++));
                 }
                 if (pageMatches.LimitReached)

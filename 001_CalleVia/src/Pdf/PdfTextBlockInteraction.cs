@@ -334,9 +334,7 @@ internal static class PdfTextBlockInteraction
     private static bool IsInteractiveWritingMode(PdfEditorTextBlock block)
     {
         PdfTextWritingMode? writingMode = block.SourceBlock?.WritingMode;
-        return writingMode is not (
-            PdfTextWritingMode.VerticalRightToLeft
-            or PdfTextWritingMode.VerticalLeftToRight);
+        return writingMode is not PdfTextWritingMode.Vertical;
     }
 
     private static bool Contains(PdfEditorRect bounds, PdfEditorPoint point)

@@ -40,9 +40,9 @@ public static class EmailEditCapabilityClassifier
         // Only a single X-Unsent field whose trimmed value is exactly "1" marks a draft;
         // duplicates or any other value count as not unsent.
         bool unsentDraft = unsentHeaders.Length == 1 && unsentHeaders[0].DecodedValue.Trim().Equals("1", StringComparison.Ordinal);
-        EmailSaveDisposition save = refusedCrypto ? EmailSaveDisposition.Locked
+        EmailSaveDisposition save = refusedCrypto ? EmailSaveDisposition.Refused
             : transportAuthentication || document.SourcePath == null || IsReadOnly(document.SourcePath) ? EmailSaveDisposition.SaveAsOnly
-            : EmailSaveDisposition.Overwrite;
+            : EmailSaveDisposition.NativeSave;
         // The reason code and message follow the same precedence as the save disposition and are
         // null only when overwriting is allowed.
         string? reasonCode = refusedCrypto ? ambiguousCryptographic ? "AmbiguousCryptographicContentType" : "CryptographicContainerLocked"

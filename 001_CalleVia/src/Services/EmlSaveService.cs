@@ -157,10 +157,10 @@ public sealed class EmlSaveService
                 snapshot.Capabilities.Message ?? "This message cannot be edited safely.");
         }
 
-        // Writing edits back over the source requires DirectSave; other non-refused dispositions
+        // Writing edits back over the source requires NativeSave; other non-refused dispositions
         // are limited to a different path.
         if (sameSource && snapshot.IsDirty &&
-            snapshot.Capabilities.SaveDisposition != EmailSaveDisposition.DirectSave)
+            snapshot.Capabilities.SaveDisposition != EmailSaveDisposition.NativeSave)
         {
             throw new EmlMutationNotSupportedException(
                 snapshot.Capabilities.ReasonCode ?? "NativeSaveNotAllowed",

@@ -34,7 +34,7 @@ internal static class HtmlDefaultTypographyPolicy
         // A charset declared through the encoding sniffing result also counts as existing
         // metadata, so a second UTF-8 meta tag is never added.
         skeleton.HasCharsetMetadata |= encoding.DeclarationKind is
-            HtmlEncodingDeclarationKind.PotentialMetaCharset or HtmlEncodingDeclarationKind.MetaCharset;
+            HtmlEncodingDeclarationKind.MetaHttpEquiv or HtmlEncodingDeclarationKind.MetaCharset;
 
         var newline = SelectNewline(source, analysis.Newlines);
         // The UTF-8 meta tag is added only when the detected encoding is UTF-8. Declaring UTF-8

@@ -821,7 +821,7 @@ public sealed class MarkdownVisualDocumentService
             {
                 Tag = new MarkdownVisualElementMetadata(sourceRow.IsHeader
                     ? MarkdownVisualElementKind.TableHeaderRow
-                    : MarkdownVisualElementKind.TableBodyRow)
+                    : MarkdownVisualElementKind.TableRow)
             };
             var cells = sourceRow.OfType<Markdig.Extensions.Tables.TableCell>().ToArray();
             // Every row gets exactly columnCount cells; missing source cells become empty ones so

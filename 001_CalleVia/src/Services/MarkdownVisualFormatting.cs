@@ -301,7 +301,7 @@ public static class MarkdownVisualFormatting
             // keeps its metadata and tooltip but gets no NavigateUri.
             var link = new Hyperlink(new Run("link text"), selection.Start)
             {
-                Tag = new MarkdownVisualElementMetadata(MarkdownVisualElementKind.Link, DestinationUrl: url),
+                Tag = new MarkdownVisualElementMetadata(MarkdownVisualElementKind.Link, Value: url),
                 ToolTip = url
             };
             if (Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out var uri))
@@ -313,7 +313,7 @@ public static class MarkdownVisualFormatting
 
         var selectedLink = new Hyperlink(selection.Start, selection.End)
         {
-            Tag = new MarkdownVisualElementMetadata(MarkdownVisualElementKind.Link, DestinationUrl: url),
+            Tag = new MarkdownVisualElementMetadata(MarkdownVisualElementKind.Link, Value: url),
             ToolTip = url
         };
         if (Uri.TryCreate(url, UriKind.RelativeOrAbsolute, out var selectedUri))
@@ -842,11 +842,11 @@ public static class MarkdownVisualFormatting
                 if (list.Tag is not MarkdownVisualElementMetadata)
                 {
                     var kind = list.MarkerStyle == TextMarkerStyle.Decimal
-                        ? MarkdownVisualElementKind.OrderedList
-                        : MarkdownVisualElementKind.UnorderedList;
+                        ? MarkdownVisualElementKind.NumberedList
+                        : MarkdownVisualElementKind.BulletedList;
                     // Untagged lists are classified by marker style, with Decimal meaning an
                     // ordered list. The start index is kept at 1 or more.
-                    list.Tag = new MarkdownVisualElementMetadata(kind, StartIndex: Math.Max(1, list.StartIndex));
+                    list.Tag = new MarkdownVisualElementMetadata(kind, StartNumber: Math.Max(1, list.StartIndex));
                 }
                 foreach (var item in list.ListItems)
                 {

@@ -559,7 +559,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
             int charCount = fpdf_text.FPDFTextCountChars(textPage);
             // A page with a text page but no characters is reported as having no extractable text,
             // which differs from Unknown when loading fails.
-            return charCount > 0 ? PdfTextLayerKind.Native : PdfTextLayerKind.NoExtractableText;
+            return charCount > 0 ? PdfTextLayerKind.Native : PdfTextLayerKind.ImageOnly;
         }
         finally
         {
@@ -701,7 +701,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
 
         // Any single issue, even a loss-risk one, makes the document require a compatible copy.
         return new PdfCompatibilityReport(
-            issues.Count == 0 ? PdfCompatibilityState.Clean : PdfCompatibilityState.CompatibleCopyRequired,
+            issues.Count == 0 ? PdfCompatibilityState.Editable : PdfCompatibilityState.SaveCopyRequired,
             issues.AsReadOnly());
     }
 

@@ -85,7 +85,7 @@ public sealed partial class WordDocumentService
                 ? WordVerticalScript.Superscript
                 : verticalAlignmentValue == VerticalPositionValues.Subscript
                     ? WordVerticalScript.Subscript
-                    : WordVerticalScript.Baseline;
+                    : WordVerticalScript.Normal;
         }
         // An underline element with no val counts as underlined, because only an explicit None
         // turns it off; a missing element leaves the style unset rather than false.

@@ -114,10 +114,10 @@ public sealed partial class WordDocumentService
         // Cancellation is only checked once the package has been read and fully inspected.
         // Building the FlowDocument below does not observe the token.
         cancellationToken.ThrowIfCancellationRequested();
-        // The state is Lossless only when no issue of any severity was collected. The same rule is
+        // The state is Editable only when no issue of any severity was collected. The same rule is
         // applied in ParsePreparedPackage, and the two must stay in step.
         compatibility = new WordCompatibilityReport(
-            issues.Count == 0 ? WordCompatibilityState.Lossless : WordCompatibilityState.Partial,
+            issues.Count == 0 ? WordCompatibilityState.Editable : WordCompatibilityState.ReadOnly,
             issues.ToArray());
         flowDocument = CreateFlowDocument(graph);
         var sourceHash = SHA256.HashData(packageBytes);
@@ -428,7 +428,7 @@ public sealed partial class WordDocumentService
             Presentation = ParseDocumentPresentation(mainPart, body)
         };
         var compatibility = new WordCompatibilityReport(
-            issues.Count == 0 ? WordCompatibilityState.Lossless : WordCompatibilityState.Partial,
+            issues.Count == 0 ? WordCompatibilityState.Editable : WordCompatibilityState.ReadOnly,
             issues.ToArray());
         return new ParsedPackage(graph, compatibility);
     }

@@ -578,7 +578,7 @@ public sealed class WordFlowFormattingService
 		(int, int)? styled = null;
 		var listOperation = operation is WordFormattingOperation.Bullets or WordFormattingOperation.Numbering;
 		var marker = operation == WordFormattingOperation.Numbering
-			? WordListMarkerKind.Ordered : WordListMarkerKind.Unordered;
+			? WordListMarkerKind.Decimal : WordListMarkerKind.Bullet;
 		// Whether to remove the list is decided once from the live selection before mapping, so
 		// all selected paragraphs toggle the same way even if they differ.
 		var removeList = listOperation && GetState(editor, operation) == WordFormattingState.On;

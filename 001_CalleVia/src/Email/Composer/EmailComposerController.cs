@@ -1367,8 +1367,8 @@ public sealed class EmailComposerController :
             else
             {
                 _htmlController.SetMode(mode == EmailComposerBodyMode.Html
-                    ? EditorMode.Html
-                    : EditorMode.Write);
+                    ? EditorMode.Write
+                    : EditorMode.Visual);
                 _view.ApplyBodyMode(mode, allowLossy: true);
             }
             _view.SetValidationMessage(null);
