@@ -34,4 +34,7 @@ public sealed record PdfReplaceTextOperation(
     Guid PageId,
     int SourceObjectIndex,
     string ExpectedObjectFingerprint,
-    string ReplacementText) : PdfPageEditOperation(OperationId, PageId);
+    string ReplacementText) : PdfPageEditOperation(OperationId, PageId)
+{
+    public IReadOnlyList<string>? SelectedFontNames { get; init; }
+}

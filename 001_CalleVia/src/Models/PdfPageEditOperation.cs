@@ -9,7 +9,10 @@ public sealed record PdfMoveTextOperation(
     Guid PageId,
     int SourceObjectIndex,
     string ExpectedObjectFingerprint,
-    PdfMatrix Matrix) : PdfPageEditOperation(OperationId, PageId);
+    PdfMatrix Matrix) : PdfPageEditOperation(OperationId, PageId)
+{
+    public IReadOnlyList<string>? SelectedFontNames { get; init; }
+}
 
 public sealed record PdfDeleteTextOperation(
     Guid OperationId,
@@ -89,7 +92,8 @@ public sealed record PdfAddTextOperation(
     string FontName = "Helvetica",
     double HorizontalScale = 1,
     double? MaximumWidthPoints = null,
-    bool ForceEmbeddedFont = false) : PdfPageEditOperation(OperationId, PageId);
+    bool ForceEmbeddedFont = false,
+    bool OpaqueRectangleMode = false) : PdfPageEditOperation(OperationId, PageId);
 
 public sealed record PdfRotatePageOperation(
     Guid OperationId,

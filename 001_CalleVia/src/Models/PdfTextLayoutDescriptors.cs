@@ -11,7 +11,7 @@ namespace CalleVia.Models;
 /// <param name="Text">The visible text extracted for the glyph.</param>
 /// <param name="Bounds">The glyph text-space bounding rectangle.</param>
 /// <param name="BaselineOrigin">The glyph baseline origin in text-space points.</param>
-/// <param name="SourceSpanIndex">The extracted text span index that produced the glyph.</param>
+/// <param name="SourceSpanIndex">The extracted text span index that produced the glyph, or -1 for laid-out text.</param>
 /// <param name="SourceTextStart">The glyph start offset within the extracted span.</param>
 /// <param name="SourceTextLength">The glyph length within the extracted span.</param>
 /// <param name="IsGeneratedSeparator">Whether the glyph was inserted only to normalize line segmentation.</param>
@@ -21,9 +21,9 @@ public sealed record PdfTextGlyphDescriptor(
     string Text,
     PdfRectangle Bounds,
     PdfPoint BaselineOrigin,
-    int SourceSpanIndex,
-    int SourceTextStart,
-    int SourceTextLength,
+    int SourceSpanIndex = -1,
+    int SourceTextStart = 0,
+    int SourceTextLength = 0,
     bool IsGeneratedSeparator = false);
 
 /// <summary>

@@ -381,12 +381,11 @@ internal static class PdfEditorTextLayoutFactory
                     block.Style.Matrix?.D ?? 1d,
                     block.Style.Matrix?.E ?? block.Bounds.X,
                     block.Style.Matrix?.F ?? block.Bounds.Y)),
-            IsEditable: true,
-            RequiredFontNotEmbedded: false,
+            HasUniformStyle: true,
+            IsSafelyEditable: true,
             EditRefusalReason: null,
-            DocumentFingerprint: new string('0', 64),
-            IsConfigured: true,
-            SurfaceKey: null);
+            Fingerprint: new string('0', 64),
+            CanReconstruct: true);
     }
 
     private static PdfEditorTextLine CreateLine(Guid id, int startOffset, string text, PdfEditorRect bounds, double baseline)

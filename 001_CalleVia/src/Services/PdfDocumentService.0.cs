@@ -27,8 +27,14 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
         public IReadOnlyList<PdfPageDescriptor> Pages { get; set; } = [];
         private NativeDocument(Guid id, byte[] bytes, GCHandle pin, FpdfDocumentT handle, bool reservedPersistentBudget)
         { Id = id; Bytes = bytes; _pin = pin; Handle = handle; _reservedPersistentBudget = reservedPersistentBudget; }
-        public static NativeDocument Open(Guid id, byte[] bytes, bool reservePersistentBudget = false)
+        /// <summary>
+        /// copyData gives PDFium its own copy of the bytes; retainBytes marks the long-lived open
+        /// document, whose pinned bytes count against the aggregate budget.
+        /// </summary>
+        public static NativeDocument Open(Guid id, byte[] bytes, bool reservePersistentBudget = false, bool copyData = false, bool retainBytes = false)
         {
+            if (copyData) bytes = (byte[])bytes.Clone();
+            reservePersistentBudget |= retainBytes;
             if (reservePersistentBudget && !PdfNativeMemoryBudget.TryReserve(bytes.Length))
                 throw new PdfDocumentSecurityException("Opening this PDF would exceed CalleVia's aggregate PDF memory budget. Close another PDF tab and try again.");
             GCHandle pin = default;

@@ -115,16 +115,16 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
             ? fpdf_edit.FPDFPageObjCreateTextObj(document, GetOrLoadUnicodeFont(document, operation.FontName, operation.Text, loadedUnicodeFonts), operation.FontSize)
             : fpdf_edit.FPDFPageObjNewTextObj(document, operation.FontName, operation.FontSize);
         if (pageObject is null) throw new PdfDocumentCompatibilityException("PDFium could not create the requested text object.");
-        // Until insertion succeeds, this method owns the new object and destroys it on any
-        // failure. After insertion the page owns it.
+        // Until it is handed to FPDFPage_InsertObject, this method owns the new object and destroys
+        // it on any failure. PDFium takes it over even when the insertion fails (it frees it then).
         var inserted = false;
         try
         {
             SetText(pageObject, operation.Text);
             if (fpdf_edit.FPDFPageObjSetFillColor(pageObject, operation.Color.Red, operation.Color.Green, operation.Color.Blue, operation.Color.Alpha) == 0) throw new PdfDocumentCompatibilityException("The new PDF text color could not be applied.");
             SetObjectMatrix(pageObject, GetAddedTextMatrix(operation));
-            if (fpdf_edit.FPDFPageInsertObject(page, pageObject) == 0) throw new PdfDocumentCompatibilityException("The new PDF text object could not be inserted.");
             inserted = true;
+            if (fpdf_edit.FPDFPageInsertObject(page, pageObject) == 0) throw new PdfDocumentCompatibilityException("The new PDF text object could not be inserted.");
         }
         finally { if (!inserted) fpdf_edit.FPDFPageObjDestroy(pageObject); }
     }
@@ -135,6 +135,15 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
     /// </summary>
     private static PdfMatrix GetAddedTextMatrix(PdfAddTextOperation operation)
         => new(operation.HorizontalScale, 0, 0, 1, operation.Origin.X, operation.Origin.Y);
+
+    /// <summary>The source object an edit targets, or -1 for edits that target none.</summary>
+    private static int GetSourceObjectIndex(PdfPageEditOperation operation) => operation switch
+    {
+        PdfReplaceTextOperation replace => replace.SourceObjectIndex,
+        PdfMoveTextOperation move => move.SourceObjectIndex,
+        PdfDeleteTextOperation delete => delete.SourceObjectIndex,
+        _ => -1
+    };
 
     private FpdfFontT GetOrLoadUnicodeFont(FpdfDocumentT document, string fontName, string text, IDictionary<string, FpdfFontT> loadedFonts)
     {
@@ -153,6 +162,23 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
         if (font is null) throw new PdfDocumentCompatibilityException($"PDFium could not embed the {asset.DisplayName} Unicode fallback font.");
         loadedFonts.Add(fontName, font);
         return font;
+    }
+
+    /// <summary>
+    /// Reads the system font that stands in for a standard font name, with the code points it
+    /// maps; UnicodeFontPathResolver may redirect the path.
+    /// </summary>
+    private UnicodeFontAsset LoadUnicodeFontAsset(string fontName)
+    {
+        if (!UnicodeFontFiles.TryGetValue(fontName, out var fileName))
+            throw new PdfDocumentCompatibilityException($"The PDF font '{fontName}' has no Unicode fallback font.");
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Fonts", fileName);
+        path = UnicodeFontPathResolver?.Invoke(path) ?? path;
+        var file = new FileInfo(path);
+        if (!file.Exists || file.Length <= 0 || file.Length > MaximumUnicodeFontBytes)
+            throw new PdfDocumentCompatibilityException($"The system fallback font '{fileName}' is unavailable or too large.");
+        var typeface = new System.Windows.Media.GlyphTypeface(new Uri(file.FullName, UriKind.Absolute));
+        return new UnicodeFontAsset(GetUnicodeFontDisplayName(fontName), File.ReadAllBytes(file.FullName), typeface.CharacterToGlyphMap.Keys.ToHashSet());
     }
 
     private UnicodeFontAsset GetUnicodeFontAsset(string fontName)
@@ -185,8 +211,10 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
         try
         {
             if (fpdf_edit.FPDFPageObjSetFillColor(rectangle, operation.Color.Red, operation.Color.Green, operation.Color.Blue, operation.Color.Alpha) == 0 || fpdf_edit.FPDFPathSetDrawMode(rectangle, windingFillMode, 0) == 0) throw new PdfDocumentCompatibilityException("The PDF cover rectangle could not be styled.");
-            if (fpdf_edit.FPDFPageInsertObject(page, rectangle) == 0) throw new PdfDocumentCompatibilityException("The PDF cover rectangle could not be inserted.");
+            // PDFium takes the rectangle over even when the insertion fails, so it is not destroyed
+            // again here.
             inserted = true;
+            if (fpdf_edit.FPDFPageInsertObject(page, rectangle) == 0) throw new PdfDocumentCompatibilityException("The PDF cover rectangle could not be inserted.");
         }
         finally { if (!inserted) fpdf_edit.FPDFPageObjDestroy(rectangle); }
     }

@@ -28,7 +28,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
 		ApplyPageEdits(expectedEdited.Handle, source, graph, cancellationToken);
 		// Active or compressed content that cannot be audited is rejected before any comparison,
 		// because pixel and text checks cannot vouch for it.
-		if (InspectActiveContent(saved.Handle, bytes) != PdfPreparedActiveContentStatus.None)
+		if (InspectActiveContent(saved.Handle, bytes) != PdfActiveContent.None)
 		{
 			throw new PdfDocumentCompatibilityException(
 				"The candidate PDF still contains active or unauditable compressed content and was not published.");
@@ -98,7 +98,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
 				IReadOnlyList<PdfTextObjectDescriptor> expectedObjects = InspectLoadedTextObjects(expectedPage, sourcePage, cancellationToken);
 				foreach (IGrouping<int, PdfPageEditOperation> targetGroup in graph.Operations
 					.OfType<PdfPageEditOperation>()
-					.Where(operation => operation.PageId == pageId && operation.SourceObjectIndex >= 0)
+					.Where(operation => operation.PageId == pageId && GetSourceObjectIndex(operation) >= 0)
 					.GroupBy(GetSourceObjectIndex))
 				{
 					// Single requires the edited object to exist exactly once in the untouched

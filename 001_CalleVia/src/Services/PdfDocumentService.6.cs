@@ -481,7 +481,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
 
         PdfPageDescriptor page = document.Pages.Single(candidate => candidate.Id == operation.PageId);
         if (!ContainsRectangle(page.CropBox, block.Bounds)
-            || !block.SourceSpans.Select(span => span.Ordinal).SequenceEqual(Enumerable.Range(0, block.SourceSpans.Count))
+            || !block.SourceSpans.Select(span => span.SourceSpanIndex).SequenceEqual(Enumerable.Range(0, block.SourceSpans.Count))
             || block.SourceSpans.Select(span => span.SourceObjectIndex).Distinct().Count() != block.SourceSpans.Count)
             throw new ArgumentException(
                 "A logical PDF text block has invalid page geometry or source ownership.", nameof(graph));

@@ -60,13 +60,13 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
             MaxSourceBytes: 128L * 1024L * 1024L,
             MaxPageCount: 2_500,
             MaxPageDimensionPoints: 20_000.0,
-            MaxPageAreaPoints: 40_000_000L,
-            MaxPixelsPerPage: 100_000,
-            MaxPixelsPerDimension: 10_000,
+            MaxRenderedPixels: 40_000_000L,
+            MaxTextObjectsPerPage: 100_000,
+            MaxTextBlocksPerPage: 10_000,
             MaxOutputBytes: 512L * 1024L * 1024L,
             MaxEditOperations: 1_000_000,
-            MaxTextLength: 20_000,
-            MaxGlyphsPerPage: 250_000);
+            MaxTextCharactersPerBlock: 20_000,
+            MaxTextGlyphsPerPage: 250_000);
         _fingerprints = fingerprints ?? new PdfDocumentFingerprintService();
         _textLayout = new PdfTextLayoutService(_limits);
         _blockReflow = new PdfTextBlockReflowService(
@@ -540,7 +540,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
 
             int rotation = NormalizeRotation(fpdf_edit.FPDFPageGetRotation(page));
             PdfTextLayerKind textLayer = InspectTextLayer(page);
-            PdfSourceIdentity identity = _fingerprints.CreatePageId(sourceHash, pageIndex);
+            Guid identity = _fingerprints.CreatePageId(sourceHash, pageIndex);
             return new PdfPageDescriptor(identity, pageIndex, mediaBox, cropBox, rotation, textLayer);
         }
         finally
