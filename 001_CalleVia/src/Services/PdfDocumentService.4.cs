@@ -136,15 +136,6 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
     private static PdfMatrix GetAddedTextMatrix(PdfAddTextOperation operation)
         => new(operation.HorizontalScale, 0, 0, 1, operation.Origin.X, operation.Origin.Y);
 
-    /// <summary>The source object an edit targets, or -1 for edits that target none.</summary>
-    private static int GetSourceObjectIndex(PdfPageEditOperation operation) => operation switch
-    {
-        PdfReplaceTextOperation replace => replace.SourceObjectIndex,
-        PdfMoveTextOperation move => move.SourceObjectIndex,
-        PdfDeleteTextOperation delete => delete.SourceObjectIndex,
-        _ => -1
-    };
-
     private FpdfFontT GetOrLoadUnicodeFont(FpdfDocumentT document, string fontName, string text, IDictionary<string, FpdfFontT> loadedFonts)
     {
         const int trueTypeFontType = 2;

@@ -98,7 +98,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
 				IReadOnlyList<PdfTextObjectDescriptor> expectedObjects = InspectLoadedTextObjects(expectedPage, sourcePage, cancellationToken);
 				foreach (IGrouping<int, PdfPageEditOperation> targetGroup in graph.Operations
 					.OfType<PdfPageEditOperation>()
-					.Where(operation => operation.PageId == pageId && GetSourceObjectIndex(operation) >= 0)
+					.Where(operation => operation.PageId == pageId && operation is PdfReplaceTextOperation or PdfMoveTextOperation or PdfDeleteTextOperation)
 					.GroupBy(GetSourceObjectIndex))
 				{
 					// Single requires the edited object to exist exactly once in the untouched
