@@ -214,7 +214,7 @@ internal static class PdfEditorTextLayoutFactory
             PdfEditorTextSource.Native,
             block.IsSafelyEditable,
             spans.FirstOrDefault(),
-            SourceSpans: spans,
+            FragmentLocators: spans,
             EditRefusalReason: block.EditRefusalReason);
     }
 

@@ -25,7 +25,7 @@ namespace CalleVia.Pdf
         /// A fragment group needs both a native content-stream source and more than one fragment
         /// locator; a null list or a single locator is never a group, whatever Source is.
         /// </summary>
-        public bool IsNativeFragmentGroup => Source == PdfEditorTextSource.NativeContentStream &&
+        public bool IsNativeFragmentGroup => Source == PdfEditorTextSource.Native &&
                                              FragmentLocators is { Count: > 1 };
     }
 

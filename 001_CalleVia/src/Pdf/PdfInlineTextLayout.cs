@@ -14,7 +14,7 @@ internal static class PdfInlineLineBreaks
     {
         // Projection is skipped when the text already holds a marker, because turning markers back
         // into spaces would then also change characters that were never breaks.
-        enabled = block.Source == PdfEditorTextBlockSource.Pdfium
+        enabled = block.Source == PdfEditorTextSource.Native
             && block.Lines.Count > 1
             && !block.Text.Contains(Marker);
         if (!enabled)
@@ -70,7 +70,7 @@ internal static class PdfInlineTextLayout
             ? Math.Clamp(block.Style.HorizontalScale, 0.55, 4) : 1;
         TextAlignment alignment = block.SourceBlock?.WritingMode == PdfTextWritingMode.HorizontalRightToLeft
             ? TextAlignment.Right : TextAlignment.Left;
-        bool nativePdfium = block.Source == PdfEditorTextBlockSource.Pdfium
+        bool nativePdfium = block.Source == PdfEditorTextSource.Native
             && firstLine is not null
             && transform.Page.NormalizedRotation == 0
             && block.Text.Length <= 16 * 1024;

@@ -179,7 +179,7 @@ internal static class PdfTextFragmentUtilities
         // Rejects rotated or skewed matrices and objects that are already joined, since joining
         // assumes horizontal baselines and one locator per fragment.
         if (!item.IsSafelyEditable
-            || item.Source != PdfEditorTextObjectSource.Native
+            || item.Source != PdfEditorTextSource.Native
             || item.Locator is null
             || (item.FragmentLocators is { Count: > 1 })
             || item.Style.Matrix is not { } matrix

@@ -3,6 +3,8 @@ using CalleVia.Pdf;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>Adapts the native-backed PDFium service at the actual opening boundary.</summary>
 public sealed class PdfDocumentFormatAdapter : IDocumentFormatAdapter
 {

@@ -1,7 +1,6 @@
 namespace CalleVia.Services;
 
 using PDFiumCore;
-using Ixberex.Documents;
 using CalleVia.Models;
 using System;
 using System.Buffers;
