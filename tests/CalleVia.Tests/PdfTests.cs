@@ -1,5 +1,9 @@
 using System.Text;
 using CalleVia.Models;
+using CalleVia.Pdf;
+using PdfAddTextOperation = CalleVia.Models.PdfAddTextOperation;
+using PdfReplaceTextOperation = CalleVia.Models.PdfReplaceTextOperation;
+using PdfRotatePageOperation = CalleVia.Models.PdfRotatePageOperation;
 using CalleVia.Services;
 
 namespace CalleVia.Tests;
@@ -103,15 +107,31 @@ public sealed class PdfTests : IDisposable
     public async Task PagesAreRotatedReorderedAndDeleted()
     {
         await using var document = await _service.OpenAsync(WritePdf("pages.pdf", "One", "Two", "Three"));
-        var (one, two, three) = (document.Pages[0].Id, document.Pages[1].Id, document.Pages[2].Id);
 
-        await using var saved = await SaveAndReopenAsync(document, "pages-out.pdf",
-            new PdfRotatePageOperation(Guid.NewGuid(), three, 1),
-            new PdfReorderPagesOperation(Guid.NewGuid(), [three, one]),
-            new PdfDeletePageOperation(Guid.NewGuid(), two));
+        var workspace = new PdfDocumentWorkspace(_service, document, ownsService: false);
+        var graph = workspace.CreateEditGraph(new PdfEditorEditSnapshot([
+            new Pdf.PdfRotatePageOperation(Guid.NewGuid(), 2, 1),
+            new PdfReorderPageOperation(Guid.NewGuid(), 2, 0),
+            new Pdf.PdfDeletePageOperation(Guid.NewGuid(), 1)], DateTime.UtcNow));
+
+        await using var saved = await SaveAndReopenAsync(document, "pages-out.pdf", [.. graph.Operations]);
 
         Assert.Equal(["Three", "One"], await ReadTextsAsync(saved));
         Assert.Equal([1, 0], saved.Pages.Select(page => page.RotationQuarterTurns));
+    }
+
+    [Fact]
+    public async Task SearchFindsTextAcrossPagesIgnoringCaseAndAccents()
+    {
+        await using var workspace = new PdfDocumentWorkspace(_service, await _service.OpenAsync(WritePdf("search.pdf", "Cafe opens", "No match", "CAFE closes")), ownsService: false);
+        var index = new PdfSearchIndex();
+        foreach (var page in workspace.Pages)
+            index.ReplacePage(page.PageIndex, await workspace.GetTextObjectsAsync(page.PageIndex));
+
+        var results = index.Search("café");
+
+        Assert.Equal([0, 2], results.Select(result => result.PageIndex));
+        Assert.All(results, result => Assert.Equal(4, result.MatchLength));
     }
 
     [Fact]
