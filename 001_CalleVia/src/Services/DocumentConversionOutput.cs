@@ -126,15 +126,15 @@ internal static class DocumentConversionOutput
             // instead.
             WordListInfo? list = block.Kind switch
             {
-                IxberexDocumentBlockKind.Bullet => new(WordListMarkerKind.Bullet, 0, 1),
-                IxberexDocumentBlockKind.Numbered => new(WordListMarkerKind.Decimal, 0, 1),
+                IxberexDocumentBlockKind.BulletedListItem => new(WordListMarkerKind.Bullet, 0, 1),
+                IxberexDocumentBlockKind.NumberedListItem => new(WordListMarkerKind.Decimal, 0, 1),
                 _ => null
             };
             // Each list level adds 18 points of indent, so level 2 gives 36 points; non-list
             // blocks get no indent.
             blocks.Add(new WordParagraph(inlines, block.Kind == IxberexDocumentBlockKind.Heading ? block.HeadingLevel : null,
                 LeftIndentPoints: list is not null && block.ListLevel > 0 ? block.ListLevel * 18d : null,
-                ListInfo: list));
+                List: list));
         }
         // A document with no blocks still gets one empty paragraph so the package has body
         // content.

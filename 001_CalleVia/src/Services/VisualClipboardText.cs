@@ -10,6 +10,8 @@ using System.Linq;
 using Markdig;
 using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
+using Block = System.Windows.Documents.Block;
+using Inline = System.Windows.Documents.Inline;
 
 namespace CalleVia.Services;
 

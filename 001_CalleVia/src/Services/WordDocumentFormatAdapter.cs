@@ -2,6 +2,8 @@ using CalleVia.Models;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>Adapts the existing OPC/FlowDocument seam to the common opening contract.</summary>
 public sealed class WordDocumentFormatAdapter : IDocumentFormatAdapter
 {

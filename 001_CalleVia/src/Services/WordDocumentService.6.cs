@@ -61,9 +61,9 @@ public sealed partial class WordDocumentService
             BorderType?[] bordersToCheck = [borders.TopBorder, borders.LeftBorder, borders.BottomBorder, borders.RightBorder,
                 borders.InsideHorizontalBorder, borders.InsideVerticalBorder];
             // All six border sides must be present, with no extra children, and each must pass
-            // IsSupportedBorder; a partial border set is rejected.
+            // IsSupportedPresentationBorder; a partial border set is rejected.
             if (borders.GetAttributes().Count > 0 || borders.ChildElements.Count != 6 ||
-                bordersToCheck.Any(border => border is null || !IsSupportedBorder(border)))
+                bordersToCheck.Any(border => border is null || !IsSupportedPresentationBorder(border)))
             {
                 return false;
             }

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using CalleVia.Models;
-using CalleVia.Editor.Services;
 
 namespace CalleVia.Services;
 
