@@ -88,9 +88,9 @@ internal partial class MultiFormatSaveDialog : Window {
 		_protectedPaths = protectedPaths?.ToArray() ?? [];
 		var initial = MultiFormatSavePlan.InitialFormats(currentFormat, rememberedFormats);
 		_choices = DocumentFormatPicker.Targets
-			.Select(option => new FormatChoice(option.format,
-				option.format == DocumentFormat.PlainText ? "Plain text" : option.label,
-				initial.Contains(option.format)))
+			.Select(option => new FormatChoice(option.Format,
+				option.Format == DocumentFormat.PlainText ? "Plain text" : option.Label,
+				initial.Contains(option.Format)))
 			.ToArray();
 		InitializeComponent();
 		FormatList.ItemsSource = _choices;

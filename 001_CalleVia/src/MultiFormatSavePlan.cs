@@ -40,7 +40,7 @@ internal sealed record MultiFormatSavePlan(
         return [
             DocumentFormatPicker.Targets.Any(option => option.Format == currentFormat)
                 ? currentFormat
-                : DocumentFormat.Word,
+                : DocumentFormat.WordOpenXml,
         ];
     }
 

@@ -33,7 +33,7 @@ public partial class DocumentFormatPicker : UserControl
         InitializeComponent();
         // Each format gets both a segment button and a menu item; both lists must stay in step
         // because width decides which one is visible.
-        foreach (var target in Targets.Append((DocumentFormat.EmailRfc822, "Email")))
+        foreach (var target in Targets.Append((Format: DocumentFormat.EmailRfc822, Label: "Email")))
         {
             var format = target.Format;
             var label = target.Label;

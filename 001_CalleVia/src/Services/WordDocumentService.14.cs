@@ -34,23 +34,26 @@ public sealed partial class WordDocumentService
         // Exact line spacing is in twips; automatic spacing is in 240ths of a line.
         var line = source.LineSpacingPoints is { } exact ? PointsToTwips(exact)
             : presentation?.AutoLineSpacingUnits?.ToString(CultureInfo.InvariantCulture);
+        // Absent values are left out rather than written as empty attributes.
         if (source.SpaceBeforePoints is not null || source.SpaceAfterPoints is not null || line is not null)
-            properties.Append(new SpacingBetweenLines
-            {
-                Before = source.SpaceBeforePoints is { } before ? PointsToTwips(before) : null,
-                After = source.SpaceAfterPoints is { } after ? PointsToTwips(after) : null,
-                Line = line,
-                LineRule = line is null ? null : source.LineSpacingPoints is not null ? LineSpacingRuleValues.Exact : LineSpacingRuleValues.Auto
-            });
+        {
+            var spacing = new SpacingBetweenLines();
+            if (source.SpaceBeforePoints is { } before) spacing.Before = PointsToTwips(before);
+            if (source.SpaceAfterPoints is { } after) spacing.After = PointsToTwips(after);
+            if (line is not null) spacing.Line = line;
+            if (line is not null) spacing.LineRule = source.LineSpacingPoints is not null ? LineSpacingRuleValues.Exact : LineSpacingRuleValues.Auto;
+            properties.Append(spacing);
+        }
         // A negative first-line indent is written as a hanging indent.
         if (source.LeftIndentPoints is not null || source.RightIndentPoints is not null || source.FirstLineIndentPoints is not null)
-            properties.Append(new Indentation
-            {
-                Left = source.LeftIndentPoints is { } left ? PointsToTwips(left) : null,
-                Right = source.RightIndentPoints is { } right ? PointsToTwips(right) : null,
-                FirstLine = source.FirstLineIndentPoints is >= 0 ? PointsToTwips(source.FirstLineIndentPoints.Value) : null,
-                Hanging = source.FirstLineIndentPoints is < 0 ? PointsToTwips(-source.FirstLineIndentPoints.Value) : null
-            });
+        {
+            var indentation = new Indentation();
+            if (source.LeftIndentPoints is { } left) indentation.Left = PointsToTwips(left);
+            if (source.RightIndentPoints is { } right) indentation.Right = PointsToTwips(right);
+            if (source.FirstLineIndentPoints is >= 0) indentation.FirstLine = PointsToTwips(source.FirstLineIndentPoints.Value);
+            if (source.FirstLineIndentPoints is < 0) indentation.Hanging = PointsToTwips(-source.FirstLineIndentPoints.Value);
+            properties.Append(indentation);
+        }
         if (source.Alignment is { } alignment)
             properties.Append(new Justification
             {

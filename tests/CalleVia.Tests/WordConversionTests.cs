@@ -1,0 +1,121 @@
+using System.IO.Compression;
+using System.Text;
+using AngleSharp.Html.Parser;
+using CalleVia.Models;
+using CalleVia.Services;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
+using Ixberex.Documents;
+using W = DocumentFormat.OpenXml.Wordprocessing;
+
+namespace CalleVia.Tests;
+
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
+public sealed class WordConversionTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("callevia-word-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    private static WordDocumentGraph SampleWordGraph(string cellText) => new(
+    [
+        new WordParagraph([new WordTextRun("Report")], HeadingLevel: 1),
+        new WordParagraph([new WordTextRun("Plain "), new WordTextRun("bold", new WordTextStyle(Bold: true)),
+            new WordTextRun(" and "), new WordTextRun("italic", new WordTextStyle(Italic: true))]),
+        new WordParagraph([new WordTextRun("First item")], List: new WordListInfo(WordListMarkerKind.Bullet)),
+        new WordParagraph([new WordTextRun("Second item")], List: new WordListInfo(WordListMarkerKind.Bullet)),
+        new WordTable([new WordTableRow([new WordTableCell([new WordParagraph([new WordTextRun(cellText)])])])])
+    ]);
+
+    private static string DocxText(byte[] package)
+    {
+        using var document = WordprocessingDocument.Open(new MemoryStream(package), false);
+        Assert.Empty(new OpenXmlValidator().Validate(document));
+        return string.Join(" ", document.MainDocumentPart!.Document!.Body!.Descendants<W.Paragraph>().Select(p => p.InnerText));
+    }
+
+    [Fact]
+    public void WordGraphWritesValidPackageAndFingerprintTellsEditsApart()
+    {
+        var fingerprints = new WordDocumentGraphFingerprintService(new WordDocumentService());
+        var saved = SampleWordGraph("Cell");
+
+        var bytes = WordDocumentService.CreateNewPackageBytes(saved);
+        Assert.Equal("Report Plain bold and italic First item Second item Cell", DocxText(bytes));
+        using (var document = WordprocessingDocument.Open(new MemoryStream(bytes), false))
+        {
+            var body = document.MainDocumentPart!.Document!.Body!;
+            Assert.Equal("Heading1", body.Elements<W.Paragraph>().First().ParagraphProperties?.ParagraphStyleId?.Val?.Value);
+            Assert.Equal(2, body.Descendants<W.NumberingId>().Count());
+            Assert.Single(body.Descendants<W.Bold>());
+        }
+
+        Assert.Equal(fingerprints.Compute(graph: saved), fingerprints.Compute(graph: SampleWordGraph("Cell")));
+        Assert.NotEqual(fingerprints.Compute(graph: saved), fingerprints.Compute(graph: SampleWordGraph("Edited cell")));
+    }
+
+    [Fact]
+    public void MarkdownSwitchedToTextAndBackKeepsItsSource()
+    {
+        const string markdown = "# Title\n\nSome **bold** and *italic* text.\n\n- one\n- two\n";
+        var text = ReversibleMarkdownText.Create(markdown);
+        Assert.DoesNotContain("**", text.Text);
+
+        text.Synchronize(text.Text);
+        Assert.Equal(markdown, text.ToMarkdown());
+
+        text.Synchronize(text.Text.Replace("two", "three"));
+        Assert.Equal(markdown.Replace("two", "three"), text.ToMarkdown());
+    }
+
+    [Fact]
+    public async Task GraphIsWrittenInEveryFormatWithTheSameWords()
+    {
+        var graph = new IxberexDocumentGraph(
+        [
+            new(IxberexDocumentBlockKind.Heading, [new("Quarterly notes")], 1),
+            new(IxberexDocumentBlockKind.Paragraph, [new("Sales "), new("rose", Bold: true), new(" in "), new("spring", Italic: true, Hyperlink: "https://example.com/")]),
+            new(IxberexDocumentBlockKind.BulletedListItem, [new("north")]),
+            new(IxberexDocumentBlockKind.NumberedListItem, [new("south")], ListLevel: 1)
+        ]);
+        const string words = "Quarterly notes Sales rose in spring north south";
+        static string Words(string text) => string.Join(" ", text.Split((char[])[' ', '\n', '\r', '\t'], StringSplitOptions.RemoveEmptyEntries));
+
+        var docx = await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.WordOpenXml, "Notes");
+        Assert.Equal(words, Words(DocxText(docx)));
+
+        var html = new HtmlParser().ParseDocument(Encoding.UTF8.GetString(
+            await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.Html, "Notes")));
+        Assert.Equal("Notes", html.Title);
+        Assert.Equal(words, Words(html.Body!.TextContent));
+        Assert.Equal("https://example.com/", html.QuerySelector("a")?.GetAttribute("href"));
+        Assert.Equal("rose", html.QuerySelector("strong")?.TextContent);
+
+        var text = Encoding.UTF8.GetString(await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.PlainText, "Notes"));
+        Assert.Equal("Quarterly notes\nSales rose in spring\n- north\n  1. south", text);
+
+        var markdown = Encoding.UTF8.GetString(await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.Markdown, "Notes"));
+        Assert.Equal("# Quarterly notes\n\nSales **rose** in [*spring*](https://example.com/)\n\n- north\n    1. south\n", markdown);
+    }
+
+    [Fact]
+    public async Task PublisherRefusesAnExistingFileUnlessThePlanRecordedIt()
+    {
+        var path = Path.Combine(_folder, "Notes.md");
+        await File.WriteAllTextAsync(path, "old");
+        static Task Render(DocumentFormat format, string stage) => File.WriteAllTextAsync(stage, "new");
+
+        var unplanned = new MultiFormatSavePlan(_folder, "Notes", [new(DocumentFormat.Markdown, path, null)]);
+        var refused = await MultiFormatPublisher.PublishAsync(unplanned, Render);
+        Assert.Empty(refused.Saved);
+        Assert.Contains("changed after you selected", refused.Error);
+        Assert.Equal("old", await File.ReadAllTextAsync(path));
+
+        var planned = new MultiFormatSavePlan(_folder, "Notes", [new(DocumentFormat.Markdown, path, MultiFormatExistingFile.Read(path))]);
+        var published = await MultiFormatPublisher.PublishAsync(planned, Render);
+        Assert.Null(published.Error);
+        Assert.Equal("new", await File.ReadAllTextAsync(path));
+        Assert.Equal(["Notes.md"], Directory.GetFileSystemEntries(_folder).Select(Path.GetFileName));
+    }
+}
