@@ -6,6 +6,7 @@ using Markdig;
 using CalleVia.Editor;
 using CalleVia.Models;
 using Ixberex.Documents;
+using WordBreak = CalleVia.Models.WordBreak;
 
 namespace CalleVia.Services;
 
@@ -152,7 +153,7 @@ internal sealed record DocumentConversionSource(IxberexDocumentGraph Graph, stri
                 case WordParagraph paragraph:
                 {
                     var runs = new List<IxberexDocumentRun>();
-                    foreach (var inline in paragraph.Inlines) Convert(inline, runs, null);
+                    foreach (var inline in paragraph.Inlines) ConvertInline(inline, runs, null);
                     // A heading level from 1 to 6 takes precedence over list membership. A list
                     // marker other than bullet or decimal falls back to an ordinary paragraph.
                     var kind = paragraph.HeadingLevel is >= 1 and <= 6 ? IxberexDocumentBlockKind.Heading
@@ -178,7 +179,7 @@ internal sealed record DocumentConversionSource(IxberexDocumentGraph Graph, stri
                 throw new System.NotSupportedException("The document has too many paragraphs to convert.");
         }
 
-        void Convert(WordInline inline, List<IxberexDocumentRun> runs, string? link)
+        void ConvertInline(WordInline inline, List<IxberexDocumentRun> runs, string? link)
         {
             switch (inline)
             {
@@ -195,7 +196,7 @@ internal sealed record DocumentConversionSource(IxberexDocumentGraph Graph, stri
                     // link.
                     var safeLink = PortableLink(hyperlink.Target);
                     if (safeLink is null) warnings.Add("Unsupported links become ordinary text.");
-                    foreach (var nested in hyperlink.Inlines) Convert(nested, runs, safeLink);
+                    foreach (var nested in hyperlink.Inlines) ConvertInline(nested, runs, safeLink);
                     break;
                 case WordBreak lineBreak:
                     if (lineBreak.Kind == WordBreakKind.Page) warnings.Add("Page breaks become line breaks.");
