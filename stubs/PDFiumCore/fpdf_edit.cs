@@ -59,6 +59,11 @@ public static unsafe partial class fpdf_edit
 
     public static void FPDFPageDelete(FpdfDocumentT document, int page_index) => PageDelete(document.__Instance, page_index);
 
+    public static FpdfDocumentT? FPDF_CreateNewDocument() => FpdfDocumentT.From(CreateNewDocument());
+
+    public static FpdfPageT? FPDFPageNew(FpdfDocumentT document, int page_index, double width, double height) =>
+        FpdfPageT.From(PageNew(document.__Instance, page_index, width, height));
+
     public static int FPDFPageObjHasTransparency(FpdfPageobjectT page_object) => PageObjHasTransparency(page_object.__Instance);
 
     public static int FPDFPageObjCountMarks(FpdfPageobjectT page_object) => PageObjCountMarks(page_object.__Instance);
@@ -151,6 +156,12 @@ public static unsafe partial class fpdf_edit
 
     [LibraryImport(Library, EntryPoint = "FPDFPath_SetDrawMode")]
     private static partial int PathSetDrawMode(IntPtr path, int fillmode, int stroke);
+
+    [LibraryImport(Library, EntryPoint = "FPDF_CreateNewDocument")]
+    private static partial IntPtr CreateNewDocument();
+
+    [LibraryImport(Library, EntryPoint = "FPDFPage_New")]
+    private static partial IntPtr PageNew(IntPtr document, int page_index, double width, double height);
 
     [LibraryImport(Library, EntryPoint = "FPDFPage_Delete")]
     private static partial void PageDelete(IntPtr document, int page_index);

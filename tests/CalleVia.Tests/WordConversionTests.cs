@@ -1,4 +1,4 @@
-using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Text;
 using AngleSharp.Html.Parser;
 using CalleVia.Models;
@@ -6,6 +6,7 @@ using CalleVia.Services;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using Ixberex.Documents;
+using PDFiumCore;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace CalleVia.Tests;
@@ -94,6 +95,18 @@ public sealed class WordConversionTests : IDisposable
 
         var text = Encoding.UTF8.GetString(await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.PlainText, "Notes"));
         Assert.Equal("Quarterly notes\nSales rose in spring\n- north\n  1. south", text);
+
+        var pdf = await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.Pdf, "Notes");
+        Assert.Equal(words.Replace("north", "\u2022 north").Replace("south", "1. south"), Words(await PdfiumDispatcher.Shared.InvokeAsync(_ =>
+        {
+            var pinned = GCHandle.Alloc(pdf, GCHandleType.Pinned);
+            var document = fpdfview.FPDF_LoadMemDocument64(pinned.AddrOfPinnedObject(), (ulong)pdf.Length, null)!;
+            var page = fpdf_text.FPDFTextLoadPage(fpdfview.FPDF_LoadPage(document, 0)!)!;
+            var read = string.Concat(Enumerable.Range(0, fpdf_text.FPDFTextCountChars(page)).Select(i => (char)fpdf_text.FPDFTextGetUnicode(page, i)));
+            fpdfview.FPDF_CloseDocument(document);
+            pinned.Free();
+            return read;
+        })));
 
         var markdown = Encoding.UTF8.GetString(await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.Markdown, "Notes"));
         Assert.Equal("# Quarterly notes\n\nSales **rose** in [*spring*](https://example.com/)\n\n- north\n    1. south\n", markdown);

@@ -72,7 +72,7 @@ public static class IxberexDocumentExportService
             IxberexDocumentExportFormat.Html => Utf8.GetBytes(Html(blocks, request.Title)),
             IxberexDocumentExportFormat.Docx => WordDocumentService.CreateNewPackageBytes(
                 DocumentConversionOutput.ToWordGraph(request.Content, cancellationToken)),
-            IxberexDocumentExportFormat.Pdf => throw new NotSupportedException("PDF export is not available yet."),
+            IxberexDocumentExportFormat.Pdf => IxberexPdfWriter.Write(blocks, cancellationToken),
             _ => throw new ArgumentOutOfRangeException(nameof(request))
         });
     }
