@@ -99,7 +99,7 @@ public sealed class HtmlDocumentWorkspace : IDocumentWorkspace
             lock (_gate)
             {
                 return _currentAnalysis.Diagnostics
-                    .Where(diagnostic => diagnostic.Severity != HtmlParseSeverity.Info)
+                    .Where(diagnostic => diagnostic.Severity != HtmlParseDiagnosticSeverity.Information)
                     .Select(diagnostic => diagnostic.Message)
                     .ToArray();
             }

@@ -2,6 +2,8 @@ using CalleVia.Models;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>Adapts the safe Files-only HTML opening/saving service to its format descriptor.</summary>
 public sealed class HtmlDocumentFormatAdapter : IDocumentFormatAdapter
 {
