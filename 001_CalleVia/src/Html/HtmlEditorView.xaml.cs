@@ -189,10 +189,10 @@ public partial class HtmlEditorView : UserControl, IAsyncDisposable
     internal HtmlEditorTheme ResolveTheme()
     {
         return new HtmlEditorTheme(
-            Background: GetColor("PreviewBrush", Colors.White),
-            Foreground: GetColor("TextPrimaryBrush", Color.FromRgb(23, 32, 42)),
-            SelectionBackground: GetColor("TextSelectionBrush", Color.FromRgb(212, 237, 249)),
-            SelectionForeground: GetColor("TextSelectionForegroundBrush", Color.FromRgb(20, 40, 56)));
+            CanvasColor: GetColor("PreviewBrush", Colors.White),
+            ForegroundColor: GetColor("TextPrimaryBrush", Color.FromRgb(23, 32, 42)),
+            SelectionColor: GetColor("TextSelectionBrush", Color.FromRgb(212, 237, 249)),
+            SelectionForegroundColor: GetColor("TextSelectionForegroundBrush", Color.FromRgb(20, 40, 56)));
     }
 
     internal void FocusDocument(EditorMode mode)
@@ -350,9 +350,9 @@ public partial class HtmlEditorView : UserControl, IAsyncDisposable
     {
         var brush = TryFindResource(resourceKey) as SolidColorBrush;
         var color = brush?.Color ?? fallback;
-        // Opaque colours are written as #RRGGBB and any alpha as #AARRGGBB.
+        // Opaque colours are written as #RRGGBB and any alpha as CSS #RRGGBBAA.
         return color.A != 255
-            ? $"#{color.A:X2}{color.R:X2}{color.G:X2}{color.B:X2}"
+            ? $"#{color.R:X2}{color.G:X2}{color.B:X2}{color.A:X2}"
             : $"#{color.R:X2}{color.G:X2}{color.B:X2}";
     }
 }
