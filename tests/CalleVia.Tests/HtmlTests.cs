@@ -1,4 +1,6 @@
 using System.Text;
+using System.Text.Json;
+using CalleVia.Html;
 using CalleVia.Models;
 using CalleVia.Services;
 
@@ -115,5 +117,52 @@ public sealed class HtmlTests : IDisposable
         var workspace = new HtmlDocumentWorkspace(shallow, await shallow.OpenAsync(path));
         workspace.ReplaceSource("<div><div><div><div><p>deep</p></div></div></div></div>");
         Assert.Throws<HtmlProjectionLimitException>(() => workspace.CreateProjectionSnapshot());
+    }
+
+    [Fact]
+    public async Task SanitizedProjectionDropsActiveContentAndKeepsText()
+    {
+        const string page = "<!doctype html><html><head><script>alert(1)</script></head><body>" +
+            "<p onclick=\"steal()\">Hello <b>world</b></p><iframe src=\"https://example.com\"></iframe>" +
+            "<script>steal()</script><a href=\"javascript:steal()\">link</a></body></html>";
+        var (_, workspace) = await OpenAsync("active.html", Encoding.UTF8.GetBytes(page));
+        var security = new HtmlWebViewSecuritySession();
+        var sanitizer = new HtmlEditorSanitizer();
+
+        var snapshot = workspace.CreateProjectionSnapshot();
+        HtmlSanitizedProjection projection;
+        using (snapshot.Document)
+            projection = sanitizer.ClassifyVisualEditSafety(
+                sanitizer.Sanitize(snapshot.Document, snapshot.DocumentUri, security.SessionToken), snapshot.Source, snapshot.SourceMap);
+        using var resources = projection.Resources;
+
+        Assert.Contains("Hello <b>world</b>", projection.BodyHtml);
+        Assert.Contains("link", projection.BodyHtml);
+        foreach (var active in new[] { "<script", "onclick", "<iframe", "javascript:" })
+            Assert.DoesNotContain(active, projection.BodyHtml, StringComparison.OrdinalIgnoreCase);
+        Assert.False(projection.CanPersistVisualEdits);
+    }
+
+    [Fact]
+    public void BridgeAcceptsOnlyItsOwnSessionAndGeneration()
+    {
+        var security = new HtmlWebViewSecuritySession();
+        using var resources = new HtmlEditorResourceCatalog(security.SessionToken, null);
+        var projection = new HtmlSanitizedProjection("t", "<p>x</p>", "", new Dictionary<string, string>(),
+            new Dictionary<string, string>(), resources, [], CanPersistVisualEdits: true);
+        var first = security.Publish(projection);
+        string Message(string session, long generation) => JsonSerializer.Serialize(new
+        {
+            protocol = 1, session, generation, type = "draft", payload = new { bodyHtml = "<p>y</p>", inputType = "insertText" }
+        });
+
+        Assert.True(security.TryAcceptMessage(first.Uri, Message(security.SessionToken, security.Generation), out var command));
+        Assert.Equal((HtmlEditorBridgeCommandKind.VisualDraftChanged, "<p>y</p>", "insertText"), (command!.Kind, command.BodyHtml, command.InputType));
+        Assert.False(security.TryAcceptMessage(first.Uri, Message(new HtmlWebViewSecuritySession().SessionToken, security.Generation), out _));
+
+        var second = security.Publish(projection);
+        Assert.False(security.TryAcceptMessage(second.Uri, Message(security.SessionToken, security.Generation - 1), out _));
+        Assert.False(security.TryAcceptMessage(first.Uri, Message(security.SessionToken, security.Generation), out _));
+        Assert.True(security.TryAcceptMessage(second.Uri, Message(security.SessionToken, security.Generation), out _));
     }
 }
