@@ -372,7 +372,7 @@ public partial class MainWindow
             _nextTypingRequest = DateTime.UtcNow.AddSeconds(1);
             try
             {
-                var correction = await Task.Run(() => _typingAssistance.CorrectAsync(snapshot.Text, request.Token), request.Token);
+                var correction = await Task.Run(() => _typingAssistance.CorrectAsync(snapshot.Text, input.Completed, request.Token), request.Token);
                 // The response may arrive after the user has moved on, so every capture-time
                 // condition is checked again before the text is edited.
                 if (correction is not null && !request.IsCancellationRequested && _settings.IsTypingAssistanceEnabled &&

@@ -51,7 +51,7 @@ public partial class MainWindow : Window
     private DocumentSession? _displayedNotesSession;
     private bool _updatingNotes;
     private DispatcherTimer? _typingAssistanceTimer;
-    private (DocumentSession Session, FrameworkElement Input, long Generation, bool RawView)? _typingInput;
+    private (DocumentSession Session, FrameworkElement Target, long Generation, bool Completed)? _typingInput;
     private CancellationTokenSource? _typingRequest;
     private DateTime _nextTypingRequest;
     private bool _notifiedTypingFailure;

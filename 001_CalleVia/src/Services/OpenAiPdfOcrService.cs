@@ -60,7 +60,7 @@ public sealed class OpenAiPdfOcrService : IPdfOcrService, IDisposable {
       Mark review_needed when text, order, table structure, a formula, handwriting, or coordinates are uncertain.
       Return only the requested structured output.
       """;
-  private static readonly Uri ResponsesEndpoint = new("https://api.openai.com/v1/responses");
+  private static Uri ResponsesEndpoint => new(Environment.GetEnvironmentVariable("OPENAI_RESPONSES_URL") ?? "https://api.openai.com/v1/responses");
   private static readonly byte[] PngSignature = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
   private static readonly JsonElement OutputSchema = CreateOutputSchema();
   private static readonly TimeSpan[] RetryDelays = [TimeSpan.FromMilliseconds(250), TimeSpan.FromMilliseconds(750)];

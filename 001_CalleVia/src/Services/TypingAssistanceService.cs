@@ -11,7 +11,7 @@ internal sealed class TypingAssistanceService(HttpClient? client = null, Func<st
    internal const int MaximumTextLength = 280;
    private const string ApiKeyVariable = "OPENAI_API_KEY";
    private const int MaximumResponseBytes = 16 * 1024;
-   private static readonly Uri Endpoint = new("https://api.openai.com/v1/responses");
+   private static Uri Endpoint => new(Environment.GetEnvironmentVariable("OPENAI_RESPONSES_URL") ?? "https://api.openai.com/v1/responses");
    private static readonly HttpClient Client = new(new HttpClientHandler { AllowAutoRedirect = false });
    private static readonly JsonElement ReplySchema = JsonSerializer.Deserialize<JsonElement>(
       "{\"type\":\"object\",\"properties\":{\"text\":{\"type\":\"string\"}},\"required\":[\"text\"],\"additionalProperties\":false}");
