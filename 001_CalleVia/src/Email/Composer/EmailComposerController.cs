@@ -623,7 +623,7 @@ public sealed class EmailComposerController :
         {
             // After a terminal result the composer stays busy, because SetTerminalState takes over
             // the view. Only a draft that is still open is released from busy.
-            if (Workspace.TerminalState is EmailDraftTerminalState.None)
+            if (Workspace.TerminalState is EmailDraftTerminalState.Active)
             {
                 await SetBusyOnDispatcherAsync(false);
             }
@@ -892,7 +892,7 @@ public sealed class EmailComposerController :
                     "Your changes remain open.",
                     isAdvisory: true);
                 break;
-            case EmailDraftPersistenceState.ExternalConflict:
+            case EmailDraftPersistenceState.Conflict:
                 _view.SetStatus(
                     "Draft changed elsewhere",
                     "Ixberex Mail must resolve the draft revision.",
@@ -902,8 +902,8 @@ public sealed class EmailComposerController :
 
         switch (Workspace.TerminalState)
         {
-            case EmailDraftTerminalState.SendSubmitted:
-            case EmailDraftTerminalState.ScheduleSubmitted:
+            case EmailDraftTerminalState.Sent:
+            case EmailDraftTerminalState.Scheduled:
             case EmailDraftTerminalState.Discarded:
                 _view.SetTerminalState(Workspace.TerminalState);
                 break;
@@ -911,9 +911,9 @@ public sealed class EmailComposerController :
                 // While a final action is in flight, the composer stays busy even if _busy was
                 // cleared, so a second send or discard cannot start.
                 _view.SetBusy(_busy || Workspace.TerminalState is
-                    EmailDraftTerminalState.SendRequested or
-                    EmailDraftTerminalState.ScheduleRequested or
-                    EmailDraftTerminalState.DiscardRequested);
+                    EmailDraftTerminalState.Sending or
+                    EmailDraftTerminalState.Scheduling or
+                    EmailDraftTerminalState.Discarding);
                 break;
         }
     }
@@ -980,7 +980,7 @@ public sealed class EmailComposerController :
                     break;
                 case EmailComposerActionStatus.Unavailable:
                 case EmailComposerActionStatus.MovedOut:
-                case EmailComposerActionStatus.Cancelled:
+                case EmailComposerActionStatus.Canceled:
                 case EmailComposerActionStatus.Failed:
                     _view.SetStatus("Draft remains open", result.Message, isAdvisory: true);
                     if (result.Status == EmailComposerActionStatus.Failed)

@@ -47,10 +47,10 @@ public enum EmailDraftSensitivity { Normal, Personal, Private, Confidential }
 /// The field numbers are hashed in the fingerprint, so reordering these members changes existing
 /// fingerprints.
 /// </summary>
-public enum EmailDraftPersistenceState { NeverSaved, Modified, Saving, Saved, SaveFailed, Conflict }
+public enum EmailDraftPersistenceState { NeverSaved, Modified, Saving, Saved, SaveFailed, Conflict, RetryScheduled, DirtyWhileSaving }
 public enum EmailDraftTerminalState { Active, Sending, Sent, Scheduling, Scheduled, Discarding, Discarded }
 public enum EmailComposerOperationCompletion { Completed, Rejected, Conflict, Canceled, Failed }
-public enum EmailComposerActionStatus { Completed, ConfirmationRequired, ValidationFailed, Busy, Unavailable, Canceled, Failed }
+public enum EmailComposerActionStatus { Completed, ConfirmationRequired, ValidationFailed, Busy, Unavailable, Canceled, Failed, MovedOut }
 /// <summary>
 /// The numeric values of the recipient fields feed the fingerprint, so reordering or inserting
 /// members changes every existing fingerprint.

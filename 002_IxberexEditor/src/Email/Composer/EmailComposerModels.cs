@@ -150,12 +150,12 @@ internal static class EmailComposerGuard
         return body;
     }
 
-    public static string Opaque(string value, string parameterName, int maximumCharacters)
+    public static string Opaque(string value, string parameterName, int maximumLength)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(value, parameterName);
         // Allows the base64url alphabet plus dot and tilde, so identifiers from CreateOpaqueId
         // pass.
-        if (value.Length > maximumCharacters || value.Any(static character =>
+        if (value.Length > maximumLength || value.Any(static character =>
             !char.IsAsciiLetterOrDigit(character) && character is not ('-' or '.' or '_' or '~')))
             throw new ArgumentException(
                 "Opaque tokens must use only ASCII letters, digits, dot, dash, underscore, or tilde.",

@@ -60,10 +60,10 @@ public sealed class EmailRecipientToken
         Field = field;
         // Raw text is never empty, but a canonical address may be empty, since only its length is
         // limited.
-        RawText = EmailComposerGuard.HeaderText(rawText, nameof(rawText), 8192, rejectEmpty: true);
+        RawText = EmailComposerGuard.HeaderText(rawText, nameof(rawText), 8192);
         Resolution = resolution;
         SuggestionId = suggestionId is null ? null : EmailComposerGuard.Opaque(suggestionId, nameof(suggestionId), maximumLength: 256);
-        CanonicalAddress = canonicalAddress is null ? null : EmailComposerGuard.HeaderText(canonicalAddress, nameof(canonicalAddress), 4096, rejectEmpty: false);
+        CanonicalAddress = canonicalAddress is null ? null : EmailComposerGuard.HeaderText(canonicalAddress, nameof(canonicalAddress), 4096, allowEmpty: true);
     }
 
     public string TokenId { get; }
@@ -118,9 +118,9 @@ public sealed class EmailRecipientSuggestion
     public EmailRecipientSuggestion(string suggestionId, string displayName, string address, string? secondaryText = null)
     {
         SuggestionId = EmailComposerGuard.Opaque(suggestionId, nameof(suggestionId), maximumLength: 256);
-        DisplayName = EmailComposerGuard.HeaderText(displayName, nameof(displayName), 2048, rejectEmpty: true);
+        DisplayName = EmailComposerGuard.HeaderText(displayName, nameof(displayName), 2048);
         Address = EmailComposerGuard.MailboxAddress(address, nameof(address));
-        SecondaryText = secondaryText is null ? null : EmailComposerGuard.HeaderText(secondaryText, nameof(secondaryText), 2048, rejectEmpty: true);
+        SecondaryText = secondaryText is null ? null : EmailComposerGuard.HeaderText(secondaryText, nameof(secondaryText), 2048);
     }
 
     public string SuggestionId { get; }
@@ -139,7 +139,7 @@ public sealed class EmailComposerIdentity
     public EmailComposerIdentity(string identityId, string displayName, string address, bool isDefault = false)
     {
         IdentityId = EmailComposerGuard.Opaque(identityId, nameof(identityId), maximumLength: 256);
-        DisplayName = EmailComposerGuard.HeaderText(displayName, nameof(displayName), 2048, rejectEmpty: true);
+        DisplayName = EmailComposerGuard.HeaderText(displayName, nameof(displayName), 2048);
         Address = EmailComposerGuard.MailboxAddress(address, nameof(address));
         IsDefault = isDefault;
     }
@@ -156,7 +156,7 @@ public sealed class EmailComposerSignature
     {
         SignatureId = EmailComposerGuard.Opaque(signatureId, nameof(signatureId), maximumLength: 256);
         // A signature may have an empty display name, unlike identities and suggestions.
-        DisplayName = EmailComposerGuard.HeaderText(displayName, nameof(displayName), 2048, rejectEmpty: false);
+        DisplayName = EmailComposerGuard.HeaderText(displayName, nameof(displayName), 2048, allowEmpty: true);
         Html = EmailComposerGuard.HtmlBodyText(html, nameof(html), 4194304);
         PlainText = EmailComposerGuard.BodyText(plainText, nameof(plainText), 4194304);
         IsDefault = isDefault;

@@ -157,7 +157,7 @@ namespace Ixberex.Editor.Email.Composer
         {
             Mutate(state => state.Copy(
                 senderIdentityId: NormalizeOptionalOpaque(identityId, nameof(identityId)),
-                senderIdentityIdSpecified: true), historyKey);
+                replaceSenderIdentityId: true), historyKey);
         }
 
         public void SetSubject(string subject, string historyKey = "subject-typing")
@@ -228,7 +228,7 @@ namespace Ixberex.Editor.Email.Composer
                 htmlBody: normalizedHtml,
                 plainTextBody: normalizedPlain,
                 signatureId: normalizedSignature,
-                signatureIdSpecified: true), historyKey);
+                replaceSignatureId: true), historyKey);
         }
 
         public void ReplaceRecipients(EmailRecipientField field, IEnumerable<EmailRecipientToken> recipients, string historyKey = "recipient-edit")
@@ -330,7 +330,7 @@ namespace Ixberex.Editor.Email.Composer
         {
             Mutate(state => state.Copy(
                 signatureId: NormalizeOptionalOpaque(signatureId, nameof(signatureId)),
-                signatureIdSpecified: true), historyKey);
+                replaceSignatureId: true), historyKey);
         }
 
         public void SetImportance(EmailDraftImportance importance, string historyKey = "importance")
@@ -349,7 +349,7 @@ namespace Ixberex.Editor.Email.Composer
 
         public void SetRequestedSendAt(DateTimeOffset? sendAt, string historyKey = "schedule")
         {
-            Mutate(state => state.Copy(requestedSendAt: sendAt, requestedSendAtSpecified: true), historyKey);
+            Mutate(state => state.Copy(requestedSendAt: sendAt, replaceRequestedSendAt: true), historyKey);
         }
 
         public bool Undo()
@@ -425,7 +425,7 @@ namespace Ixberex.Editor.Email.Composer
                     throw new ArgumentException("The save request or receipt belongs to a different draft.");
                 if (!_saveInFlight)
                     throw new InvalidOperationException("No host draft save is awaiting completion.");
-                if (receipt.Completion == EmailComposerOperationCompletion.Succeeded)
+                if (receipt.Completion == EmailComposerOperationCompletion.Completed)
                 {
                     // A successful receipt must echo the exact fingerprint of the requested
                     // snapshot. Otherwise the acknowledged baseline could describe content the
@@ -440,7 +440,7 @@ namespace Ixberex.Editor.Email.Composer
                     // draft Unsaved instead of being marked saved.
                     _persistenceState = string.Equals(_state.Fingerprint, _acknowledgedFingerprint, StringComparison.Ordinal)
                         ? EmailDraftPersistenceState.Saved
-                        : EmailDraftPersistenceState.Unsaved;
+                        : EmailDraftPersistenceState.Modified;
                 }
                 else
                 {
@@ -449,7 +449,7 @@ namespace Ixberex.Editor.Email.Composer
                     // host confirmed.
                     _persistenceState = receipt.Completion == EmailComposerOperationCompletion.Conflict
                         ? EmailDraftPersistenceState.Conflict
-                        : EmailDraftPersistenceState.Failed;
+                        : EmailDraftPersistenceState.SaveFailed;
                 }
                 _saveInFlight = false;
                 changed = CreateChangedUnderLock(semanticChange: false);
@@ -473,7 +473,7 @@ namespace Ixberex.Editor.Email.Composer
                 if (_state.RequestedSendAt is not null)
                 {
                     EmailDraftSemanticState before = _state;
-                    EmailDraftSemanticState after = before.Copy(requestedSendAt: null, requestedSendAtSpecified: true);
+                    EmailDraftSemanticState after = before.Copy(requestedSendAt: null, replaceRequestedSendAt: true);
                     RecordHistoryUnderLock(before, after, historyKey: "send-now");
                     _state = after;
                     _generation++;
@@ -506,7 +506,7 @@ namespace Ixberex.Editor.Email.Composer
                 if (_state.RequestedSendAt != sendAt)
                 {
                     EmailDraftSemanticState before = _state;
-                    EmailDraftSemanticState after = before.Copy(requestedSendAt: sendAt, requestedSendAtSpecified: true);
+                    EmailDraftSemanticState after = before.Copy(requestedSendAt: sendAt, replaceRequestedSendAt: true);
                     // A null key stops this change from merging with adjacent "schedule" edits, so
                     // it always forms its own undo entry.
                     RecordHistoryUnderLock(before, after, historyKey: null);
@@ -575,7 +575,7 @@ namespace Ixberex.Editor.Email.Composer
                     throw new InvalidOperationException("The terminal receipt does not match the requested draft revision.");
                 // Any completion other than Succeeded returns the draft to Active so the user can
                 // edit and try again. Success is final.
-                _terminalState = receipt.Completion == EmailComposerOperationCompletion.Succeeded
+                _terminalState = receipt.Completion == EmailComposerOperationCompletion.Completed
                     ? receipt.TerminalState
                     : EmailDraftTerminalState.Active;
                 _pendingTerminalOperationId = null;
@@ -728,7 +728,7 @@ namespace Ixberex.Editor.Email.Composer
                     ? EmailDraftPersistenceState.Saved
                     : _acknowledgedHostRevision is null && _acknowledgedFingerprint is null
                         ? EmailDraftPersistenceState.NeverSaved
-                        : EmailDraftPersistenceState.Unsaved;
+                        : EmailDraftPersistenceState.Modified;
         }
 
         private EmailDraftSnapshot CreateSnapshotUnderLock() => new(DraftId, _generation, _state, _acknowledgedHostRevision, _acknowledgedGeneration);
