@@ -481,7 +481,7 @@ public sealed class EmailComposerController :
         {
             return await RunOnDispatcherAsync(async () =>
             {
-                _htmlController.SetMode(EditorMode.Write);
+                _htmlController.SetMode(EditorMode.Visual);
                 _view.ApplyBodyMode(EmailComposerBodyMode.Visual, allowLossy: false);
                 return await _htmlController.NavigateToAsync(hit, cancellationToken);
             });
@@ -1379,7 +1379,7 @@ public sealed class EmailComposerController :
         {
             // On failure, the view is returned to the mode the editor is actually in, without
             // lossy conversion.
-            var restoredMode = _htmlController.Mode == EditorMode.Write
+            var restoredMode = _htmlController.Mode == EditorMode.Visual
                 ? EmailComposerBodyMode.Visual
                 : EmailComposerBodyMode.Html;
             _view.ApplyBodyMode(restoredMode, allowLossy: false);
