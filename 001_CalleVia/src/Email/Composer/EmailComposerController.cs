@@ -481,7 +481,7 @@ public sealed class EmailComposerController :
         {
             return await RunOnDispatcherAsync(async () =>
             {
-                _htmlController.SetMode(EditorMode.Write);
+                _htmlController.SetMode(EditorMode.Visual);
                 _view.ApplyBodyMode(EmailComposerBodyMode.Visual, allowLossy: false);
                 return await _htmlController.NavigateToAsync(hit, cancellationToken);
             });
@@ -623,7 +623,7 @@ public sealed class EmailComposerController :
         {
             // After a terminal result the composer stays busy, because SetTerminalState takes over
             // the view. Only a draft that is still open is released from busy.
-            if (Workspace.TerminalState is EmailDraftTerminalState.None)
+            if (Workspace.TerminalState is EmailDraftTerminalState.Active)
             {
                 await SetBusyOnDispatcherAsync(false);
             }
@@ -892,7 +892,7 @@ public sealed class EmailComposerController :
                     "Your changes remain open.",
                     isAdvisory: true);
                 break;
-            case EmailDraftPersistenceState.ExternalConflict:
+            case EmailDraftPersistenceState.Conflict:
                 _view.SetStatus(
                     "Draft changed elsewhere",
                     "Ixberex Mail must resolve the draft revision.",
@@ -902,8 +902,8 @@ public sealed class EmailComposerController :
 
         switch (Workspace.TerminalState)
         {
-            case EmailDraftTerminalState.SendSubmitted:
-            case EmailDraftTerminalState.ScheduleSubmitted:
+            case EmailDraftTerminalState.Sent:
+            case EmailDraftTerminalState.Scheduled:
             case EmailDraftTerminalState.Discarded:
                 _view.SetTerminalState(Workspace.TerminalState);
                 break;
@@ -911,9 +911,9 @@ public sealed class EmailComposerController :
                 // While a final action is in flight, the composer stays busy even if _busy was
                 // cleared, so a second send or discard cannot start.
                 _view.SetBusy(_busy || Workspace.TerminalState is
-                    EmailDraftTerminalState.SendRequested or
-                    EmailDraftTerminalState.ScheduleRequested or
-                    EmailDraftTerminalState.DiscardRequested);
+                    EmailDraftTerminalState.Sending or
+                    EmailDraftTerminalState.Scheduling or
+                    EmailDraftTerminalState.Discarding);
                 break;
         }
     }
@@ -980,7 +980,7 @@ public sealed class EmailComposerController :
                     break;
                 case EmailComposerActionStatus.Unavailable:
                 case EmailComposerActionStatus.MovedOut:
-                case EmailComposerActionStatus.Cancelled:
+                case EmailComposerActionStatus.Canceled:
                 case EmailComposerActionStatus.Failed:
                     _view.SetStatus("Draft remains open", result.Message, isAdvisory: true);
                     if (result.Status == EmailComposerActionStatus.Failed)
@@ -1379,7 +1379,7 @@ public sealed class EmailComposerController :
         {
             // On failure, the view is returned to the mode the editor is actually in, without
             // lossy conversion.
-            var restoredMode = _htmlController.Mode == EditorMode.Write
+            var restoredMode = _htmlController.Mode == EditorMode.Visual
                 ? EmailComposerBodyMode.Visual
                 : EmailComposerBodyMode.Html;
             _view.ApplyBodyMode(restoredMode, allowLossy: false);
