@@ -709,9 +709,9 @@ internal sealed class EmailDocumentEditorController :
                     candidateProjection,
                     _view.ResolveTheme(),
                     "Email message body",
-                    go: false,
-                    canEdit: true,
-                    canPlay: false);
+                    allowDataImages: false,
+                    forceAutoColorsForDescendants: true,
+                    allowStyledPaste: false);
                 await _view.NavigateAsync(shell, linked.Token);
                 // The body is re-checked once more after navigation, which also awaits. The
                 // published shell is cleared before the retry so that a stale page cannot become
@@ -775,9 +775,9 @@ internal sealed class EmailDocumentEditorController :
                 _projection,
                 _view.ResolveTheme(),
                 "Email message body",
-                go: false,
-                canEdit: true,
-                canPlay: false);
+                allowDataImages: false,
+                forceAutoColorsForDescendants: true,
+                allowStyledPaste: false);
             await _view.NavigateAsync(shell, linked.Token);
         }
         finally

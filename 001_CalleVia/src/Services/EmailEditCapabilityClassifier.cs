@@ -187,9 +187,9 @@ public static class EmailEditCapabilityClassifier
     }
 
     private static bool HasRefusedCryptography(EmailSecurityState security) =>
-        security.SmimeSignature != EmailSecurityStatus.Absent || security.SmimeEncryption != EmailSecurityStatus.Absent ||
-        security.OpenPgpSignature != EmailSecurityStatus.Absent || security.OpenPgpEncryption != EmailSecurityStatus.Absent ||
-        security.OtherSignature != EmailSecurityStatus.Absent || security.OtherEncryption != EmailSecurityStatus.Absent ||
+        security.SmimeSignature != EmailSignatureState.None || security.SmimeEncryption != EmailEncryptionState.None ||
+        security.OpenPgpSignature != EmailSignatureState.None || security.OpenPgpEncryption != EmailEncryptionState.None ||
+        security.OtherSignature != EmailSignatureState.None || security.OtherEncryption != EmailEncryptionState.None ||
         security.HasUnknownCryptographicContent;
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Text;
 using MimeKit;
 using MimeKit.Utils;
-using Ixberex.Documents.Email;
 using CalleVia.Models;
 
 namespace CalleVia.Services;

@@ -2,6 +2,8 @@ using CalleVia.Models;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>Adapts the defensive EML loader to its format descriptor.</summary>
 public sealed class EmlDocumentFormatAdapter : IDocumentFormatAdapter
 {
