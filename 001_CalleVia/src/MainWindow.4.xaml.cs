@@ -661,6 +661,50 @@ public partial class MainWindow
         }
     }
 
+    /// <summary>
+    /// Starts an unsent draft (X-Unsent: 1) with the caret in Subject; having no path, it is saved
+    /// with Save As.
+    /// </summary>
+    private async Task NewEmailDocumentAsync()
+    {
+        if (_isDocumentTransitioning || _isSaving || _isSavePreparing || _closeWorkflowRunning)
+        {
+            return;
+        }
+
+        _isDocumentTransitioning = true;
+        CommandManager.InvalidateRequerySuggested();
+        EmlDocumentWorkspace? workspace = null;
+        bool workspaceOwnershipTransferred = false;
+        try
+        {
+            if (!await PrepareActiveEditorForTransitionAsync("creating a new email").ConfigureAwait(true))
+            {
+                return;
+            }
+            workspace = await new EmlComposeService(_emlDocumentService).CreateAsync().ConfigureAwait(true);
+            var session = CreateEmailDocumentSession(workspace);
+            workspaceOwnershipTransferred = true;
+            _documentSessionManager.Add(session, makeActive: false);
+            ActivateDocumentSession(session, captureCurrent: false, queueRefresh: false);
+            SetMode(EditorMode.Visual, persist: false);
+            var controller = GetEditorState(session).RequireEmail();
+            await controller.EnsureInitializedAsync().ConfigureAwait(true);
+            controller.FocusInitialComposeField();
+            ShowToast("Created a new email draft");
+        }
+        finally
+        {
+            if (!workspaceOwnershipTransferred && workspace is not null)
+            {
+                await workspace.DisposeAsync().ConfigureAwait(true);
+            }
+            _isDocumentTransitioning = false;
+            UpdateSaveStatus();
+            CommandManager.InvalidateRequerySuggested();
+        }
+    }
+
     private string CreateUntitledHtmlName() =>
         CreateUntitledHtmlName(DocumentSessions);
 

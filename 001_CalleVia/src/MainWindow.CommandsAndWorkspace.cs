@@ -32,6 +32,7 @@ public partial class MainWindow
     {
         Bind(AppCommands.NewDocument, NewDocumentAsync);
         Bind(AppCommands.NewHtmlDocument, NewHtmlDocumentAsync);
+        Bind(AppCommands.NewEmailDocument, NewEmailDocumentAsync);
         Bind(AppCommands.OpenDocument, OpenDocumentAsync);
         Bind(AppCommands.OpenFolder, OpenFolderAsync);
         Bind(AppCommands.SaveDocument, () => SaveDocumentAsync(false, false, null), CanSaveActiveDocument);

@@ -25,6 +25,7 @@ public static class AppCommands
 
     public static RoutedUICommand NewDocument { get; } = Create("New", nameof(NewDocument), Key.N, ModifierKeys.Control);
     public static RoutedUICommand NewHtmlDocument { get; } = Create("New HTML document", nameof(NewHtmlDocument), Key.N, ModifierKeys.Control | ModifierKeys.Shift);
+    public static RoutedUICommand NewEmailDocument { get; } = Create("New email", nameof(NewEmailDocument), Key.M, ModifierKeys.Control | ModifierKeys.Shift);
     public static RoutedUICommand OpenDocument { get; } = Create("Open…", nameof(OpenDocument), Key.O, ModifierKeys.Control);
     public static RoutedUICommand OpenFolder { get; } = Create("Open folder…", nameof(OpenFolder), Key.O, ModifierKeys.Control | ModifierKeys.Shift);
     public static RoutedUICommand SaveDocument { get; } = Create("Save", nameof(SaveDocument), Key.S, ModifierKeys.Control);
