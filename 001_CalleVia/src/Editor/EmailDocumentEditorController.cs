@@ -521,7 +521,7 @@ internal sealed class EmailDocumentEditorController :
     public bool Paste()
     {
         if (!VisualClipboardText.TryReadSystem(
-                allowPlainText: _mode != EditorMode.Write || _view.IsHeaderInputFocused,
+                preferRendered: _mode != EditorMode.Write || _view.IsHeaderInputFocused,
                 out var text)
             || text.Length == 0)
         {

@@ -1098,7 +1098,7 @@ public partial class EmailMessageView : UserControl, IAsyncDisposable
     {
         _lastFocusedSource = false;
         _focusedHeader = null;
-        PaneFocused?.Invoke(this, new EmailEditorPaneFocusedEventArgs(visual: true));
+        PaneFocused?.Invoke(this, new EmailEditorPaneFocusedEventArgs(isVisual: true));
     }
 
     private void EditableHeader_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs args)
@@ -1107,7 +1107,7 @@ public partial class EmailMessageView : UserControl, IAsyncDisposable
         _focusedHeader = sender as TextBox;
         if (TryResolveHeader(sender, out var header, out _))
         {
-            PaneFocused?.Invoke(this, new EmailEditorPaneFocusedEventArgs(visual: true, editableHeader: header));
+            PaneFocused?.Invoke(this, new EmailEditorPaneFocusedEventArgs(isVisual: true, header: header));
         }
     }
 
@@ -1199,7 +1199,7 @@ public partial class EmailMessageView : UserControl, IAsyncDisposable
         _lastFocusedSource = true;
         _focusedHeader = null;
         PaneFocused?.Invoke(this, new EmailEditorPaneFocusedEventArgs(
-            visual: false,
+            isVisual: false,
             sourceSubview: subview));
     }
 
