@@ -162,15 +162,8 @@ public sealed class EmlDocumentService
 
         private static void CollectLeaves(MimeEntity entity, EmailMimePart part, List<(MimeEntity, EmailMimePart)> leaves)
         {
-            if (entity is Multipart multipart)
-            {
-                for (int index = 0; index < multipart.Count; index++) CollectLeaves(multipart[index], part.Children[index], leaves);
-            }
-            // Encrypted containers hold ciphertext only; they are preserved but not offered as bodies.
-            else if (!part.ContentType.StartsWith("application/pgp-encrypted", StringComparison.Ordinal))
-            {
-                leaves.Add((entity, part));
-            }
+            if (entity is not Multipart multipart) leaves.Add((entity, part));
+            else for (int index = 0; index < multipart.Count; index++) CollectLeaves(multipart[index], part.Children[index], leaves);
         }
 
         /// <summary>
