@@ -23,11 +23,11 @@ public sealed class EmailTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
-    private async Task<EmlDocumentOpenResult> OpenAsync(string name, string content)
+    private async Task<EmlDocumentWorkspace> OpenAsync(string name, string content)
     {
         string path = Path.Combine(_folder, name);
         await File.WriteAllTextAsync(path, content);
-        return await _documents.OpenAsync(path);
+        return (EmlDocumentWorkspace)await new EmlDocumentFormatAdapter(_documents).OpenAsync(path);
     }
 
     [Fact]
@@ -45,11 +45,12 @@ public sealed class EmailTests : IDisposable
         Assert.Equal("<html><body><p>Hello html</p></body></html>", graph.HtmlBody!.Text);
         var attachment = Assert.Single(graph.Attachments);
         Assert.Equal(("data.bin", "application/octet-stream", 5L), (attachment.FileName, attachment.ContentType, attachment.DecodedSize!.Value));
+        Assert.Equal(EmailSaveDisposition.NativeSave, email.EditCapabilities.SaveDisposition);
         Assert.False(email.Graph.Security.HasAnySignature);
     }
 
     [Fact]
-    public async Task SignedMessageReportsItsUnverifiedSignature()
+    public async Task SignedMessageOpensProtectedAndRefusesEdits()
     {
         var email = await OpenAsync("signed.eml",
             "From: ana@example.com\r\nSubject: Signed\r\nMIME-Version: 1.0\r\n" +
@@ -58,7 +59,80 @@ public sealed class EmailTests : IDisposable
             "Content-Transfer-Encoding: base64\r\n\r\nAAEC\r\n--SS--\r\n");
 
         Assert.Equal(EmailSignatureState.PresentUnverified, email.Graph.Security.SmimeSignature);
+        Assert.Equal(EmailSaveDisposition.Refused, email.EditCapabilities.SaveDisposition);
         Assert.Equal("Signed text", email.Graph.PlainTextBody!.Text);
+        Assert.Throws<EmlMutationNotSupportedException>(() => email.SetHeader(EmailMutableHeader.Subject, "Changed"));
+    }
+
+    [Fact]
+    public async Task EditedSubjectAndBodySaveInPlaceAndUntouchedPartsKeepTheirBytes()
+    {
+        var email = await OpenAsync("edit.eml", Multipart);
+        string path = email.SourcePath!;
+        email.SetHeader(EmailMutableHeader.Subject, "Revised plan");
+        email.SetBody(EmailBodyKind.PlainText, "New plain text with ünïcode");
+
+        var result = await new EmlSaveService(_documents).SaveAsync(email, path);
+
+        Assert.True(result.Published);
+        Assert.False(email.IsDirty);
+        var reopened = (EmlDocumentWorkspace)await new EmlDocumentFormatAdapter(_documents).OpenAsync(path);
+        Assert.Equal("Revised plan", reopened.Graph.Subject);
+        Assert.Equal("New plain text with ünïcode", reopened.Graph.PlainTextBody!.Text);
+        Assert.Equal("<html><body><p>Hello html</p></body></html>", reopened.Graph.HtmlBody!.Text);
+        string saved = Encoding.UTF8.GetString(await File.ReadAllBytesAsync(path));
+        Assert.Contains(Attachment, saved);
+        Assert.Contains("From: Ana <ana@example.com>\r\nTo: Bo <bo@example.com>, cy@example.com\r\n", saved);
+    }
+
+    [Fact]
+    public async Task EditOfATransportSignedMessageNeedsConsentAndDropsTheStaleSignature()
+    {
+        string original = "DKIM-Signature: v=1; a=rsa-sha256; d=example.com; b=abc\r\n" + Multipart;
+        var email = await OpenAsync("dkim.eml", original);
+        string source = email.SourcePath!;
+        email.SetHeader(EmailMutableHeader.Subject, "Forwarded");
+        string copy = Path.Combine(_folder, "copy.eml");
+        var saves = new EmlSaveService(_documents);
+        var precondition = await saves.CaptureDestinationPreconditionAsync(copy);
+
+        var refused = await Assert.ThrowsAsync<EmlValidationException>(() => saves.SaveAsync(email, copy, new EmlSaveOptions(null, precondition)));
+        Assert.Equal("UnsignedCopyConsentRequired", refused.Code);
+        await saves.SaveAsync(email, copy, new EmlSaveOptions(email.AuthorizeUnsignedCopy(copy), precondition));
+
+        Assert.Equal(Multipart.Replace("Quarterly =?utf-8?q?r=C3=A9sum=C3=A9?=", "Forwarded"), await File.ReadAllTextAsync(copy));
+        Assert.Equal(original, await File.ReadAllTextAsync(source));
+    }
+
+    [Fact]
+    public async Task SaveOverAFileChangedOnDiskIsRefused()
+    {
+        var email = await OpenAsync("conflict.eml", Multipart);
+        email.SetHeader(EmailMutableHeader.Subject, "Mine");
+        string external = Multipart.Replace("Quarterly", "Theirs");
+        await File.WriteAllTextAsync(email.SourcePath!, external);
+
+        await Assert.ThrowsAsync<EmlSourceConflictException>(() => new EmlSaveService(_documents).SaveAsync(email, email.SourcePath!));
+        Assert.Equal(external, await File.ReadAllTextAsync(email.SourcePath!));
+    }
+
+    [Fact]
+    public async Task NewDraftIsMarkedUnsentAndSavesAsEml()
+    {
+        var draft = await new EmlComposeService(_documents).CreateAsync(new EmailComposeOptions(Subject: "Hi", To: "bo@example.com", PlainTextBody: "Draft"));
+        Assert.Equal("1", draft.Graph.Headers.Single(header => header.Name == "X-Unsent").DecodedValue);
+        Assert.Equal(EmailSaveDisposition.SaveAsOnly, draft.EditCapabilities.SaveDisposition);
+        Assert.Empty(draft.Graph.From);
+
+        string path = Path.Combine(_folder, "draft.eml");
+        var saves = new EmlSaveService(_documents);
+        draft.SetHeader(EmailMutableHeader.Subject, "Hi again");
+        await saves.SaveAsync(draft, path, new EmlSaveOptions(DestinationPrecondition: await saves.CaptureDestinationPreconditionAsync(path)));
+
+        var reopened = await _documents.OpenAsync(path);
+        Assert.Equal("Hi again", reopened.Graph.Subject);
+        Assert.Equal("Draft", reopened.Graph.PlainTextBody!.Text);
+        Assert.Contains(reopened.Graph.Headers, header => header.Name == "X-Unsent" && header.DecodedValue == "1");
     }
 
     [Fact]
@@ -67,7 +141,7 @@ public sealed class EmailTests : IDisposable
         string path = Path.Combine(_folder, "big.eml");
         using (var file = File.Create(path)) file.SetLength(_documents.Limits.MaxSourceBytes + 1L);
 
-        var error = await Assert.ThrowsAsync<EmlDocumentLimitException>(() => _documents.OpenAsync(path));
+        var error = await Assert.ThrowsAsync<EmlDocumentLimitException>(() => new EmlDocumentFormatAdapter(_documents).OpenAsync(path));
         Assert.Equal("MaxSourceBytes", error.LimitName);
     }
 }
