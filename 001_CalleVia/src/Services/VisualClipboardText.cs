@@ -303,6 +303,18 @@ internal static partial class VisualClipboardText
         return true;
     }
 
+    /// <summary>
+    /// The styles flavour: the Markdown source, as Base64 so it is safe inside an HTML attribute,
+    /// when it carries an inline style (emphasis, code, strikethrough or a link); otherwise null.
+    /// </summary>
+    private static string? EncodeSupportedStyles(string? markdown)
+    {
+        if (string.IsNullOrEmpty(markdown) || markdown.Length > MaximumFormattedCharacters) return null;
+        bool styled = Markdown.Parse(markdown, new MarkdownPipelineBuilder().UseEmphasisExtras().Build()).Descendants()
+            .Any(static node => node is EmphasisInline or CodeInline or LinkInline);
+        return styled ? Convert.ToBase64String(Encoding.UTF8.GetBytes(markdown)) : null;
+    }
+
     internal static string? Read(IDataObject data, bool preferRendered)
     {
         // Untyped data objects are not read at all.

@@ -66,7 +66,7 @@ internal static class WordVisualClipboard
             var data = CreateCopy(editor);
             // Reading back through the same reader that paste uses means copy only succeeds if a
             // later paste would find non-empty text.
-            var plainText = VisualClipboardText.Read(data, allowPrivateMarkdown: true);
+            var plainText = VisualClipboardText.Read(data, preferRendered: true);
             if (plainText is not { Length: > 0 }) return false;
             // copy: true keeps the data available after the application exits.
             Clipboard.SetDataObject(data, copy: true);
@@ -100,7 +100,7 @@ internal static class WordVisualClipboard
     internal static bool Paste(RichTextBox editor, IDataObject data)
     {
         if (editor.IsReadOnly || !editor.IsEnabled || data is not ITypedDataObject typedData) return false;
-        var plainText = VisualClipboardText.Read(data, allowPrivateMarkdown: true);
+        var plainText = VisualClipboardText.Read(data, preferRendered: true);
         if (plainText is not { Length: > 0 }) return false;
         // Text with characters invalid in XML is refused outright rather than inserted.
         try { System.Xml.XmlConvert.VerifyXmlChars(plainText); }
