@@ -16,7 +16,8 @@ public sealed record DocumentSearchRequest
         DocumentSearchScope scope = DocumentSearchScope.CurrentDocument,
         int maximumResults = DefaultMaximumResults,
         int contextCharacters = DefaultContextCharacters,
-        bool includeLineAndColumn = false)
+        bool includeLineAndColumn = false,
+        bool MatchCase = false)
     {
         ArgumentNullException.ThrowIfNull(query);
         if (query.Length > MaximumQueryCharacters)
@@ -54,6 +55,7 @@ public sealed record DocumentSearchRequest
         MaximumResults = maximumResults;
         ContextCharacters = contextCharacters;
         IncludeLineAndColumn = includeLineAndColumn;
+        this.MatchCase = MatchCase;
     }
 
     /// <summary>The exact text to match.</summary>
@@ -67,7 +69,13 @@ public sealed record DocumentSearchRequest
 
     /// <summary>Whether a one-based line and column should be computed.</summary>
     public bool IncludeLineAndColumn { get; }
+
+    /// <summary>Whether letter case must match; otherwise matching ignores ordinal case.</summary>
+    public bool MatchCase { get; }
 }
+
+/// <summary>Where a search hit lies, in terms its own editor can navigate to.</summary>
+public interface IDocumentSearchLocator;
 
 /// <summary>Navigation information for one text match.</summary>
 public sealed record DocumentTextSearchLocator : IDocumentSearchLocator

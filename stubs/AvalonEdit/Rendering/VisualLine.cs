@@ -129,6 +129,7 @@ public sealed class VisualLineElementTextRunProperties : TextRunProperties
     private double _renderingEmSize = SystemFonts.MessageFontSize;
     private double _hintingEmSize = SystemFonts.MessageFontSize;
     private Brush _foreground = SystemColors.WindowTextBrush;
+    private Brush? _background;
 
     internal VisualLineElementTextRunProperties()
     {
@@ -139,11 +140,12 @@ public sealed class VisualLineElementTextRunProperties : TextRunProperties
     public override double FontHintingEmSize => _hintingEmSize;
     public override TextDecorationCollection? TextDecorations => null;
     public override Brush ForegroundBrush => _foreground;
-    public override Brush? BackgroundBrush => null;
+    public override Brush? BackgroundBrush => _background;
     public override CultureInfo CultureInfo => CultureInfo.CurrentUICulture;
     public override TextEffectCollection? TextEffects => null;
 
     public void SetForegroundBrush(Brush foregroundBrush) => _foreground = foregroundBrush ?? throw new ArgumentNullException(nameof(foregroundBrush));
+    public void SetBackgroundBrush(Brush? backgroundBrush) => _background = backgroundBrush;
     public void SetTypeface(Typeface typeface) => _typeface = typeface ?? throw new ArgumentNullException(nameof(typeface));
     public void SetFontRenderingEmSize(double value) => _renderingEmSize = value;
     public void SetFontHintingEmSize(double value) => _hintingEmSize = value;
