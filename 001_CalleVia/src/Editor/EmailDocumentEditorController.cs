@@ -930,8 +930,8 @@ internal sealed class EmailDocumentEditorController :
         }
         var projection = _sanitizer.Sanitize(
             document,
-            baseUri: null,
-            securityToken: _security.SessionToken,
+            documentUri: null,
+            sessionToken: _security.SessionToken,
             cancellationToken: cancellationToken);
         var capability = TypedWorkspace.WorkingCopy.Capabilities.VisualHtml;
         // Visual persistence needs the capability flag and a body of at most 512 KiB. The same 512

@@ -1137,11 +1137,11 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
                     var after = CreateSearchContext(textObject.Text, pdfMatch.End, request.ContextCharacters, leading: false);
                     var matchedText = textObject.Text.Substring(pdfMatch.Start, pdfMatch.Length);
                     results.Add(new DocumentSearchHit(
-                        Label: $"Page {pageNumber + 1:N0}",
-                        BeforeContext: before,
-                        MatchedText: matchedText,
-                        AfterContext: after,
-                        Locator: new PdfDocumentSearchLocator(
+                        locationLabel: $"Page {pageNumber + 1:N0}",
+                        leadingContext: before,
+                        matchedText: matchedText,
+                        trailingContext: after,
+                        locator: new PdfDocumentSearchLocator(
                             Workspace.CacheIdentity,
                             page.Descriptor.PageId,
                             page.PageIndex,
@@ -1151,8 +1151,8 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
                             pdfMatch.Start,
                             pdfMatch.Length,
                             textObject.Bounds),
-                        DestinationMode: EditorMode.Visual,
-                        Ordinal: pageMatchGeneration++));
+                        navigationMode: EditorMode.Visual,
+                        sortOrder: pageMatchGeneration++));
                 }
                 if (pageMatches.LimitReached)
                 {

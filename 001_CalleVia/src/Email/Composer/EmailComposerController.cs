@@ -536,7 +536,7 @@ public sealed class EmailComposerController :
         // The pending sync may already have been cancelled by the lifetime token. It is observed,
         // not awaited, so disposal does not wait for it.
         ObserveFailures(_pendingBodySync);
-        _htmlWorkspace.Dispose();
+        await _htmlWorkspace.DisposeAsync();
         await _session.DisposeAsync();
         _initializeGate.Dispose();
         _bodySyncGate.Dispose();
