@@ -10,6 +10,8 @@ using System.Linq;
 using Markdig;
 using Markdig.Syntax;
 using Markdig.Syntax.Inlines;
+using Block = System.Windows.Documents.Block;
+using Inline = System.Windows.Documents.Inline;
 
 namespace CalleVia.Services;
 
@@ -299,6 +301,18 @@ internal static partial class VisualClipboardText
         paragraph.Inlines.Remove(marker);
         editor.CaretPosition = caret;
         return true;
+    }
+
+    /// <summary>
+    /// The styles flavour: the Markdown source, as Base64 so it is safe inside an HTML attribute,
+    /// when it carries an inline style (emphasis, code, strikethrough or a link); otherwise null.
+    /// </summary>
+    private static string? EncodeSupportedStyles(string? markdown)
+    {
+        if (string.IsNullOrEmpty(markdown) || markdown.Length > MaximumFormattedCharacters) return null;
+        bool styled = Markdown.Parse(markdown, new MarkdownPipelineBuilder().UseEmphasisExtras().Build()).Descendants()
+            .Any(static node => node is EmphasisInline or CodeInline or LinkInline);
+        return styled ? Convert.ToBase64String(Encoding.UTF8.GetBytes(markdown)) : null;
     }
 
     internal static string? Read(IDataObject data, bool preferRendered)
