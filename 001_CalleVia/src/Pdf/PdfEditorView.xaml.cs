@@ -658,7 +658,9 @@ public partial class PdfEditorView : UserControl, IAsyncDisposable
                 block.Text,
                 bounds,
                 new PdfEditorTextStyle("Helvetica", fontSize, 0xFF000000),
-                PdfEditorTextSource.Ocr));
+                PdfEditorTextSource.Ocr,
+                IsSafelyEditable: false,
+                CanOverlayEdit: true));
         }
 
         return objects;

@@ -10,6 +10,8 @@ using WordBreak = CalleVia.Models.WordBreak;
 
 namespace CalleVia.Services;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 /// <summary>Neutral document graph and warnings captured from the current document.</summary>
 internal sealed record DocumentConversionSource(IxberexDocumentGraph Graph, string? Warning)
 {
