@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json;
 using CalleVia.Models;
+using CalleVia.Pdf;
 using CalleVia.Services;
 
 namespace CalleVia.Tests;
@@ -86,6 +87,34 @@ public sealed class OcrAndTypingTests
         Assert.Null(await Correct(_ => Reply(new { text = "I will receive the parcel today." }, status: "incomplete")));
         await Assert.ThrowsAsync<KeyNotFoundException>(() => Correct(_ => Reply(new { revised = "I will receive the parcel today." })));
         await Assert.ThrowsAsync<HttpRequestException>(() => Correct(_ => Reply(new { text = new string('a', 16 * 1024) })));
+    }
+
+    // The OCR objects stand where the PDF view puts recognized blocks (PDF points, Helvetica), over each page's one line.
+    [Fact]
+    public async Task OcrTextCoveredOverlaidAndReplacedIsFoundInTheSavedPdf()
+    {
+        var folder = Directory.CreateTempSubdirectory("callevia-ocr-").FullName;
+        await using var service = new PdfDocumentService();
+        await using var workspace = new PdfDocumentWorkspace(service, await service.OpenAsync(PdfTests.WritePdfFile(Path.Combine(folder, "scan.pdf"), "Old heading", "Draft", "Invoice 41")), ownsService: false);
+        var style = new PdfEditorTextStyle("Helvetica", 14);
+        PdfEditorTextObject Recognized(string text, int page) => new(Guid.NewGuid(), page, text, new(72, 696, 200, 20), style, PdfEditorTextSource.Ocr, false, CanOverlayEdit: true);
+        var (heading, status, invoice) = (Recognized("Old heading", 0), Recognized("Draft", 1), Recognized("Invoice 41", 2));
+        PdfEditorTextLine Line(string text, double baseline) => new(Guid.NewGuid(), 0, text.Length, text, new(72, baseline - 4, 200, 16), baseline, [], []);
+
+        var graph = workspace.CreateEditGraph(new PdfEditorEditSnapshot([
+            new PdfCoverOcrTextOperation(Guid.NewGuid(), 0, heading.Id, heading.Bounds),
+            new PdfOverlayOcrTextOperation(Guid.NewGuid(), 1, status.Id, Guid.NewGuid(), Guid.NewGuid(), "Final", new(72, 700), status.Bounds, status.Bounds, style),
+            new PdfReplaceOcrTextBlockOperation(Guid.NewGuid(), 2, invoice.Id, invoice, "Invoice 42\nPaid in full", invoice.Bounds, style, 0xFFFFFFFF,
+                [Line("Invoice 42", 700), Line("", 686), Line("Paid in full", 672)])], DateTime.UtcNow));
+        var saved = await service.SaveAsync(workspace.Document, graph, Path.Combine(folder, "ocr.pdf"));
+        await saved.OpenedDocument.DisposeAsync();
+        await using var reopened = new PdfDocumentWorkspace(service, await service.OpenAsync(saved.Path), ownsService: false);
+        var index = new PdfSearchIndex();
+        foreach (var page in reopened.Pages) index.ReplacePage(page.PageIndex, await reopened.GetTextObjectsAsync(page.PageIndex));
+
+        Assert.Equal(3, graph.Operations.OfType<PdfCoverRectangleOperation>().Count());
+        Assert.Equal([1, 2, 2], ((string[])["Final", "Invoice 42", "Paid in full"]).Select(words => Assert.Single(index.Search(words)).PageIndex));
+        Directory.Delete(folder, recursive: true);
     }
 
     private static async Task<PdfOcrResult> Recognize(HttpMessageHandler handler)

@@ -19,8 +19,10 @@ public sealed class PdfTests : IDisposable
         Directory.Delete(_folder, recursive: true);
     }
 
+    private string WritePdf(string name, params string[] pageTexts) => WritePdfFile(Path.Combine(_folder, name), pageTexts);
+
     /// <summary>Writes a small PDF with one Helvetica line per page.</summary>
-    private string WritePdf(string name, params string[] pageTexts)
+    internal static string WritePdfFile(string path, params string[] pageTexts)
     {
         var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "" };
         var kids = new List<string>();
@@ -44,7 +46,6 @@ public sealed class PdfTests : IDisposable
         pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
         foreach (int offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
         pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        string path = Path.Combine(_folder, name);
         File.WriteAllBytes(path, Encoding.ASCII.GetBytes(pdf.ToString()));
         return path;
     }

@@ -71,15 +71,12 @@ public sealed class WordConversionTests : IDisposable
     }
 
     [Fact]
-    public async Task GraphIsWrittenInEveryFormatWithTheSameWords()
+    public async Task MarkdownIsWrittenInEveryFormatWithTheSameWords()
     {
-        var graph = new IxberexDocumentGraph(
-        [
-            new(IxberexDocumentBlockKind.Heading, [new("Quarterly notes")], 1),
-            new(IxberexDocumentBlockKind.Paragraph, [new("Sales "), new("rose", Bold: true), new(" in "), new("spring", Italic: true, Hyperlink: "https://example.com/")]),
-            new(IxberexDocumentBlockKind.BulletedListItem, [new("north")]),
-            new(IxberexDocumentBlockKind.NumberedListItem, [new("south")], ListLevel: 1)
-        ]);
+        const string source = "# Quarterly notes\n\nSales **rose** in [*spring*](https://example.com/)\n\n- north\n    1. south\n";
+        var (graph, warning) = DocumentConversionSource.FromMarkdown(source);
+        Assert.Null(warning);
+        Assert.Equal("Table cells become consecutive text paragraphs.", DocumentConversionSource.FromMarkdown("| a |\n|---|\n| b |\n").Warning);
         const string words = "Quarterly notes Sales rose in spring north south";
         static string Words(string text) => string.Join(" ", text.Split((char[])[' ', '\n', '\r', '\t'], StringSplitOptions.RemoveEmptyEntries));
 
@@ -109,7 +106,7 @@ public sealed class WordConversionTests : IDisposable
         })));
 
         var markdown = Encoding.UTF8.GetString(await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.Markdown, "Notes"));
-        Assert.Equal("# Quarterly notes\n\nSales **rose** in [*spring*](https://example.com/)\n\n- north\n    1. south\n", markdown);
+        Assert.Equal(source, markdown);
     }
 
     [Fact]
