@@ -3,13 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Ixberex.Documents;
-using Ixberex.Documents.Markdown;
 using CalleVia.Editor;
 using CalleVia.Models;
 using CalleVia.Services;
 
 namespace CalleVia;
+
+using DocumentFormat = CalleVia.Models.DocumentFormat;
 
 public partial class MainWindow
 {
@@ -28,7 +28,7 @@ public partial class MainWindow
         // Parked views in the native format are skipped; they could only repeat the editor state,
         // which is added first.
         var parkedViews = memory?.Views.Values.Where(view =>
-                                 view.Identity.Text.Format != DocumentFormat.Native)
+                                 view.Identity.Text.Format != session.Format)
                                  .ToArray()
                           ?? Array.Empty<ParkedDocumentFormat>();
         var standardEditors = parkedViews
@@ -56,17 +56,9 @@ public partial class MainWindow
         var bom = session.HasByteOrderMark;
         if (markdown is not null)
         {
-            // The rich origin decides whether the writer gets the canonical-Markdown argument. It
-            // reads the current editor's parked text only when retained Markdown supplied the
-            // content.
-            var richOrigin = retainedMarkdown is null
-                ? markdownView?.Identity.Text ?? plainView?.Editor.TextView?.Parked
-                : editorState.TextView?.Parked;
             snapshot.AddNative(
                 DocumentFormat.Markdown,
-                path => SaveTextWithEncodingAsync(path, markdown, codePage, bom,
-                    DocumentSaveCharacterSafety.PreserveLossless, false,
-                    richOrigin?.CheckedCanonicalMarkdown is not null ? markdown : null));
+                path => SaveTextWithEncodingAsync(path, markdown, codePage, bom));
         }
 
         // Plain text prefers the real plain-text content. Only when that is missing is it derived
@@ -105,8 +97,8 @@ public partial class MainWindow
             {
                 snapshot.AddNative(DocumentFormat.WordOpenXml, async path =>
                 {
-                    await _wordDocumentService.SaveSupportedEditsAsync(
-                        opened, wordGraph, path);
+                    await _wordDocumentService.SaveNewAsync(
+                        WordDocumentService.NormalizeForSaveCopy(wordGraph), path);
                 }, "The Word copy uses the supported paragraph, table and character formatting from the editor.");
             }
         }
@@ -122,8 +114,8 @@ public partial class MainWindow
             // session's.
             var native = html.TypedWorkspace.CreateSaveSnapshot();
             snapshot.AddNative(DocumentFormat.Html, path =>
-                SaveTextWithEncodingAsync(path, native.Text,
-                    native.BodyFormat.CodePage, native.BodyFormat.HasByteOrderMark));
+                SaveTextWithEncodingAsync(path, native.SourceToSave,
+                    native.Encoding.CodePage, native.Encoding.HasByteOrderMark));
         }
 
         var pdf = standardEditors
@@ -144,36 +136,20 @@ public partial class MainWindow
             });
             // Any active content other than embedded files marks PDF as unavailable. The writer
             // above stays registered anyway.
-            if ((workspace.Document.ActiveContent & ~PdfActiveContent.EmbeddedFile) != 0)
+            if ((workspace.Document.ActiveContent & ~PdfActiveContent.Attachments) != 0)
             {
                 snapshot.Unavailable[DocumentFormat.Pdf] =
                     "Active content prevents saving a PDF copy.";
             }
         }
         // A conversion source already held in format memory is reused. Otherwise it is parsed from
-        // Markdown off the UI thread, taken from generated PDF content only while the PDF is
-        // unchanged, or captured from the controller.
+        // the Markdown off the UI thread, or captured from the tab as a conversion would capture it.
         try
         {
-            var portable = memory?.Portable;
-            if (portable is null)
-            {
-                if (markdown is not null)
-                {
-                    portable = await Task.Run(() => new DocumentConversionSource(
-                         MarkdownDocument.ParseDocument(markdown)));
-                }
-                else if (editorState.Controller is PdfDocumentEditorController { IsDirty: false } &&
-                         editorState.GeneratedPdfContent is { } generated)
-                {
-                    portable = new DocumentConversionSource(generated);
-                }
-                else
-                {
-                    portable = await DocumentConversionSource.CaptureAsync(
-                        editorState.Controller, session.Markdown, CancellationToken.None);
-                }
-            }
+            var portable = memory?.Portable
+                ?? (markdown is not null
+                    ? await Task.Run(() => DocumentConversionSource.FromMarkdown(markdown))
+                    : await CapturePortableFormatAsync(session, editorState));
             snapshot.UsePortableSource(portable);
         }
         catch (Exception exception) when (exception is NotSupportedException or InvalidDataException or ArgumentException)

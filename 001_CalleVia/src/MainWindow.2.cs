@@ -26,14 +26,7 @@ public partial class MainWindow : Window
 
     private static readonly TimeSpan WordFormattingRefreshDelay = TimeSpan.FromMilliseconds(80);
 
-    private static void AddPath(string? path, ref CliPathSet result)
-    {
-        // Blank or whitespace paths are ignored rather than resolved to the current directory.
-        if (!string.IsNullOrWhiteSpace(path))
-            result.paths.Add(Path.GetFullPath(path));
-    }
-
-    private void SetPdfEditingEnabled(CalleVia.Models.PdfDocumentOpenResult target, bool enabled)
+    private void SetPdfEditorEnabled(CalleVia.Models.PdfDocumentOpenResult target, bool enabled)
     {
         // Only the controller whose workspace holds this exact result object is matched; if none
         // is open, the call does nothing.
@@ -52,7 +45,7 @@ public partial class MainWindow : Window
         SetSidebar(_settings.IsSidebarVisible, persist: false);
         SetNotesPanel(_settings.IsNotesPanelVisible, persist: false);
         SetOutlinePanel(_settings.IsOutlinePanelVisible, persist: false);
-        SetTextZoom(_settings.TextZoomPercent, focusSurface: false, persist: false);
+        SetTextZoom(_settings.TextZoomPercent, persist: false, notify: false);
         _editorMode = CalleVia.Models.EditorMode.Visual;
         LoadRecentFiles();
         UpdateResponsiveLayout();
@@ -76,7 +69,7 @@ public partial class MainWindow : Window
             LoadWelcomeDocument();
         // Visual mode is applied after files are opened so every opened document is shown in it,
         // without writing the choice back to settings.
-        SetMode(CalleVia.Models.EditorMode.Visual, updateSettings: false);
+        SetMode(CalleVia.Models.EditorMode.Visual, persist: false);
         // The saved workspace is restored last, after startup files, and is skipped when no path
         // was saved.
         if (!string.IsNullOrWhiteSpace(_settings.LastWorkspacePath)) await LoadWorkspaceAsync(_settings.LastWorkspacePath, false);

@@ -21,6 +21,8 @@ using System.Windows.Threading;
 
 namespace CalleVia;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 public partial class MainWindow : Window
 {
     private static void ConfigureWordClipboardCommands(System.Windows.Controls.RichTextBox editor, bool canEdit)
@@ -247,12 +249,12 @@ public partial class MainWindow : Window
         ApplyDocumentAnalysis(session.Analysis);
         // SetDirty runs before SetMode so the incoming tab's title and status reflect its own
         // dirty flag. Otherwise they would keep the previous tab's value.
-        SetDirty(session.IsDirty, refreshPreview: true);
+        SetDirty(session.IsDirty, refreshSourceAccessAfterSave: true);
         // _editorMode is set before SetMode so that SetMode sees the tab's stored mode as current.
         // It then does not treat the activation as a user mode switch to convert.
         _editorMode = session.Mode;
         state.Controller.SetMode(session.Mode);
-        SetMode(session.Mode, focusEditor: false);
+        SetMode(session.Mode, persist: false);
         UpdateHistoryButtons();
 
         if (queueRefresh)
@@ -531,7 +533,7 @@ public partial class MainWindow : Window
             if (next is null)
             {
                 next = CreateDocumentSession(
-                    markdown: string.Empty,
+                    text: string.Empty,
                     displayName: _documentSessionManager.CreateUntitledName(),
                     path: null,
                     lastWriteTimeUtc: null,
@@ -540,7 +542,7 @@ public partial class MainWindow : Window
                     hasByteOrderMark: false,
                     isWelcome: false,
                     format: DocumentFormat.Markdown);
-                _documentSessionManager.Add(next, makeActive: false);
+                _documentSessionManager.Add(next, activate: false);
             }
 
             ActivateDocumentSession(next, captureCurrent: false, queueRefresh: true);
@@ -568,7 +570,7 @@ public partial class MainWindow : Window
         if (existingSession is not null)
         {
             ActivateDocumentSession(existingSession, captureCurrent: false, queueRefresh: true);
-            SetMode(EditorMode.Visual, focusEditor: false);
+            SetMode(EditorMode.Visual, persist: false);
             FocusActiveSurface();
             ShowToast("Switched to " + existingSession.DisplayName);
             return;
@@ -613,11 +615,11 @@ public partial class MainWindow : Window
                 }
             }
 
-            _documentSessionManager.Add(session, makeActive: false);
+            _documentSessionManager.Add(session, activate: false);
             // Refresh is not queued because the email controller still has to finish initializing
             // below.
             ActivateDocumentSession(session, captureCurrent: false, queueRefresh: false);
-            SetMode(EditorMode.Visual, focusEditor: false);
+            SetMode(EditorMode.Visual, persist: false);
             EmailDocumentEditorController emailController = GetEditorState(session)
                 .RequireEmail();
             await emailController.EnsureInitializedAsync();

@@ -16,18 +16,15 @@ using System.Windows.Threading;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Editing;
 using Microsoft.Win32;
-using Ixberex.Editor.Accessibility;
-using CalleVia.Docx;
 using CalleVia.Editor;
-using CalleVia.Editor.Accessibility;
-using CalleVia.External;
 using CalleVia.Html;
-using CalleVia.Mhtml;
 using CalleVia.Models;
-using CalleVia.Models.Theming;
 using CalleVia.Services;
+using CalleVia.Views;
 
 namespace CalleVia;
+
+using DocumentFormat = CalleVia.Models.DocumentFormat;
 
 public partial class MainWindow
 {
@@ -89,7 +86,7 @@ public partial class MainWindow
                 var existing = _documentSessionManager.FindByPath(destination);
                 if (existing is not null && !ReferenceEquals(existing, session))
                 {
-                    ActivateDocumentSession(existing, focusText: false, rememberPrevious: true);
+                    ActivateDocumentSession(existing, captureCurrent: false, queueRefresh: true);
                     ShowToast($"{existing.DisplayName} is already open");
                     return false;
                 }
@@ -643,8 +640,8 @@ public partial class MainWindow
             // second time.
             workspaceOwnershipTransferred = true;
             _documentSessionManager.Add(session);
-            ActivateDocumentSession(session, focusText: false, rememberPrevious: true);
-            SetMode(EditorMode.Visual, focusAfter: false);
+            ActivateDocumentSession(session, captureCurrent: false, queueRefresh: true);
+            SetMode(EditorMode.Visual, persist: false);
             await GetEditorState(session).RequireHtml().EnsureInitializedAsync().ConfigureAwait(true);
             FocusActiveSurface();
             ShowToast("Created a new HTML document");
@@ -685,7 +682,7 @@ public partial class MainWindow
             workspace = await new EmlComposeService(_emlDocumentService).CreateAsync().ConfigureAwait(true);
             var session = CreateEmailDocumentSession(workspace);
             workspaceOwnershipTransferred = true;
-            _documentSessionManager.Add(session, makeActive: false);
+            _documentSessionManager.Add(session, activate: false);
             ActivateDocumentSession(session, captureCurrent: false, queueRefresh: false);
             SetMode(EditorMode.Visual, persist: false);
             var controller = GetEditorState(session).RequireEmail();
@@ -742,8 +739,8 @@ public partial class MainWindow
         var existing = _documentSessionManager.FindByPath(fullPath);
         if (existing is not null)
         {
-            ActivateDocumentSession(existing, focusText: false, rememberPrevious: true);
-            SetMode(EditorMode.Visual, focusAfter: false);
+            ActivateDocumentSession(existing, captureCurrent: false, queueRefresh: true);
+            SetMode(EditorMode.Visual, persist: false);
             FocusActiveSurface();
             ShowToast($"Switched to {existing.DisplayName}");
             return;
@@ -786,8 +783,8 @@ public partial class MainWindow
             }
 
             _documentSessionManager.Add(session);
-            ActivateDocumentSession(session, focusText: false, rememberPrevious: true);
-            SetMode(EditorMode.Visual, focusAfter: false);
+            ActivateDocumentSession(session, captureCurrent: false, queueRefresh: true);
+            SetMode(EditorMode.Visual, persist: false);
             await GetEditorState(session).RequireHtml().EnsureInitializedAsync().ConfigureAwait(true);
             AddRecentFile(openedPath);
             ShowToast($"Opened {session.DisplayName}");

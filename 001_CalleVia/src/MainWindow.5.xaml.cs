@@ -21,11 +21,11 @@ using CalleVia.Html;
 using CalleVia.Models;
 using CalleVia.Pdf;
 using CalleVia.Services;
-using CalleVia.Transfer;
-using CalleVia.Tts;
 using PDFiumCore;
 
 namespace CalleVia;
+
+using DocumentFormat = CalleVia.Models.DocumentFormat;
 
 public partial class MainWindow
 {
@@ -465,7 +465,7 @@ public partial class MainWindow
                 return;
             }
 
-            var snapshot = await CaptureMultiFormatExportAsync(session);
+            var snapshot = await BuildExportSnapshotAsync(session);
             var protectedPaths = GetExportProtectedPaths();
             var folder = FileDialogLocation.ResolveDocumentDirectory(session.Path)
                 ?? FileDialogLocation.ResolveSafeDefaultDirectory()
@@ -582,92 +582,6 @@ public partial class MainWindow
             }
         }
         return paths;
-    }
-
-    private async Task<MultiFormatExportSnapshot> CaptureMultiFormatExportAsync(DocumentSession session)
-    {
-        var document = ActiveWordEditor.Document;
-        var documentFingerprint = _wordDocumentFingerprintService.Compute(document);
-        var markdown = await _markdownSerializer.SerializeAsync(document, CancellationToken.None);
-        // Saving Multiple Formats preserves an unedited Markdown source exactly.
-        var exactMarkdown = GetRetainedMarkdown(session) is { } retainedMarkdown &&
-            _wordDocumentFingerprintService.MatchesFingerprint(documentFingerprint, retainedMarkdown)
-                ? retainedMarkdown : null;
-        var typography = ActiveWordEditor.Typography;
-        var metadata = new DocumentMetadata(session.DisplayName, null, DateTime.UtcNow, DateTime.UtcNow);
-        var unavailable = new Dictionary<DocumentFormat, string>();
-        var notes = new Dictionary<DocumentFormat, string>
-        {
-            [DocumentFormat.Markdown] = "preserves semantic Markdown structure",
-            [DocumentFormat.RichText] = "preserves Word direct formatting",
-            [DocumentFormat.Html] = "preserves Word direct formatting and embedded images",
-            [DocumentFormat.Pdf] = "uses the selected print compatibility profile",
-        };
-        byte[]? pdfCapsule = null;
-        // With a parked email view, PDF output comes from the email export rendered once here; a
-        // failure marks only PDF as unavailable and leaves the other formats usable.
-        if (HasParkedEmail(session) &&
-            _adapterRegistry.ForFormat(DocumentFormat.EmailRfc822) is IEditableDocumentAdapter emailAdapter)
-        {
-            try
-            {
-                var view = await FormatViewFactory.CreateAsync(DocumentFormat.EmailRfc822, null, markdown, 0, default, session.DocumentId);
-                var result = await emailAdapter.ExportAsync(view, new ExportOptions(DocumentFormat.EmailRfc822, EmailCompatibilityProfile.StructuredPortableEmailTextProfile), CancellationToken.None);
-                if (result is DocumentTransferResult.Success success)
-                {
-                    // Content that is not a byte array becomes an empty capsule, which is then
-                    // written as an empty file.
-                    pdfCapsule = success.Content as byte[] ?? [];
-                }
-                else if (result is DocumentTransferResult.Failure failure)
-                {
-                    unavailable[DocumentFormat.Pdf] = "The parked copy of this email could not be prepared for PDF export: " + failure.Error.Message;
-                }
-                else
-                {
-                    unavailable[DocumentFormat.Pdf] = "The parked copy of this email could not be prepared for PDF export.";
-                }
-            }
-            catch (Exception exception) when (exception is OperationCanceledException or IOException or UnauthorizedAccessException or EmlException or InvalidOperationException or ArgumentOutOfRangeException)
-            {
-                unavailable[DocumentFormat.Pdf] = "The parked copy of this email could not be prepared for PDF export: " + exception.Message;
-            }
-        }
-        async Task RenderAsync(DocumentFormat format, string path, string title)
-        {
-            if (format == DocumentFormat.Markdown)
-            {
-                // Saving Multiple Formats may replace only the snapshot's own
-                // Markdown destination. The source tab remains clean and bound to
-                // its original file (or remains untitled), so the next ordinary
-                // Save still has the correct destination and dirty marker.
-                if (exactMarkdown is not null)
-                {
-                    await File.WriteAllTextAsync(path, exactMarkdown, CancellationToken.None);
-                    return;
-                }
-                await _markdownSerializer.SerializeToFileAsync(path, document, CancellationToken.None);
-                return;
-            }
-            if (format == DocumentFormat.Pdf)
-            {
-                if (HasParkedEmail(session) && pdfCapsule is { } capsule)
-                {
-                    await File.WriteAllBytesAsync(path, capsule, CancellationToken.None);
-                    return;
-                }
-                await PrintWordDocumentToPdfAsync(ActiveWordEditor, path, title);
-                return;
-            }
-            if (format == DocumentFormat.RichText)
-            {
-                await File.WriteAllBytesAsync(path, RtfDocumentSerializer.Serialize(document, typography), CancellationToken.None);
-                return;
-            }
-            // Every remaining format is written as UTF-8 HTML.
-            await File.WriteAllTextAsync(path, HtmlDocumentSerializer.Serialize(document, typography), Encoding.UTF8, CancellationToken.None);
-        }
-        return new MultiFormatExportSnapshot(RenderAsync, unavailable, notes, exactMarkdown);
     }
 
     private bool HasParkedEmail(DocumentSession tab)

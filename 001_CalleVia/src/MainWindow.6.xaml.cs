@@ -1,17 +1,10 @@
-using AngleSharp.Dom;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
 using MimeKit;
-using Ixberex.Documents;
-using Ixberex.Editor.Assets;
-using Ixberex.Editor.BuiltIn;
-using Ixberex.Editor.Emoji;
-using Ixberex.Editor.Symbols;
 using CalleVia.Editor;
 using CalleVia.Layout;
 using CalleVia.Models;
 using CalleVia.Pdf;
-using CalleVia.Preview;
 using CalleVia.Services;
 using System;
 using System.Collections.Concurrent;
@@ -238,32 +231,8 @@ public partial class MainWindow : Window
    /// This is async void because it is an event handler. Settings are loaded after the window is
    /// shown, so the first frame uses the default values of the fields.
    /// </summary>
-   private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
-   {
-      var settingsLoad = await TryLoadSettingsAsync();
-      _settings = settingsLoad.Settings;
-      EnsureReferenceNotesForCurrentSettingsInstance();
-
-      foreach (var recentFile in settingsLoad.RecentFiles)
-      {
-         RecentFiles.Add(recentFile);
-      }
-
-      // The saved theme is used only when the settings loaded and its name parses. Otherwise the
-      // feature flag chooses between Light (flag Off) and Dark.
-      var theme = settingsLoad.Succeeded && Enum.TryParse<ThemeVariant>(_settings.Theme, out var savedTheme)
-         ? savedTheme
-         : RuntimeFeatureFlags.Current == RuntimeFeatureFlags.Off ? ThemeVariant.Light : ThemeVariant.Dark;
-      _themeManager.ChangeTheme(theme);
-      // When loading fails, both side panels start hidden, not visible as the field defaults would
-      // suggest.
-      _isSidebarRequested = settingsLoad.Succeeded && _settings.WorkspacePanelVisible;
-      _isOutlinePanelRequested = settingsLoad.Succeeded && _settings.OutlinePanelVisible;
-      UpdatePanelVisibility();
-      // The saved workspace is opened only if the load succeeded and its folder still exists.
-      // Otherwise the default workspace path is opened.
-      await ExecuteGuardedAsync(() => OpenWorkspaceAsync(settingsLoad.Succeeded && settingsLoad.RootExists ? settingsLoad.WorkspacePath! : _workspaceService.DefaultWorkspacePath));
-   }
+   private async void MainWindow_Loaded(object sender, RoutedEventArgs e) =>
+      await ExecuteGuardedAsync(InitializeApplicationAsync);
 
    private void ConfigureEditor()
    {
@@ -299,27 +268,15 @@ public partial class MainWindow : Window
       if (canEdit)
       {
          var insertEmoji = new MenuItem { Header = "Emoji" };
-         // Emoji insertion supports only TextEditor and RichTextBox targets. For any other target
-         // a click does nothing.
-         insertEmoji.Click += (_, _) =>
-         {
-            if (target is TextEditor textEditor)
-            {
-               InsertSelectedSymbol(textEditor, EmojiCatalog.Default);
-            }
-            else if (target is System.Windows.Controls.RichTextBox richTextBox)
-            {
-               InsertSelectedSymbol(richTextBox, EmojiCatalog.Default);
-            }
-         };
+         insertEmoji.Click += (_, _) => InsertEmojiFromPicker(target);
          menu.Items.Add(insertEmoji);
          menu.Items.Add(new Separator());
 
          var undo = new MenuItem { Header = "_Undo" };
-         undo.Click += (_, _) => UndoFocusedEdit();
+         undo.Click += (_, _) => UndoActiveSurface();
          // Undo availability is read each time the menu opens, so the item matches the editor that
          // currently has focus.
-         menu.Opened += (_, _) => undo.IsEnabled = IsFocusedEditUndoAvailable();
+         menu.Opened += (_, _) => undo.IsEnabled = CanUndoActiveSurface();
          menu.Items.Add(undo);
          menu.Items.Add(new Separator());
          menu.Items.Add(CreateContextCommand("Cu_t", ApplicationCommands.Cut, target, "Ctrl+X"));

@@ -1,6 +1,5 @@
 using Markdig;
 using Microsoft.Win32;
-using Ixberex.Documents;
 using Ixberex.Editor;
 using System.ComponentModel;
 using System.IO;
@@ -52,7 +51,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
             };
             menuItem.Click += delegate (object _, RoutedEventArgs ev)
             {
-                _ = OpenPathAsync(p, trackForSession: true);
+                _ = OpenPathAsync(p);
             };
             RecentMenu.Items.Add(menuItem);
         }
@@ -277,7 +276,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
                 }, delegate
                 {
                     EditingCommands.ToggleBold.Execute(null, VisualEditor);
-                }, requiresVisual: false, allowAccessibleVisual: true, WordFormattingOperation.Bold);
+                }, recordVisualReplacement: false, wordSafe: true, wordOperation: WordFormattingOperation.Bold);
                 break;
             case "italic":
                 await FormatAsync(delegate
@@ -286,7 +285,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
                 }, delegate
                 {
                     EditingCommands.ToggleItalic.Execute(null, VisualEditor);
-                }, requiresVisual: false, allowAccessibleVisual: true, WordFormattingOperation.Italic);
+                }, recordVisualReplacement: false, wordSafe: true, wordOperation: WordFormattingOperation.Italic);
                 break;
             case "underline":
                 await ApplyWordFormattingAsync(WordFormattingOperation.Underline);
@@ -304,10 +303,10 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
                 await ApplyWordFormattingAsync(WordFormattingOperation.AlignJustify);
                 break;
             case "bullets":
-                await ToggleListAsync(ordered: false);
+                await ToggleListAsync(numbered: false);
                 break;
             case "numbering":
-                await ToggleListAsync(ordered: true);
+                await ToggleListAsync(numbered: true);
                 break;
             case "table":
                 await FormatAsync(delegate
@@ -316,7 +315,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
                 }, delegate
                 {
                     MarkdownVisualFormatting.InsertMarkdownTable(VisualEditor, "| Column | Column |\n| --- | --- |\n| Value | Value |");
-                }, requiresVisual: true);
+                }, recordVisualReplacement: true);
                 break;
             case "code-block":
                 await ToggleCodeBlockAsync();

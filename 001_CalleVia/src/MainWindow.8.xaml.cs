@@ -105,7 +105,7 @@ public partial class MainWindow
                         return;
                     }
 
-                    ActivateDocumentSession(session, addToRecent: false, focusEditorWhenReady: true);
+                    ActivateDocumentSession(session, captureCurrent: false, queueRefresh: true);
                 }
 
                 if (!activatedPreviouslyInactiveSession
@@ -121,7 +121,7 @@ public partial class MainWindow
                     if (originallyActive is not null && DocumentSessions.Contains(originallyActive)
                         && await PrepareActiveEditorForTransitionAsync("returning to the document"))
                     {
-                        ActivateDocumentSession(originallyActive, addToRecent: false, focusEditorWhenReady: true);
+                        ActivateDocumentSession(originallyActive, captureCurrent: false, queueRefresh: true);
                     }
 
                     return;
@@ -535,13 +535,13 @@ public partial class MainWindow
         => SetThemePalette(ThemePalette.Classic);
 
     private void SystemThemeMenuItem_Click(object sender, RoutedEventArgs e)
-        => ApplyTheme(ThemeVariant.System, persistChoice: true);
+        => ApplyTheme(ThemeVariant.System, showNotification: true);
 
     private void LightThemeMenuItem_Click(object sender, RoutedEventArgs e)
-        => ApplyTheme(ThemeVariant.Light, persistChoice: true);
+        => ApplyTheme(ThemeVariant.Light, showNotification: true);
 
     private void DarkThemeMenuItem_Click(object sender, RoutedEventArgs e)
-        => ApplyTheme(ThemeVariant.Dark, persistChoice: true);
+        => ApplyTheme(ThemeVariant.Dark, showNotification: true);
 
     private void FilesTabButton_Click(object sender, RoutedEventArgs e)
         => SetSidebar(!_isSidebarRequested, persist: true);

@@ -21,16 +21,9 @@ using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
 using ICSharpCode.AvalonEdit.Rendering;
 using CalleVia.Editor;
-using CalleVia.Markdown;
 using CalleVia.Models;
 using CalleVia.Pdf;
 using CalleVia.Services;
-using CalleVia.Settings;
-using CalleVia.Theme;
-using CalleVia.Tools;
-using CalleVia.Utilities;
-using CalleVia.Workspace;
-using Ixberex.Documents;
 using Ixberex.Editor;
 
 namespace CalleVia;
@@ -319,7 +312,7 @@ private void UndoActiveSurface()
         => FormatBlockAsync(
             () => FormattingService.ToggleLinePrefix(Editor, numbered ? "1. " : "- "),
             () => MarkdownVisualFormatting.ToggleList(VisualEditor, numbered),
-            numbered ? WordFormattingOperation.NumberedList : WordFormattingOperation.BulletedList);
+            numbered ? WordFormattingOperation.Numbering : WordFormattingOperation.Bullets);
 
     private Task ToggleCodeBlockAsync()
         => FormatBlockAsync(() => FormattingService.InsertCodeBlock(Editor),
@@ -556,8 +549,8 @@ private void UndoActiveSurface()
     {
         // An unknown palette value read from settings falls back to Neutral and is written back,
         // repairing the stored setting.
-        var palette = Enum.IsDefined(_settings.ThemePalette)
-            ? _settings.ThemePalette
+        var palette = _settings.ThemePalette is { } saved && Enum.IsDefined(saved)
+            ? saved
             : ThemePalette.Neutral;
         _themeManager.Apply(theme, palette, this);
         _settings.Theme = theme;

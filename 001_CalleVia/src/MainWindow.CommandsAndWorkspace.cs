@@ -16,6 +16,8 @@ using CalleVia.Services;
 
 namespace CalleVia;
 
+using DocumentFormat = CalleVia.Models.DocumentFormat;
+
 public partial class MainWindow
 {
     /// <summary>
@@ -225,7 +227,7 @@ public partial class MainWindow
                 await ExecuteGuardedAsync(() => FormatAsync(
                     () => FormattingService.WrapSelection(Editor, string.Empty, string.Empty, "text"),
                     () => MarkdownVisualFormatting.ToggleInlineCode(VisualEditor),
-                    operation: operation));
+                    wordOperation: operation));
             },
             (_, args) =>
             {
@@ -353,7 +355,7 @@ public partial class MainWindow
             // The session is added without activating it, then activated explicitly. This keeps an
             // untitled document out of the recent-files list.
             _documentSessionManager.Add(session, activate: false);
-            ActivateDocumentSession(session, updateRecent: false, activate: true);
+            ActivateDocumentSession(session, captureCurrent: false, queueRefresh: true);
             SetMode(EditorMode.Visual, false);
             FocusActiveSurface();
         }
@@ -409,7 +411,7 @@ public partial class MainWindow
         var parkedOwner = FindParkedFileOwner(path);
         if (parkedOwner is not null)
         {
-            ActivateDocumentSession(parkedOwner, updateRecent: true, activate: true);
+            ActivateDocumentSession(parkedOwner, captureCurrent: true, queueRefresh: true);
             await ConvertActiveDocumentAsync(formatDefinition.Format);
             return;
         }
@@ -435,7 +437,7 @@ public partial class MainWindow
                 var existing = _documentSessionManager.FindByPath(absolutePath);
                 if (existing is not null)
                 {
-                    ActivateDocumentSession(existing, updateRecent: true, activate: true);
+                    ActivateDocumentSession(existing, captureCurrent: true, queueRefresh: true);
                     SetMode(EditorMode.Visual, false);
                     FocusActiveSurface();
                     ShowToast("Switched to " + existing.DisplayName);
@@ -488,7 +490,7 @@ public partial class MainWindow
                     }
 
                     _documentSessionManager.Add(session, activate: false);
-                    ActivateDocumentSession(session, updateRecent: false, activate: true);
+                    ActivateDocumentSession(session, captureCurrent: false, queueRefresh: true);
                     SetMode(EditorMode.Visual, false);
                     AddRecentFile(openedWorkspace.SourcePath);
                     ShowToast("Opened " + Path.GetFileName(openedWorkspace.SourcePath));

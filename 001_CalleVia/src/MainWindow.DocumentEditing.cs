@@ -219,7 +219,7 @@ public partial class MainWindow
         ScheduleWordFormattingRefresh();
     }
 
-    private void RefreshWordFormattingState(bool includeAllGroups)
+    private void RefreshWordFormattingState(bool includeAllGroups = false)
     {
         if (!IsActiveWordDocument)
         {

@@ -41,7 +41,7 @@ public partial class MainWindow
         var existingSession = _documentSessionManager.FindByPath(normalizedPath);
         if (existingSession is not null)
         {
-            ActivateDocumentSession(existingSession, restoreCaret: true, focusEditor: true);
+            ActivateDocumentSession(existingSession, captureCurrent: true, queueRefresh: true);
             SetMode(EditorMode.Visual, persist: false);
             FocusActiveSurface();
             ShowToast("Switched to " + existingSession.DisplayName);
@@ -108,7 +108,7 @@ public partial class MainWindow
             }
             _documentSessionManager.Add(session, activate: false);
 
-            ActivateDocumentSession(session, restoreCaret: false, focusEditor: true);
+            ActivateDocumentSession(session, captureCurrent: false, queueRefresh: true);
             SetMode(EditorMode.Visual, persist: false);
             AddRecentFile(openedCanonicalDocument.SourcePath);
             ShowToast("Opened " + session.DisplayName);
@@ -254,7 +254,7 @@ public partial class MainWindow
                     return false;
                 }
 
-                ActivateDocumentSession(session, restoreCaret: false, focusEditor: true);
+                ActivateDocumentSession(session, captureCurrent: false, queueRefresh: true);
             }
 
             // When the session was just activated, the transition already prepared it, so the
@@ -349,7 +349,7 @@ public partial class MainWindow
             // content for one file.
             if (duplicate is not null && !ReferenceEquals(duplicate, session))
             {
-                ActivateDocumentSession(duplicate, restoreCaret: true, focusEditor: true);
+                ActivateDocumentSession(duplicate, captureCurrent: true, queueRefresh: true);
                 ShowToast(duplicate.DisplayName + " is already open");
                 return false;
             }
@@ -589,7 +589,7 @@ public partial class MainWindow
             var duplicate = _documentSessionManager.FindByPath(destination);
             if (duplicate is not null && !ReferenceEquals(duplicate, session))
             {
-                ActivateDocumentSession(duplicate, restoreCaret: true, focusEditor: true);
+                ActivateDocumentSession(duplicate, captureCurrent: true, queueRefresh: true);
                 ShowToast(duplicate.DisplayName + " is already open");
                 return false;
             }

@@ -446,7 +446,7 @@ public partial class MainWindow
         // Dirty means the restored text differs from the last saved text. Undoing back to the
         // saved text therefore clears the dirty flag. Comparison is ordinal, so any character
         // difference counts.
-        SetDirty(!string.Equals(markdown, _lastSavedText, StringComparison.Ordinal), refreshDocumentUi: false);
+        SetDirty(!string.Equals(markdown, _lastSavedText, StringComparison.Ordinal), refreshSourceAccessAfterSave: false);
         ScheduleDocumentRefresh();
         // The caret goes to the last insertion position because the old caret position belonged to
         // the discarded document.
@@ -473,7 +473,7 @@ public partial class MainWindow
         {
             _suppressEditorChanges = false;
         }
-        SetDirty(!string.Equals(_visualMarkdown, _lastSavedText, StringComparison.Ordinal), refreshDocumentUi: false);
+        SetDirty(!string.Equals(_visualMarkdown, _lastSavedText, StringComparison.Ordinal), refreshSourceAccessAfterSave: false);
         _visualHasChanges = false;
     }
 
@@ -503,7 +503,7 @@ public partial class MainWindow
         if (!IsActiveTextDocument || !_visualDocumentLoaded || !_visualHasChanges) return;
         _visualMarkdown = SerializeTextProjection(VisualEditor.Document);
         _visualHasChanges = false;
-        SetDirty(!string.Equals(_visualMarkdown, _lastSavedText, StringComparison.Ordinal), refreshDocumentUi: false);
+        SetDirty(!string.Equals(_visualMarkdown, _lastSavedText, StringComparison.Ordinal), refreshSourceAccessAfterSave: false);
     }
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
@@ -252,7 +253,7 @@ public partial class MainWindow
             "Save before deleting the retained Markdown view?",
             new[] { "Save — keep it in the document file","Export as Markdown…","Delete retained view" },
             0, 2, (DocumentPromptButtonRole.Suggested, DocumentPromptButtonRole.Default, DocumentPromptButtonRole.Cancel)));
-        if (choice == 0) return await SaveDocumentAsync(tab);
+        if (choice == 0) return await SaveDocumentAsync(requestedSession: tab);
         // Exporting opens its own flow and returns false, so the retained view is not deleted yet.
         if (choice == 1) { MarkdownFileActionsAsync(); return false; }
         return choice == 2;
@@ -310,9 +311,9 @@ public partial class MainWindow
     private FrameworkElement? FocusedTypingSurface(DocumentSession session)
     {
         if (session.IsReadOnly || _isDocumentTransitioning || _closeWorkflowRunning || _isSaving || _isSavePreparing || !CanExecuteShellCommand()) return null;
-        if (_editorMode == EditorMode.Visual && session.Format is DocumentFormat.Markdown or DocumentFormat.PlainText or DocumentFormat.RichText
+        if (_editorMode == EditorMode.Visual && session.Format is DocumentFormat.Markdown or DocumentFormat.PlainText or DocumentFormat.WordOpenXml
             && ActiveRichTextEditor is { IsKeyboardFocusWithin: true } visual && !visual.IsReadOnly && visual.Selection.IsEmpty) return visual;
-        if (_editorMode is EditorMode.Visual or EditorMode.Code && session.Format == DocumentFormat.PlainText && Editor.IsKeyboardFocusWithin && !Editor.IsReadOnly && Editor.SelectionLength == 0)
+        if (_editorMode is EditorMode.Visual or EditorMode.Write && session.Format == DocumentFormat.PlainText && Editor.IsKeyboardFocusWithin && !Editor.IsReadOnly && Editor.SelectionLength == 0)
             return Editor;
         return null;
     }

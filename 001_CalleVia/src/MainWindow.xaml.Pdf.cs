@@ -34,7 +34,7 @@ public partial class MainWindow
         DocumentSession? existing = _documentSessionManager.FindByPath(normalized);
         // A path already open is never loaded twice; the existing session is activated and forced
         // into visual mode.
-        if (existing is not null) { ActivateDocumentSession(existing, focus: true, preserveSelection: true); SetMode(EditorMode.Visual, false); FocusActiveSurface(); ShowToast($"Switched to {existing.DisplayName}"); return; }
+        if (existing is not null) { ActivateDocumentSession(existing, captureCurrent: true, queueRefresh: true); SetMode(EditorMode.Visual, false); FocusActiveSurface(); ShowToast($"Switched to {existing.DisplayName}"); return; }
         _isDocumentTransitioning = true; CommandManager.InvalidateRequerySuggested();
         // Read-only flags are captured before the await so the finally block can restore exactly
         // what the user had.
@@ -60,7 +60,7 @@ public partial class MainWindow
             // The placeholder is detached from the active slot before removal, and its editor
             // state is disposed only if it was still registered.
             if (reusablePlaceholder is not null) { _activeDocumentSession = null; _documentSessionManager.Remove(reusablePlaceholder); if (_documentEditorStates.Remove(reusablePlaceholder.Id, out DocumentSessionEditorState? oldState)) await oldState.DisposeAsync(); }
-            _documentSessionManager.Add(session, false); ActivateDocumentSession(session, focus: false, preserveSelection: true); SetMode(EditorMode.Visual, false); AddRecentFile(openedDocument.SourcePath); ShowToast($"Opened {session.DisplayName}"); FocusActiveSurface();
+            _documentSessionManager.Add(session, false); ActivateDocumentSession(session, captureCurrent: false, queueRefresh: true); SetMode(EditorMode.Visual, false); AddRecentFile(openedDocument.SourcePath); ShowToast($"Opened {session.DisplayName}"); FocusActiveSurface();
         }
         finally
         {
@@ -86,7 +86,7 @@ public partial class MainWindow
         PdfDocumentEditorController state = GetEditorState(session).RequirePdf(); PdfEditorView editor = state.Editor; PdfDocumentWorkspace workspace = state.TypedWorkspace; PdfDocumentOpenResult document = workspace.Document;
         // Any active content other than AcroForms blocks saving entirely; the user only gets an
         // explanation.
-        if ((document.ActiveContent & ~PdfActiveContent.AcroForms) != PdfActiveContent.None)
+        if ((document.ActiveContent & ~PdfActiveContent.AcroForm) != PdfActiveContent.None)
         {
             await ShowPdfUnsupportedSavePromptAsync(document);
             return false;
@@ -112,7 +112,7 @@ public partial class MainWindow
             DocumentSession? existing = _documentSessionManager.FindByPath(path);
             // Saving over a file open in another session would leave two sessions on one path, so
             // that session is shown instead.
-            if (existing is not null && !ReferenceEquals(existing, session)) { ActivateDocumentSession(existing, focus: true, preserveSelection: true); ShowToast($"{existing.DisplayName} is already open"); return false; }
+            if (existing is not null && !ReferenceEquals(existing, session)) { ActivateDocumentSession(existing, captureCurrent: true, queueRefresh: true); ShowToast($"{existing.DisplayName} is already open"); return false; }
         }
         PdfEditorEditSnapshot savedSnapshot;
         // The snapshot is taken before _isSaving is set, so a failure here leaves no save state to
@@ -130,7 +130,7 @@ public partial class MainWindow
             // The session now points at the written file, which for a compatible copy differs from
             // the original source.
             session.Path = DocumentSessionManager.NormalizePath(result.Path); session.NeedsConversionSave = false; session.DisplayName = Path.GetFileName(session.Path); session.LastWriteTimeUtc = result.LastWriteTimeUtc; session.Mode = EditorMode.Visual; session.IsWelcome = false; session.IsDirty = editor.IsDirty;
-            _currentPath = session.Path; _displayName = session.DisplayName; _lastWriteTimeUtc = session.LastWriteTimeUtc; SetDirty(editor.IsDirty, syncHtml: true); RefreshSourceAccessStatus(true); RefreshPdfDocumentStatus(session, editor); AddRecentFile(session.Path); ShowToast(editor.IsDirty ? "PDF saved · newer edits remain unsaved" : result.FidelityStatus == PdfSaveFidelityStatus.StructuralAndSampledPixelsVerified ? "PDF saved · sampled pages verified" : "PDF saved · localized edits checked"); return true;
+            _currentPath = session.Path; _displayName = session.DisplayName; _lastWriteTimeUtc = session.LastWriteTimeUtc; SetDirty(editor.IsDirty, refreshSourceAccessAfterSave: true); RefreshSourceAccessStatus(true); RefreshPdfDocumentStatus(session, editor); AddRecentFile(session.Path); ShowToast(editor.IsDirty ? "PDF saved · newer edits remain unsaved" : result.FidelityStatus == PdfSaveFidelityStatus.SampledSurvivingPagesVerified ? "PDF saved · sampled pages verified" : "PDF saved · localized edits checked"); return true;
         }
         catch (PdfExternalChangeException ex)
         {

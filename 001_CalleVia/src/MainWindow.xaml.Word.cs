@@ -17,8 +17,8 @@ public partial class MainWindow
         NativeFormatBookmark previousIdentity = NativeFormatBookmark.Capture(tab);
         // The generation is bumped past the previous one so anything tracking the old generation
         // sees the swap.
-        try { _documentEditorStates[tab.Id] = next; nextIdentity.Apply(tab, previousIdentity.Text.Generation + 1); ActivateDocumentSession(tab, focus: false, preserveSelection: true); }
-        catch { _documentEditorStates[tab.Id] = previous; previousIdentity.Apply(tab, previousIdentity.Text.Generation); ActivateDocumentSession(tab, focus: false, preserveSelection: true); throw; }
+        try { _documentEditorStates[tab.Id] = next; nextIdentity.Apply(tab, previousIdentity.Text.Generation + 1); ActivateDocumentSession(tab, captureCurrent: false, queueRefresh: true); }
+        catch { _documentEditorStates[tab.Id] = previous; previousIdentity.Apply(tab, previousIdentity.Text.Generation); ActivateDocumentSession(tab, captureCurrent: false, queueRefresh: true); throw; }
     }
 
     private bool NeedsParkedReview(DocumentSession tab, DocumentSessionEditorState state)

@@ -1,17 +1,12 @@
-using Ixberex.Documents;
-using Ixberex.Documents.Pdf;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Search;
 using Markdig;
 using MimeKit;
-using CalleVia.Documents;
 using CalleVia.Editor;
 using CalleVia.Html;
 using CalleVia.Models;
-using CalleVia.PlainText;
 using CalleVia.Pdf;
 using CalleVia.Services;
-using CalleVia.Theme;
 using CalleVia.Views;
 using System.ComponentModel;
 using System.IO;
@@ -26,7 +21,6 @@ using System.Windows.Automation;
 using Microsoft.Win32;
 using CalleVia.Layout;
 using CalleVia.Services;
-using CalleVia.Theme;
 
 namespace CalleVia;
 
@@ -68,11 +62,10 @@ public partial class MainWindow : Window
     internal const double SourceAccessResponsiveMinimumWidth = 900;
     internal const string VisualMarkdownClipboardFormat = "CalleVia.Markdown";
     internal const string VisualRenderedClipboardFormat = "CalleVia.RenderedText";
-    private readonly EmlSaveService _emlSaveService = new();
-    private readonly WordFlowFormattingService _wordFlowFormattingService =
-        new(new DocxFlowFormattingValidationService(), new DocxReadService(new IxberexDocumentGraphService()));
-    private readonly WordDocumentGraphFingerprintService _wordDocumentFingerprintService = new();
-    private readonly DocumentEditorControllerFactory _documentEditorControllerFactory = new();
+    private readonly EmlSaveService _emlSaveService;
+    private readonly WordFlowFormattingService _wordFlowFormattingService;
+    private readonly WordDocumentGraphFingerprintService _wordDocumentFingerprintService;
+    private readonly DocumentEditorControllerFactory _documentEditorControllerFactory;
     private readonly DispatcherTimer _previewTimer;
     private readonly DispatcherTimer _autoSaveTimer;
     private readonly DispatcherTimer _toastTimer;

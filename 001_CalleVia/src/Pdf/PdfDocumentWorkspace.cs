@@ -28,6 +28,16 @@ public sealed class PdfDocumentWorkspace : IPdfEditorWorkspace, IDocumentWorkspa
     public Guid CacheIdentity => WorkspaceId;
     public PdfDocumentOpenResult Document => _document;
     public IReadOnlyList<PdfEditorPageDescriptor> Pages { get; }
+    public PdfDocumentService Service => _service;
+    /// <summary>The user accepted saving this document as a compatible copy; later saves go there
+    /// without asking again.</summary>
+    public bool HasAcceptedCompatibleDestination { get; set; }
+    /// <summary>How the last save was checked; null until the first save.</summary>
+    public PdfSaveFidelityStatus? LastSaveFidelity { get; set; }
+
+    /// <summary>Saves the editor's edits to the path, which the open document then follows.</summary>
+    public Task<PdfDocumentSaveResult> SaveAsync(PdfEditorEditSnapshot snapshot, string destinationPath, CancellationToken cancellationToken) =>
+        _service.SaveAsync(_document, CreateEditGraph(snapshot), destinationPath, cancellationToken);
     public DocumentFormatDefinition Definition => DocumentFormatRegistry.Get(DocumentFormat.Pdf);
     public string? SourcePath => _document.SourcePath;
     public DateTime? LastWriteTimeUtc => _document.LastWriteTimeUtc;
