@@ -27,11 +27,6 @@ public sealed class PdfDocumentWorkspace : IPdfEditorWorkspace, IDocumentWorkspa
     public Guid WorkspaceId { get; } = Guid.NewGuid();
     public Guid CacheIdentity => WorkspaceId;
     public PdfDocumentOpenResult Document => _document;
-    public PdfDocumentService Service => _service;
-    /// <summary>Set once a compatible-copy destination was accepted, so later saves go there without asking.</summary>
-    public bool HasAcceptedCompatibleDestination { get; set; }
-    /// <summary>How the last save was checked; null before the first save.</summary>
-    public PdfSaveFidelityStatus? LastSaveFidelity { get; set; }
     public IReadOnlyList<PdfEditorPageDescriptor> Pages { get; }
     public PdfDocumentService Service => _service;
     /// <summary>The user accepted saving this document as a compatible copy; later saves go there
@@ -198,10 +193,6 @@ public sealed class PdfDocumentWorkspace : IPdfEditorWorkspace, IDocumentWorkspa
     };
 
     private static PdfColor ToColor(uint argb) => new((byte)(argb >> 16), (byte)(argb >> 8), (byte)argb, (byte)(argb >> 24));
-
-    /// <summary>Saves the editor's edits up to the snapshot; the open document moves to the written path.</summary>
-    public Task<PdfDocumentSaveResult> SaveAsync(PdfEditorEditSnapshot snapshot, string destinationPath, CancellationToken cancellationToken = default) =>
-        _service.SaveAsync(_document, CreateEditGraph(snapshot), destinationPath, cancellationToken);
 
     public async ValueTask DisposeAsync()
     {
