@@ -882,8 +882,7 @@ public sealed class EmailComposerController :
             case EmailDraftPersistenceState.Saved:
                 _view.SetStatus("Saved", "Your latest changes are durable.");
                 break;
-            case EmailDraftPersistenceState.RetryScheduled:
-            case EmailDraftPersistenceState.DirtyWhileSaving:
+            case EmailDraftPersistenceState.Modified:
                 _view.SetStatus("Draft changed", "Autosave is waiting quietly.");
                 break;
             case EmailDraftPersistenceState.SaveFailed:

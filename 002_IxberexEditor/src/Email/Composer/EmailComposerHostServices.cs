@@ -47,7 +47,7 @@ public enum EmailDraftSensitivity { Normal, Personal, Private, Confidential }
 /// The field numbers are hashed in the fingerprint, so reordering these members changes existing
 /// fingerprints.
 /// </summary>
-public enum EmailDraftPersistenceState { NeverSaved, Modified, Saving, Saved, SaveFailed, Conflict, RetryScheduled, DirtyWhileSaving }
+public enum EmailDraftPersistenceState { NeverSaved, Modified, Saving, Saved, SaveFailed, Conflict }
 public enum EmailDraftTerminalState { Active, Sending, Sent, Scheduling, Scheduled, Discarding, Discarded }
 public enum EmailComposerOperationCompletion { Completed, Rejected, Conflict, Canceled, Failed }
 public enum EmailComposerActionStatus { Completed, ConfirmationRequired, ValidationFailed, Busy, Unavailable, Canceled, Failed, MovedOut }
