@@ -297,7 +297,7 @@ public sealed record EmailSecurityState
     public EmailEncryptionState OtherEncryption { get; init; }
     public bool HasUnknownCryptographicContent { get; init; }
     /// <summary>
-    /// Any state other than NotPresent counts, so this is true when a signature exists even if it
+    /// Any state other than None counts, so this is true when a signature exists even if it
     /// was never verified.
     /// </summary>
     public bool HasAnySignature => Dkim != EmailSignatureState.None

@@ -437,7 +437,7 @@ namespace Ixberex.Editor.Email.Composer
                     _acknowledgedFingerprint = request.Snapshot.Fingerprint;
                     // The acknowledged baseline is the snapshot that was sent to the host, not the
                     // current state. Edits made while the save was in flight therefore leave the
-                    // draft Unsaved instead of being marked saved.
+                    // draft Modified instead of being marked saved.
                     _persistenceState = string.Equals(_state.Fingerprint, _acknowledgedFingerprint, StringComparison.Ordinal)
                         ? EmailDraftPersistenceState.Saved
                         : EmailDraftPersistenceState.Modified;
