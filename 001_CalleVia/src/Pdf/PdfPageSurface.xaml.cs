@@ -1600,7 +1600,7 @@ public partial class PdfPageSurface
     private void InlineEditor_Pasting(object sender, DataObjectPastingEventArgs e)
     {
         // An empty or unreadable clipboard cancels the paste.
-        string? text = VisualClipboardText.Read(e.SourceDataObject, preferRendered: true);
+        string? text = VisualClipboardText.Read(e.SourceDataObject, trimTrailingBreak: true);
         if (text is not { Length: > 0 })
         {
             e.CancelCommand();

@@ -315,7 +315,7 @@ internal static partial class VisualClipboardText
         return styled ? Convert.ToBase64String(Encoding.UTF8.GetBytes(markdown)) : null;
     }
 
-    internal static string? Read(IDataObject data, bool preferRendered)
+    internal static string? Read(IDataObject data, bool preferRendered = false, bool trimTrailingBreak = false)
     {
         // Untyped data objects are not read at all.
         if (data is not ITypedDataObject typed) return null;
@@ -323,7 +323,9 @@ internal static partial class VisualClipboardText
         {
             return rendered;
         }
-        return typed.TryGetData(DataFormats.UnicodeText, true, out string? plain) ? plain : null;
+        if (!typed.TryGetData(DataFormats.UnicodeText, true, out string? plain)) return null;
+        // A single-line target drops the one line break a copied line usually ends with.
+        return trimTrailingBreak && plain.EndsWith('\n') ? plain[..^(plain.EndsWith("\r\n", StringComparison.Ordinal) ? 2 : 1)] : plain;
     }
 
     internal static bool TryReadSystem(bool preferRendered, out string text) =>
