@@ -56,9 +56,17 @@ public partial class MainWindow
         var bom = session.HasByteOrderMark;
         if (markdown is not null)
         {
+            // The rich origin decides whether the writer gets the canonical-Markdown argument. It
+            // reads the current editor's parked text only when retained Markdown supplied the
+            // content.
+            var richOrigin = retainedMarkdown is null
+                ? markdownView?.Identity.Text ?? plainView?.Editor.TextView?.Parked
+                : editorState.TextView?.Parked;
             snapshot.AddNative(
                 DocumentFormat.Markdown,
-                path => SaveTextWithEncodingAsync(path, markdown, codePage, bom));
+                path => SaveTextWithEncodingAsync(path, markdown, codePage, bom,
+                    DocumentSaveCharacterSafety.PreserveLossless, false,
+                    richOrigin?.CheckedCanonicalMarkdown is not null ? markdown : null));
         }
 
         // Plain text prefers the real plain-text content. Only when that is missing is it derived
@@ -143,13 +151,28 @@ public partial class MainWindow
             }
         }
         // A conversion source already held in format memory is reused. Otherwise it is parsed from
-        // the Markdown off the UI thread, or captured from the tab as a conversion would capture it.
+        // Markdown off the UI thread, taken from generated PDF content only while the PDF is
+        // unchanged, or captured from the controller.
         try
         {
-            var portable = memory?.Portable
-                ?? (markdown is not null
-                    ? await Task.Run(() => DocumentConversionSource.FromMarkdown(markdown))
-                    : await CapturePortableFormatAsync(session, editorState));
+            var portable = memory?.Portable;
+            if (portable is null)
+            {
+                if (markdown is not null)
+                {
+                    portable = await Task.Run(() => DocumentConversionSource.FromMarkdown(markdown));
+                }
+                else if (editorState.Controller is PdfDocumentEditorController { IsDirty: false } &&
+                         editorState.GeneratedPdfContent is { } generated)
+                {
+                    portable = new DocumentConversionSource(generated, null);
+                }
+                else
+                {
+                    portable = await DocumentConversionSource.CaptureAsync(
+                        editorState.Controller, session.Markdown, CancellationToken.None);
+                }
+            }
             snapshot.UsePortableSource(portable);
         }
         catch (Exception exception) when (exception is NotSupportedException or InvalidDataException or ArgumentException)

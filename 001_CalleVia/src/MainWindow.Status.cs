@@ -344,9 +344,17 @@ public partial class MainWindow
         string.IsNullOrWhiteSpace(new TextRange(document.ContentStart, document.ContentEnd).Text);
 
     /// <summary>Writes a text copy through the file service, whose Unicode encoders refuse rather
-    /// than replace characters, so the copy holds the text exactly.</summary>
-    private Task SaveTextWithEncodingAsync(string path, string text, int codePage, bool bom) =>
-        _fileService.WriteAsync(path, text, codePage, bom);
+    /// than replace characters. With PreserveLossless, or with the canonical Markdown the copy
+    /// stands for, the written file is read back and must hold exactly that text.</summary>
+    private async Task SaveTextWithEncodingAsync(string path, string text, int codePage, bool bom,
+        DocumentSaveCharacterSafety? safety = null, bool normalizeLineEndings = false, string? canonicalMarkdown = null)
+    {
+        if (normalizeLineEndings) text = text.ReplaceLineEndings();
+        await _fileService.WriteAsync(path, text, codePage, bom);
+        if (safety != DocumentSaveCharacterSafety.PreserveLossless && canonicalMarkdown is null) return;
+        if (!string.Equals((await _fileService.ReadAsync(path)).Text, canonicalMarkdown ?? text, StringComparison.Ordinal))
+            throw new InvalidDataException("The saved copy of " + System.IO.Path.GetFileName(path) + " does not read back as the document's text.");
+    }
 
     private static string GetMarkdownPlainText(string markdown) => Markdig.Markdown.ToPlainText(markdown);
 }
