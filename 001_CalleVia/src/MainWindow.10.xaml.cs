@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Ixberex.Documents;
 using CalleVia.Editor;
 using CalleVia.Models;
 using CalleVia.Services;

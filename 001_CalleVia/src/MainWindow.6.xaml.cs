@@ -1,6 +1,7 @@
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
 using MimeKit;
+using Ixberex.Documents;
 using CalleVia.Editor;
 using CalleVia.Layout;
 using CalleVia.Models;

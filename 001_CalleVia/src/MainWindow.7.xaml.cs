@@ -1,5 +1,6 @@
 using Markdig;
 using Microsoft.Win32;
+using Ixberex.Documents;
 using Ixberex.Editor;
 using System.ComponentModel;
 using System.IO;

@@ -24,6 +24,7 @@ using CalleVia.Editor;
 using CalleVia.Models;
 using CalleVia.Pdf;
 using CalleVia.Services;
+using Ixberex.Documents;
 using Ixberex.Editor;
 
 namespace CalleVia;

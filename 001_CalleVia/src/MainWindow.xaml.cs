@@ -1,3 +1,4 @@
+using Ixberex.Documents;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Search;
 using Markdig;
