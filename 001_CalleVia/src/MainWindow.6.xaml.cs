@@ -88,13 +88,14 @@ public partial class MainWindow : Window
       _emlSaveService = new EmlSaveService(_emlDocumentService);
       _wordFlowFormattingService = new WordFlowFormattingService(_wordDocumentService);
       _wordDocumentFingerprintService = new WordDocumentGraphFingerprintService(_wordDocumentService);
-      // The PDF service goes in as a factory delegate, so the Lazy only builds it when a PDF is
-      // actually opened. The Closed handler checks IsValueCreated so it never forces it into
+      // The PDF service goes in as a factory delegate, so PDFium is only touched when a PDF is
+      // actually opened; each open gets its own service, which its workspace owns and disposes.
+      // The Closed handler checks IsValueCreated so it never forces the window's own service into
       // existence just to dispose it.
       _documentFormatAdapters = DocumentFormatAdapterRegistry.CreateCurrent(
          _fileService,
          _wordDocumentService,
-         () => _pdfDocumentServiceFactory.Value,
+         () => new PdfDocumentService(),
          _htmlDocumentService,
          _emlDocumentService);
       _documentEditorControllerFactory = DocumentEditorControllerFactory.CreateCurrent(

@@ -2,6 +2,7 @@ using System.Text;
 using CalleVia.Models;
 using CalleVia.Pdf;
 using PdfAddTextOperation = CalleVia.Models.PdfAddTextOperation;
+using PdfDeleteTextOperation = CalleVia.Models.PdfDeleteTextOperation;
 using PdfReplaceTextOperation = CalleVia.Models.PdfReplaceTextOperation;
 using PdfRotatePageOperation = CalleVia.Models.PdfRotatePageOperation;
 using CalleVia.Services;
@@ -21,7 +22,7 @@ public sealed class PdfTests : IDisposable
 
     private string WritePdf(string name, params string[] pageTexts) => WritePdfFile(Path.Combine(_folder, name), pageTexts);
 
-    /// <summary>Writes a small PDF with one Helvetica line per page.</summary>
+    /// <summary>Writes a small PDF with one Helvetica text object per page and line ("\n").</summary>
     internal static string WritePdfFile(string path, params string[] pageTexts)
     {
         var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", "" };
@@ -30,7 +31,7 @@ public sealed class PdfTests : IDisposable
         {
             int page = objects.Count + 1;
             kids.Add($"{page} 0 R");
-            string content = $"BT /F1 12 Tf 72 700 Td ({text}) Tj ET";
+            string content = string.Join(' ', text.Split('\n').Select((line, i) => $"BT /F1 12 Tf 72 {700 - 20 * i} Td ({line}) Tj ET"));
             objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> /Contents {page + 1} 0 R >>");
             objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
         }
@@ -102,6 +103,31 @@ public sealed class PdfTests : IDisposable
         var texts = (await _service.GetTextObjectsAsync(saved, 0)).Select(item => item.Text).ToArray();
         Assert.Contains("Added line", texts);
         Assert.Contains("Hello", texts);
+    }
+
+    [Fact]
+    public async Task DeletedTextBeforeAnotherObjectIsSaved()
+    {
+        await using var document = await _service.OpenAsync(WritePdf("delete.pdf", "First line\nSecond line"));
+        var first = (await _service.GetTextObjectsAsync(document, 0)).Single(item => item.Text == "First line");
+
+        await using var saved = await SaveAndReopenAsync(document, "deleted.pdf",
+            new PdfDeleteTextOperation(Guid.NewGuid(), document.Pages[0].Id, first.SourceObjectIndex, first.Fingerprint));
+
+        Assert.Equal(["Second line"], await ReadTextsAsync(saved));
+    }
+
+    [Fact]
+    public async Task EachOpenThroughTheAdapterHasItsOwnService()
+    {
+        var adapter = new PdfDocumentFormatAdapter(() => new PdfDocumentService());
+        var first = await adapter.OpenAsync(WritePdf("first.pdf", "First"));
+        await using var second = (PdfDocumentWorkspace)await adapter.OpenAsync(WritePdf("second.pdf", "Second"));
+        await first.DisposeAsync();
+        await using var third = (PdfDocumentWorkspace)await adapter.OpenAsync(WritePdf("third.pdf", "Third"));
+
+        Assert.Equal("Second", Assert.Single(await second.GetTextObjectsAsync(0)).Text);
+        Assert.Equal("Third", Assert.Single(await third.GetTextObjectsAsync(0)).Text);
     }
 
     [Fact]

@@ -94,19 +94,34 @@ public sealed class WordConversionTests : IDisposable
         Assert.Equal("Quarterly notes\nSales rose in spring\n- north\n  1. south", text);
 
         var pdf = await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.Pdf, "Notes");
-        Assert.Equal(words.Replace("north", "\u2022 north").Replace("south", "1. south"), Words(await PdfiumDispatcher.Shared.InvokeAsync(_ =>
-        {
-            var pinned = GCHandle.Alloc(pdf, GCHandleType.Pinned);
-            var document = fpdfview.FPDF_LoadMemDocument64(pinned.AddrOfPinnedObject(), (ulong)pdf.Length, null)!;
-            var page = fpdf_text.FPDFTextLoadPage(fpdfview.FPDF_LoadPage(document, 0)!)!;
-            var read = string.Concat(Enumerable.Range(0, fpdf_text.FPDFTextCountChars(page)).Select(i => (char)fpdf_text.FPDFTextGetUnicode(page, i)));
-            fpdfview.FPDF_CloseDocument(document);
-            pinned.Free();
-            return read;
-        })));
+        Assert.Equal(words.Replace("north", "\u2022 north").Replace("south", "1. south"), Words(await PdfText(pdf)));
 
         var markdown = Encoding.UTF8.GetString(await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.Markdown, "Notes"));
         Assert.Equal(source, markdown);
+    }
+
+    private static Task<string> PdfText(byte[] pdf) => PdfiumDispatcher.Shared.InvokeAsync(_ =>
+    {
+        var pinned = GCHandle.Alloc(pdf, GCHandleType.Pinned);
+        var document = fpdfview.FPDF_LoadMemDocument64(pinned.AddrOfPinnedObject(), (ulong)pdf.Length, null)!;
+        var page = fpdf_text.FPDFTextLoadPage(fpdfview.FPDF_LoadPage(document, 0)!)!;
+        var read = string.Concat(Enumerable.Range(0, fpdf_text.FPDFTextCountChars(page)).Select(i => (char)fpdf_text.FPDFTextGetUnicode(page, i)));
+        fpdfview.FPDF_CloseDocument(document);
+        pinned.Free();
+        return read;
+    });
+
+    [Fact]
+    public async Task ConvertedPdfKeepsPunctuationAndUnicodeText()
+    {
+        const string font = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
+        Assert.True(File.Exists(font), "fonts-dejavu-core is needed: .ci/run installs it.");
+        IxberexPdfWriter.UnicodeFontPathResolver = _ => font;
+        var (graph, _) = DocumentConversionSource.FromMarkdown("**Bold words**, *italic words*, a [project link](https://example.com). Ω → Привет");
+
+        var pdf = await DocumentConversionOutput.RenderAsync(graph, DocumentFormat.Pdf, "Notes");
+
+        Assert.Equal("Bold words, italic words, a project link. Ω → Привет", await PdfText(pdf));
     }
 
     [Fact]

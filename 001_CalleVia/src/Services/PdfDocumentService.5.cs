@@ -105,10 +105,12 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
 					// baseline, so a stale index fails here rather than matching the wrong object.
 					PdfTextObjectDescriptor original = baselineObjects.Single(item => item.SourceObjectIndex == targetGroup.Key);
 					// A delete overrides any replace or move aimed at the same object, and only
-					// its absence in the saved page is checked.
+					// its absence in the saved page is checked: the original object itself, by its
+					// text, transform, font and bounds, since later objects and added text move
+					// into its index once it is gone.
 					if (targetGroup.Any(operation => operation is PdfDeleteTextOperation))
 					{
-						if (savedObjects.Any(item => item.SourceObjectIndex == targetGroup.Key))
+						if (savedObjects.Count(item => TextDescriptorsExactlyMatch(original, item)) >= baselineObjects.Count(item => TextDescriptorsExactlyMatch(original, item)))
 						{
 							throw new InvalidDataException("A deleted PDF text object survived serialization.");
 						}

@@ -36,7 +36,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
         "Times-Roman",
     };
 
-    private static readonly IReadOnlyDictionary<string, string> UnicodeFontFiles =
+    internal static readonly IReadOnlyDictionary<string, string> UnicodeFontFiles =
         new Dictionary<string, string>(StringComparer.Ordinal)
         {
             ["Courier"] = "cour.ttf",
