@@ -581,9 +581,12 @@ public partial class MainWindow
             return;
         }
 
+        // A link gets the same placeholder address as Insert Link in the Markdown editors; the
+        // user edits it in source.
         if (Enum.TryParse<HtmlVisualFormattingCommand>(tag, out var command))
         {
-            GetActiveEditorState().RequireHtml().ExecuteVisualFormatting(command);
+            GetActiveEditorState().RequireHtml().ExecuteVisualFormatting(
+                command, command == HtmlVisualFormattingCommand.Link ? "https://example.com" : null);
         }
     }
 

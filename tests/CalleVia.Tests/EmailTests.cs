@@ -86,6 +86,24 @@ public sealed class EmailTests : IDisposable
     }
 
     [Fact]
+    public async Task EditedAsciiBodiesOfASevenBitMultipartSaveAndReopen()
+    {
+        var email = await OpenAsync("ascii.eml", Multipart);
+        email.SetBody(EmailBodyKind.PlainText, "See you on Tuesday.");
+        email.SetBody(EmailBodyKind.Html, "<html><body><p>See you on <b>Tuesday</b>.</p></body></html>");
+
+        Assert.True((await new EmlSaveService(_documents).SaveAsync(email, email.SourcePath!)).Published);
+
+        var reopened = await _documents.OpenAsync(email.SourcePath!);
+        Assert.Equal("See you on Tuesday.", reopened.Graph.PlainTextBody!.Text);
+        Assert.Equal("<html><body><p>See you on <b>Tuesday</b>.</p></body></html>", reopened.Graph.HtmlBody!.Text);
+        string saved = await File.ReadAllTextAsync(email.SourcePath!);
+        Assert.Contains("\r\n\r\nSee you on Tuesday.\r\n--YY\r\n", saved);
+        Assert.Contains(Attachment, saved);
+        Assert.StartsWith(Multipart[..Multipart.IndexOf("--YY", StringComparison.Ordinal)], saved);
+    }
+
+    [Fact]
     public async Task EditOfATransportSignedMessageNeedsConsentAndDropsTheStaleSignature()
     {
         string original = "DKIM-Signature: v=1; a=rsa-sha256; d=example.com; b=abc\r\n" + Multipart;

@@ -106,11 +106,9 @@ public sealed class EmlDocumentService
                 throw new EmlDocumentLimitException("MaxPartCount", "The email message has more MIME parts than the safety limit allows.");
             if (depth > limits.MaxMimeDepth)
                 throw new EmlDocumentLimitException("MaxMimeDepth", "The email message nests MIME parts deeper than the safety limit allows.");
+            // A part ends where MimeKit ends it: the newline before a multipart boundary belongs to
+            // the boundary, and an edited body is written to end at the same place.
             var (begin, headersEnd, end) = _spans[entity];
-            // The newline before a multipart boundary is kept with the part, so an edited body that
-            // ends in a newline replaces it instead of adding a blank line.
-            if (end < bytes.Length && bytes[end] == (byte)'\n') end++;
-            else if (end + 1 < bytes.Length && bytes[end] == (byte)'\r' && bytes[end + 1] == (byte)'\n') end += 2;
             var headers = ReadHeaders(entity.Headers, begin, headersEnd);
             var children = entity is Multipart multipart
                 ? multipart.Select((child, index) => ReadPart(child, partId + "." + (index + 1), partId, depth + 1)).ToArray()
