@@ -131,7 +131,9 @@ public partial class MainWindow
             session.Analysis = analysis;
             ApplyDocumentAnalysis(analysis);
             if (_editorMode is EditorMode.Split or EditorMode.Read)
-                PreviewViewer.Document = _renderer.Render(markdown, GetDocumentBaseDirectory());
+                PreviewViewer.Document = session.Format == DocumentFormat.PlainText
+                    ? PlainTextVisualDocument.Create(markdown, TextZoom.ToScale(_textZoomPercent))
+                    : _renderer.Render(markdown, GetDocumentBaseDirectory());
         }
         catch (OperationCanceledException)
         {
@@ -356,5 +358,6 @@ public partial class MainWindow
             throw new InvalidDataException("The saved copy of " + System.IO.Path.GetFileName(path) + " does not read back as the document's text.");
     }
 
-    private static string GetMarkdownPlainText(string markdown) => Markdig.Markdown.ToPlainText(markdown);
+    /// <summary>The text a Markdown tab shows in Text view, so the .txt copy and the Text conversion agree.</summary>
+    private static string GetMarkdownPlainText(string markdown) => ReversibleMarkdownText.Create(markdown).Text;
 }

@@ -231,7 +231,7 @@ internal partial class MultiFormatSaveDialog : Window {
 			SaveButton.IsDefault = false;
 			SaveButton.IsEnabled = true;
 		} catch (Exception exception)
-		when (exception is IOException or UnauthorizedAccessException) {
+		when (exception is IOException or UnauthorizedAccessException or ArgumentException) {
 			// A failure caused by closing the window is dropped silently.
 			if (inspection.IsCancellationRequested) return;
 			_inspecting = false;

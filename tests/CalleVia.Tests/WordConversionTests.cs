@@ -70,6 +70,15 @@ public sealed class WordConversionTests : IDisposable
         Assert.Equal(markdown.Replace("two", "three"), text.ToMarkdown());
     }
 
+    // Save in Multiple Formats writes a Markdown tab's .txt copy as the tab's Text-view text.
+    [Fact]
+    public void MarkdownTextCopyKeepsListMarkersAndTableCells()
+    {
+        var text = ReversibleMarkdownText.Create("- one\n- two\n\n| A | B |\n|---|---|\n| 1 | 2 |\n").Text;
+
+        Assert.Equal("- one\n- two\n\nA B 1 2 \n", text);
+    }
+
     [Fact]
     public async Task MarkdownIsWrittenInEveryFormatWithTheSameWords()
     {

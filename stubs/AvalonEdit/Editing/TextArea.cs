@@ -32,6 +32,8 @@ public class TextArea : Control
         Box.SetBinding(TextBox.ForegroundProperty, new Binding(nameof(Foreground)) { Source = this });
         Box.SetBinding(TextBox.SelectionBrushProperty, new Binding(nameof(SelectionBrush)) { Source = this, TargetNullValue = SystemColors.HighlightBrush });
         Box.SetBinding(TextBox.SelectionTextBrushProperty, new Binding(nameof(SelectionForeground)) { Source = this, TargetNullValue = SystemColors.HighlightTextBrush });
+        // The inner TextBox shows the menu the program sets on the TextArea, not its own default one.
+        Box.SetBinding(ContextMenuProperty, new Binding(nameof(ContextMenu)) { Source = this });
         Box.TextChanged += OnBoxTextChanged;
         Box.SelectionChanged += (_, _) => Caret.OnPositionChanged();
         _root.Children.Add(TextView);
