@@ -103,6 +103,7 @@ internal static class IxberexPdfWriter
     /// <summary>Loads a face's Unicode font once per document; null where the font file isn't there.</summary>
     private static unsafe FpdfFontT? UnicodeFont(FpdfDocumentT document, Dictionary<string, FpdfFontT?> fonts, string face)
     {
+        const int trueTypeFontType = 2;
         if (fonts.TryGetValue(face, out var loaded)) return loaded;
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Fonts", PdfDocumentService.UnicodeFontFiles[face]);
         path = UnicodeFontPathResolver?.Invoke(path) ?? path;
@@ -111,7 +112,7 @@ internal static class IxberexPdfWriter
         {
             var data = File.ReadAllBytes(path);
             fixed (byte* bytes = data)
-                font = fpdf_edit.FPDFTextLoadFont(document, bytes, checked((uint)data.Length), 2, 1);
+                font = fpdf_edit.FPDFTextLoadFont(document, bytes, checked((uint)data.Length), trueTypeFontType, 1);
         }
         return fonts[face] = font;
     }
