@@ -1672,7 +1672,7 @@ internal sealed class EmailDocumentEditorController :
                 text.Append(", ");
             }
             var formatted = FormatAddress(address, depth);
-            var remaining = charLimit - text.Length;
+            var remaining = Math.Max(0, charLimit - text.Length);
             text.Append(formatted.AsSpan(0, Math.Min(formatted.Length, remaining)));
         }
         return text.ToString();
