@@ -130,6 +130,13 @@ internal sealed class HtmlEditorResourceCatalog : IDisposable
             return true;
         }
 
+        // The same local src always maps to the same URI and is charged once.
+        if (_bySource.TryGetValue(trimmedSource, out var existingLease))
+        {
+            rewrittenSource = existingLease.Resource!.Uri.AbsoluteUri;
+            return true;
+        }
+
         // A lease retained from the reusable catalog is counted against this catalog too, and the
         // retain is undone if recording it fails.
         if (TryReuse(trimmedSource, out var reusedLease, out rewrittenSource))
@@ -166,13 +173,6 @@ internal sealed class HtmlEditorResourceCatalog : IDisposable
             }
 
             rewrittenSource = trimmedSource;
-            return true;
-        }
-
-        // The same local src always maps to the same URI and is charged once.
-        if (_bySource.TryGetValue(trimmedSource, out var existingLease))
-        {
-            rewrittenSource = existingLease.Resource!.Uri.AbsoluteUri;
             return true;
         }
 
