@@ -680,8 +680,9 @@ internal sealed class HtmlEditorSanitizer
         var candidate = value.Trim();
         sanitized = candidate;
         // This is a blacklist substring check. An empty style or any listed token, including
-        // user-modify, drops the whole attribute rather than only the declaration.
-        if (candidate.Length == 0 || DangerousCssTokens.Any(token => candidate.Contains(token, StringComparison.OrdinalIgnoreCase)) || candidate.Contains("user-modify", StringComparison.OrdinalIgnoreCase))
+        // user-modify and tokens spelled with CSS escapes, drops the whole attribute rather than
+        // only the declaration.
+        if (candidate.Length == 0 || DangerousCssTokens.Any(token => candidate.Contains(token, StringComparison.OrdinalIgnoreCase)) || candidate.Contains("user-modify", StringComparison.OrdinalIgnoreCase) || HasEscapedDangerousCss(candidate))
         {
             sanitized = string.Empty;
             return false;
@@ -697,12 +698,59 @@ internal sealed class HtmlEditorSanitizer
         if (string.IsNullOrWhiteSpace(value) || value.Length > MaxStyleSheetCharacters ||
             value.Count(character => character == '{') > MaxStyleRuleCount ||
             DangerousCssTokens.Any(token => value.Contains(token, StringComparison.OrdinalIgnoreCase)) ||
-            value.Contains("user-modify", StringComparison.OrdinalIgnoreCase))
+            value.Contains("user-modify", StringComparison.OrdinalIgnoreCase) ||
+            HasEscapedDangerousCss(value))
         {
             sanitized = string.Empty;
             return false;
         }
         return true;
+    }
+
+    /// <summary>
+    /// Resolves CSS escape sequences and checks the result against the same blocked tokens.
+    /// </summary>
+    private static bool HasEscapedDangerousCss(string value)
+    {
+        if (!value.Contains('\\'))
+        {
+            return false;
+        }
+        var decoded = DecodeCssEscapes(value);
+        return DangerousCssTokens.Any(token => decoded.Contains(token, StringComparison.OrdinalIgnoreCase)) ||
+            decoded.Contains("user-modify", StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static string DecodeCssEscapes(string value)
+    {
+        var builder = new System.Text.StringBuilder(value.Length);
+        for (var index = 0; index < value.Length; index++)
+        {
+            var character = value[index];
+            if (character != '\\' || index + 1 >= value.Length)
+            {
+                builder.Append(character);
+                continue;
+            }
+            var start = index + 1;
+            var end = start;
+            while (end < value.Length && end - start < 6 && char.IsAsciiHexDigit(value[end])) end++;
+            if (end == start)
+            {
+                builder.Append(value[start]);
+                index = start;
+                continue;
+            }
+            var codePoint = Convert.ToInt32(value.Substring(start, end - start), 16);
+            builder.Append(codePoint is > 0 and <= 0x10FFFF and not (>= 0xD800 and <= 0xDFFF)
+                ? char.ConvertFromUtf32(codePoint)
+                : "\uFFFD");
+            // One whitespace character after a hex escape belongs to the escape.
+            if (end < value.Length && value[end] == '\r' && end + 1 < value.Length && value[end + 1] == '\n') end += 2;
+            else if (end < value.Length && char.IsWhiteSpace(value[end])) end++;
+            index = end - 1;
+        }
+        return builder.ToString();
     }
 
     private static IReadOnlyDictionary<string, string> GetProjectedRootAttributes(IElement? element) =>
