@@ -455,7 +455,7 @@ internal static class HtmlTrustedEditorShell
         {
             "default-src 'none'" + Semicolon,
             "script-src 'nonce-" + nonce + "'" + Semicolon,
-            "style-src 'nonce-" + nonce + "' 'unsafe-inline'" + Semicolon,
+            "style-src 'unsafe-inline'" + Semicolon,
             allowDataImages ? "img-src 'self' data:" + Semicolon : "img-src 'self'" + Semicolon,
             "font-src 'none'; media-src 'none'; connect-src 'none'" + Semicolon,
             "object-src 'none'; frame-src 'none'; child-src 'none'; worker-src 'none'" + Semicolon,
