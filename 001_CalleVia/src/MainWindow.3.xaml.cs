@@ -569,6 +569,11 @@ public partial class MainWindow : Window
         // first so different spellings of the same path match.
         if (existingSession is not null)
         {
+            if (!await PrepareActiveEditorForTransitionAsync("opening another document"))
+            {
+                return;
+            }
+
             ActivateDocumentSession(existingSession, captureCurrent: false, queueRefresh: true);
             SetMode(EditorMode.Visual, persist: false);
             FocusActiveSurface();

@@ -742,6 +742,11 @@ public partial class MainWindow
         var existing = _documentSessionManager.FindByPath(fullPath);
         if (existing is not null)
         {
+            if (!await PrepareActiveEditorForTransitionAsync("opening another document"))
+            {
+                return;
+            }
+
             ActivateDocumentSession(existing, captureCurrent: false, queueRefresh: true);
             SetMode(EditorMode.Visual, persist: false);
             FocusActiveSurface();
