@@ -245,14 +245,15 @@ public partial class MainWindow
     private bool HasTextViewToProtect(DocumentSession tab) =>
         tab.Format == DocumentFormat.PlainText && _documentEditorStates.TryGetValue(tab.Id, out var state) && state.TextView is not null;
 
-    // Before the retained Markdown is discarded, offer to keep it explicitly.
+    // Before the retained Markdown is discarded, offer to keep it explicitly. Esc or the close
+    // box answers -1, which neither saves nor deletes.
     private async Task<bool> ConfirmRetainedMarkdownAsync(DocumentSession tab)
     {
         var choice = DocumentPrompts.Ask(this, new DocumentPromptDescription(
             "Markdown formatting is retained for this tab.",
             "Save before deleting the retained Markdown view?",
             new[] { "Save — keep it in the document file","Export as Markdown…","Delete retained view" },
-            0, 2, (DocumentPromptButtonRole.Suggested, DocumentPromptButtonRole.Default, DocumentPromptButtonRole.Cancel)));
+            0, -1, (DocumentPromptButtonRole.Suggested, DocumentPromptButtonRole.Default, DocumentPromptButtonRole.Default)));
         if (choice == 0) return await SaveDocumentAsync(requestedSession: tab);
         // Exporting opens its own flow and returns false, so the retained view is not deleted yet.
         if (choice == 1) { MarkdownFileActionsAsync(); return false; }
