@@ -26,6 +26,7 @@ public sealed class PdfEditorPageViewModel : ObservableObject
     private int _additionalQuarterTurns;
     private int _version;
     private int _lastRenderWidth;
+    private int _imageWidth;
     private int _renderGeneration;
     private string? _textLayerError;
 
@@ -252,14 +253,14 @@ public sealed class PdfEditorPageViewModel : ObservableObject
         // Fast path outside the lock: an image already rendered at this exact width needs no new
         // job. The check is repeated under the lock because another caller may have started a
         // render in between.
-        if (Image is not null && pixelWidth == _lastRenderWidth)
+        if (Image is not null && pixelWidth == _imageWidth)
             return Task.CompletedTask;
 
         Task renderTask;
         CancellationTokenSource? canceledRenderCancellation = null;
         lock (_renderGate)
         {
-            if (Image is not null && pixelWidth == _lastRenderWidth)
+            if (Image is not null && pixelWidth == _imageWidth)
                 return Task.CompletedTask;
 
             // A running job is shared only when it targets the same pixel width. A finished job,
@@ -363,6 +364,7 @@ public sealed class PdfEditorPageViewModel : ObservableObject
             // thread.
             if (rendered.CanFreeze && !rendered.IsFrozen)
                 rendered.Freeze();
+            _imageWidth = pixelWidth;
             Image = rendered;
         }
         catch (OperationCanceledException) when (renderCancellationToken.IsCancellationRequested)
