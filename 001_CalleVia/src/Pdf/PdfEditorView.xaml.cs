@@ -578,6 +578,11 @@ public partial class PdfEditorView : UserControl, IAsyncDisposable
         }
         finally
         {
+            if (requestGeneration == Volatile.Read(ref _ocrRequestGeneration))
+            {
+                _activeOcrPageId = null;
+            }
+
             SynchronizeUi();
         }
     }
