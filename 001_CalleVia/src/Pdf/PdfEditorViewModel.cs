@@ -406,9 +406,10 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
         }
         var normalizedStyle = style ?? PdfEditorTextStyle.Default;
         // The width is a rough estimate at 0.58 em per character, clamped between one em and 360
-        // points. For example, 10 characters at 12 pt give 69.6 points, and the box height is 1.3
-        // em starting a quarter em below the baseline.
-        var estimatedWidth = Math.Clamp(text.Length * normalizedStyle.FontSizePoints * 0.58, normalizedStyle.FontSizePoints, 360);
+        // points, or exactly one em when one em exceeds 360 points. For example, 10 characters at
+        // 12 pt give 69.6 points, and the box height is 1.3 em starting a quarter em below the
+        // baseline.
+        var estimatedWidth = Math.Clamp(text.Length * normalizedStyle.FontSizePoints * 0.58, normalizedStyle.FontSizePoints, Math.Max(normalizedStyle.FontSizePoints, 360));
         var bounds = new PdfEditorRect(origin.X, origin.Y - normalizedStyle.FontSizePoints * 0.25, estimatedWidth, normalizedStyle.FontSizePoints * 1.3);
         if (!IsWithinPage(FindOriginalPage(pageIndex)!.EffectiveDescriptor, bounds))
         {
