@@ -1206,7 +1206,7 @@ public partial class PdfPageSurface
 
     private void ShowLegacyInlineEditor(string text, Rect bounds)
     {
-        CancelInlineEdit();
+        DetachInlineEditorPreservingPending();
         _inlineEditor = new TextBox
         {
             Text = text,
