@@ -137,7 +137,15 @@ internal static class PdfSharedRenderCache
         // Cancelling signals in-flight renders for this workspace; the token source is disposed
         // only when no render still holds a linked token on it, otherwise the last
         // CompleteInflight call disposes it.
-        lifetime?.Cancellation.Cancel();
+        try
+        {
+            lifetime?.Cancellation.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The last in-flight render already completed and disposed the source; nothing remains to cancel.
+        }
+
         Cache.RemoveWhere(key => key.WorkspaceId == workspaceId);
         if (disposeNow)
         {
