@@ -283,7 +283,7 @@ internal static class HtmlSourceAnalyzer
             // empty-name case below.
             bool endTag = index + 1 < source.Length && source[index + 1] == '/';
             int nameStart = index + (endTag ? 2 : 1);
-            while (nameStart < source.Length && char.IsWhiteSpace(source[nameStart]))
+            while (endTag && nameStart < source.Length && char.IsWhiteSpace(source[nameStart]))
             {
                 nameStart++;
             }
