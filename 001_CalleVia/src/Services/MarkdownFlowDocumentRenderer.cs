@@ -679,6 +679,11 @@ public sealed class MarkdownFlowDocumentRenderer
             // text.
             if (Path.IsPathFullyQualified(candidate))
             {
+                if (IsNetworkPath(candidate))
+                {
+                    return null;
+                }
+
                 var fullPath = Path.GetFullPath(candidate);
                 return File.Exists(fullPath) ? new Uri(fullPath, UriKind.Absolute) : null;
             }
@@ -687,7 +692,7 @@ public sealed class MarkdownFlowDocumentRenderer
             {
                 // Absolute URIs are used only when they point at an existing local file. http and
                 // other remote images are never fetched.
-                return absoluteUri.IsFile && File.Exists(absoluteUri.LocalPath) ? absoluteUri : null;
+                return absoluteUri.IsFile && !IsNetworkPath(absoluteUri.LocalPath) && File.Exists(absoluteUri.LocalPath) ? absoluteUri : null;
             }
 
             var relativePath = candidate;
@@ -702,6 +707,10 @@ public sealed class MarkdownFlowDocumentRenderer
 
             relativePath = Uri.UnescapeDataString(relativePath)
                 .Replace('/', Path.DirectorySeparatorChar);
+            if (IsNetworkPath(relativePath))
+            {
+                return null;
+            }
             // Without a base directory, relative images resolve against the process's current
             // directory.
             var resolvedPath = Path.GetFullPath(Path.Combine(baseDirectory ?? Environment.CurrentDirectory, relativePath));
@@ -712,6 +721,11 @@ public sealed class MarkdownFlowDocumentRenderer
         {
             return null;
         }
+    }
+
+    private static bool IsNetworkPath(string path)
+    {
+        return Path.IsPathFullyQualified(path) && new Uri(Path.GetFullPath(path), UriKind.Absolute).IsUnc;
     }
 
     private static string? NormalizeBaseDirectory(string? baseDirectory)
