@@ -113,6 +113,7 @@ internal static class MarkdownSourceSelectionStyle
             copied = block.Span.End + 1;
         }
 
+        if (changeStart is null) return false;
         var replacement2 = text.ToString();
         // The document is left untouched when nothing changed, which keeps the undo history clean.
         if (!source.AsSpan(replaceStart, copied - replaceStart).SequenceEqual(replacement2.AsSpan())) editor.Document.Replace(replaceStart, copied - replaceStart, replacement2);
