@@ -1257,9 +1257,12 @@ public sealed class MarkdownVisualDocumentService
         List list,
         MarkdownVisualElementMetadata? metadata)
     {
-        var ordered = metadata?.Kind is MarkdownVisualElementKind.NumberedList;
-        // A list is ordered if its metadata says so or its marker style is any numbered or
-        // lettered style; letters and roman numerals are written as decimal numbers.
+        var ordered = metadata?.Kind is MarkdownVisualElementKind.NumberedList &&
+                      list.MarkerStyle is not (TextMarkerStyle.Disc or TextMarkerStyle.Circle or
+                          TextMarkerStyle.Square or TextMarkerStyle.Box);
+        // A list is ordered if its metadata says so and no bullet marker style was applied, or its
+        // marker style is any numbered or lettered style; letters and roman numerals are written
+        // as decimal numbers.
         ordered = ordered || (list.MarkerStyle is TextMarkerStyle.Decimal or TextMarkerStyle.LowerLatin or
                    TextMarkerStyle.UpperLatin or TextMarkerStyle.LowerRoman or
                    TextMarkerStyle.UpperRoman);
@@ -1385,7 +1388,7 @@ public sealed class MarkdownVisualDocumentService
         if (start == 0 && end == value.Length) return value;
 
         return string.Concat(
-            Enumerable.Repeat("&nbsp;", start),
+            string.Concat(Enumerable.Repeat("&nbsp;", start)),
             value.Substring(start, end - start),
             string.Concat(Enumerable.Repeat("&nbsp;", value.Length - end)));
     }
