@@ -13,9 +13,12 @@ public sealed class PdfDocumentFormatAdapter : IDocumentFormatAdapter
     /// </summary>
     private readonly Func<PdfDocumentService> _documents;
 
+    private readonly bool _ownsServices = true;
+
     public PdfDocumentFormatAdapter(PdfDocumentService documents)
         : this(() => documents)
     {
+        _ownsServices = false;
     }
 
     /// <summary>Defers PDFium availability until an actual PDF document is opened.</summary>
@@ -49,8 +52,8 @@ public sealed class PdfDocumentFormatAdapter : IDocumentFormatAdapter
                 "The PDF adapter cannot open this path.");
         }
 
-        // Each open calls the factory; the workspace receives ownsService: true, so the factory
-        // should supply a service the workspace may dispose.
+        // Each open calls the factory; a workspace owns a service from a factory, while a single
+        // supplied instance is shared and is not disposed by any workspace.
         PdfDocumentService service = _documents.Invoke() ??
             throw new InvalidOperationException(
                 "The PDF service factory returned no service.");
@@ -59,7 +62,7 @@ public sealed class PdfDocumentFormatAdapter : IDocumentFormatAdapter
 
         try
         {
-            return new PdfDocumentWorkspace(service, document, ownsService: true);
+            return new PdfDocumentWorkspace(service, document, ownsService: _ownsServices);
         }
         catch
         {
