@@ -111,12 +111,11 @@ internal static class PlainTextVisualDocument
         var result = new Dictionary<int, int>(requested.Length);
         var requestedIndex = 0;
         var serializedOffset = 0;
-        var previousContentEnd = document.ContentStart;
 
         foreach (var block in document.Blocks)
         {
-            var blockContentStartOffset = previousContentEnd.GetOffsetToPosition(block.ContentStart);
-            var terminatorContentEndOffset = previousContentEnd.GetOffsetToPosition(block.ContentEnd);
+            var blockContentStartOffset = document.ContentStart.GetOffsetToPosition(block.ContentStart);
+            var terminatorContentEndOffset = document.ContentStart.GetOffsetToPosition(block.ContentEnd);
 
             // Positions before this paragraph's content, such as its opening tag, map to the end
             // of the previous line ending.
@@ -128,7 +127,7 @@ internal static class PlainTextVisualDocument
             var blockStart = block.ContentStart;
             while (requestedIndex < requested.Length && requested[requestedIndex] <= terminatorContentEndOffset)
             {
-                var documentPosition = previousContentEnd.GetPositionAtOffset(requested[requestedIndex]);
+                var documentPosition = document.ContentStart.GetPositionAtOffset(requested[requestedIndex]);
                 // Measures only from the last resolved position, so each piece of text is counted
                 // once.
                 serializedOffset += new TextRange(blockStart, documentPosition).Text.ReplaceLineEndings(newline).Length;
@@ -153,13 +152,11 @@ internal static class PlainTextVisualDocument
                     ? preserved.Length
                     : newline.Length;
             }
-
-            previousContentEnd = block.ContentEnd;
         }
 
         // Positions past the last paragraph clamp to the full text length; positions beyond the
         // document end are left out of the result.
-        var documentEndOffset = previousContentEnd.GetOffsetToPosition(document.ContentEnd);
+        var documentEndOffset = document.ContentStart.GetOffsetToPosition(document.ContentEnd);
         while (requestedIndex < requested.Length && requested[requestedIndex] <= documentEndOffset)
         {
             result.Add(requested[requestedIndex++], serializedOffset);
