@@ -460,7 +460,8 @@ internal sealed class ReversibleMarkdownText
                     // escaped. This is broader than the insertion test, because surrounding text
                     // may now combine with the insertion.
                     if (literal1.IndexOfAny(['#', '*', '_', '[', ']', '<', '>', '~', '=', '-', '+', '|', '\\', '`', '&']) >= 0 ||
-                        BeginsNumberedList(literal1))
+                        BeginsNumberedList(literal1) ||
+                        literal1.Split('\n').Skip(1).Any(line => BeginsNumberedList(line.TrimStart(' '))))
                         return Literal(literal1);
                     return Verbatim(literal1);
                 }
