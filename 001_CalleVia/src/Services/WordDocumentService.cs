@@ -680,7 +680,7 @@ public sealed partial class WordDocumentService
                 {
                     issues.Add(
                         "unsafe-hyperlink",
-                        $"Hyperlink scheme '{relationship.Uri.Scheme}' is not allowed.",
+                        $"Hyperlink scheme '{(relationship.Uri.IsAbsoluteUri ? relationship.Uri.Scheme : string.Empty)}' is not allowed.",
                         WordCompatibilityIssueSeverity.Security);
                 }
             }
