@@ -215,7 +215,7 @@ public static partial class ExactPixelIcon
         {
             // The new DPI comes from the event, because the element's own DPI may not yet be
             // updated.
-            if (_loaded)
+            if (_loaded && _asset is not null)
                 Apply(args.NewDpi);
         }
 
