@@ -122,8 +122,8 @@ public sealed class HtmlTests : IDisposable
     [Fact]
     public async Task SanitizedProjectionDropsActiveContentAndKeepsText()
     {
-        const string page = "<!doctype html><html><head><script>alert(1)</script></head><body>" +
-            "<p onclick=\"steal()\">Hello <b>world</b></p><iframe src=\"https://example.com\"></iframe>" +
+        const string page = "<!doctype html><html><head><script>alert(1)</script><style>p { background: u\\72l(https://example.com/a.png) }</style></head><body>" +
+            "<p onclick=\"steal()\">Hello <b>world</b></p><iframe src=\"https://example.com\"></iframe><p style=\"background: \\75 rl(https://example.com/b.png)\">styled</p>" +
             "<script>steal()</script><a href=\"javascript:steal()\">link</a></body></html>";
         var (_, workspace) = await OpenAsync("active.html", Encoding.UTF8.GetBytes(page));
         var security = new HtmlWebViewSecuritySession();
@@ -138,9 +138,34 @@ public sealed class HtmlTests : IDisposable
 
         Assert.Contains("Hello <b>world</b>", projection.BodyHtml);
         Assert.Contains("link", projection.BodyHtml);
-        foreach (var active in new[] { "<script", "onclick", "<iframe", "javascript:" })
+        foreach (var active in new[] { "<script", "onclick", "<iframe", "javascript:", "example.com/b.png" })
             Assert.DoesNotContain(active, projection.BodyHtml, StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("example.com", projection.StyleSheet);
         Assert.False(projection.CanPersistVisualEdits);
+    }
+
+    [Fact]
+    public void ComparisonTextIsNotReadAsATag()
+    {
+        var tokens = HtmlSourceAnalyzer.Analyze("<p>1 < 2</p><p>x</p>", new HtmlDocumentLimits()).SourceMap.Tokens;
+
+        Assert.Equal(["p", "p"], tokens.Where(token => token.Kind == HtmlSourceTokenKind.StartTag).Select(token => token.Name));
+    }
+
+    [Fact]
+    public void AnImageUsedTwiceInAReusingCatalogKeepsOneUri()
+    {
+        byte[] png = [0x89, (byte)'P', (byte)'N', (byte)'G', 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, .. "IHDR"u8, 0, 0, 0, 1, 0, 0, 0, 1, 8, 6, 0, 0, 0];
+        File.WriteAllBytes(Path.Combine(_folder, "dot.png"), png);
+        var page = new Uri(Path.Combine(_folder, "page.html"));
+        var session = new HtmlWebViewSecuritySession().SessionToken;
+        using var earlier = new HtmlEditorResourceCatalog(session, page);
+        Assert.True(earlier.TryRewriteImageSource("dot.png", out var first));
+        using var current = new HtmlEditorResourceCatalog(session, page, reusableResources: earlier);
+
+        Assert.True(current.TryRewriteImageSource("dot.png", out var reused));
+        Assert.True(current.TryRewriteImageSource("dot.png", out var again));
+        Assert.Equal((first, first), (reused, again));
     }
 
     [Fact]

@@ -68,6 +68,10 @@ public sealed class WordConversionTests : IDisposable
 
         text.Synchronize(text.Text.Replace("two", "three"));
         Assert.Equal(markdown.Replace("two", "three"), text.ToMarkdown());
+
+        var sentence = ReversibleMarkdownText.Create("See 1. below\n");
+        sentence.ApplyEdit(4, 0, "\n");
+        Assert.Equal("See \n1\\. below\n", sentence.ToMarkdown());
     }
 
     // Save in Multiple Formats writes a Markdown tab's .txt copy as the tab's Text-view text.
