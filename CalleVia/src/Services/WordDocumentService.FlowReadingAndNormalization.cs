@@ -33,13 +33,13 @@ public sealed partial class WordDocumentService
             {
                 // Non-positive grid widths are skipped both in the total and in the added columns,
                 // so they never produce a zero-width TableColumn.
-                var totalTwips = columns.Where(width => width > 0).Sum(TwipsToDips);
+                var totalDips = columns.Where(width => width > 0).Sum(TwipsToDips);
                 // The scale only ever shrinks the grid to fit the available width; it never widens
                 // it. For example, columns totalling 600 dips with 480 available give a scale of
                 // 0.8. When the width is unknown or non-positive, the source widths are used as
                 // they are.
-                var scale = availableWidthDips is { } availableDips && availableDips > 0 && totalTwips > availableDips
-                    ? availableDips / totalTwips
+                var scale = availableWidthDips is { } availableDips && availableDips > 0 && totalDips > availableDips
+                    ? availableDips / totalDips
                     : 1;
                 foreach (var width in columns)
                 {
@@ -315,7 +315,7 @@ public sealed partial class WordDocumentService
             var exportedAutoLineHeight = sourceParagraph?.Presentation?.AutoLineSpacingUnits is > 0
                 ? ResolveAutoLineHeightDips(sourceParagraph, defaultStyle) * sourceParagraph.Presentation.AutoLineSpacingUnits.Value / 240
                 : (double?)null;
-            if (exportedAutoLineHeight is not { } autoGap || Math.Abs(lineHeight - autoGap) >= 0.001)
+            if (exportedAutoLineHeight is not { } autoLineHeight || Math.Abs(lineHeight - autoLineHeight) >= 0.001)
             {
                 lineSpacing = PreserveNullablePointValue(lineHeight, sourceParagraph?.LineSpacingPoints);
             }

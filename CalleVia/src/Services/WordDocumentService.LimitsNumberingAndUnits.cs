@@ -98,7 +98,7 @@ public sealed partial class WordDocumentService
     private sealed class NumberingWriter
     {
         private readonly MainDocumentPart _mainPart;
-        private readonly Dictionary<(WordListMarkerKind Kind, int Start), int> _created = new();
+        private readonly Dictionary<(WordListMarkerKind Kind, int Start), int> _numberingIdsByKey = new();
 
         public NumberingWriter(MainDocumentPart mainPart)
         {
@@ -119,7 +119,7 @@ public sealed partial class WordDocumentService
                 return sourceId;
             }
 
-            if (_created.TryGetValue(key, out var existingId))
+            if (_numberingIdsByKey.TryGetValue(key, out var existingId))
             {
                 return existingId;
             }
@@ -137,7 +137,7 @@ public sealed partial class WordDocumentService
                     {
                         // The found id is cached by kind and start so later lists with the same
                         // key skip the scan.
-                        _created[key] = candidateId;
+                        _numberingIdsByKey[key] = candidateId;
                         return candidateId;
                     }
                 }
@@ -205,7 +205,7 @@ public sealed partial class WordDocumentService
                 NumberID = instanceId
             });
 
-            _created[key] = instanceId;
+            _numberingIdsByKey[key] = instanceId;
             return instanceId;
         }
 

@@ -197,24 +197,24 @@ public sealed partial class WordDocumentService
         var keepWithNext = ParseOnOff(properties?.GetFirstChild<KeepNext>());
         var keepLinesTogether = ParseOnOff(properties?.GetFirstChild<KeepLines>());
         var spacing = properties?.GetFirstChild<SpacingBetweenLines>();
-        var lineTwips = ParseNonNegativeInt32(spacing?.Line?.Value);
+        var lineValue = ParseNonNegativeInt32(spacing?.Line?.Value);
         var lineRule = spacing?.LineRule?.Value;
         // Only automatic line spacing is kept, where the value is in 240ths of a line (240 =
         // single, 360 = 1.5); exact or at-least values are discarded.
-        var lineSpacingTwips = lineTwips is > 0 && (lineRule is null || lineRule == LineSpacingRuleValues.Auto)
-            ? lineTwips
+        var autoLineSpacingUnits = lineValue is > 0 && (lineRule is null || lineRule == LineSpacingRuleValues.Auto)
+            ? lineValue
             : null;
         return border is not null ||
             pageBreakBefore is not null ||
             keepWithNext is not null ||
             keepLinesTogether is not null ||
-            lineSpacingTwips is not null
+            autoLineSpacingUnits is not null
             ? new WordParagraphPresentation(
                 border,
                 pageBreakBefore,
                 keepWithNext,
                 keepLinesTogether,
-                lineSpacingTwips)
+                autoLineSpacingUnits)
             : null;
     }
 
@@ -279,7 +279,7 @@ public sealed partial class WordDocumentService
     {
         var height = properties?.GetFirstChild<TableRowHeight>();
         // The row height is kept when positive, even if the height rule is absent.
-        var minimumHeightTwips = ToInt32(height?.Val?.Value);
+        var heightTwips = ToInt32(height?.Val?.Value);
         var heightRule = height?.HeightType?.Value is { } rule
             ? rule == HeightRuleValues.Auto
                 ? WordTableRowHeightRule.Auto
@@ -289,8 +289,8 @@ public sealed partial class WordDocumentService
                         ? WordTableRowHeightRule.Exact
                         : (WordTableRowHeightRule?)null
             : null;
-        return minimumHeightTwips is > 0 || heightRule is not null
-            ? new WordTableRowPresentation(minimumHeightTwips, heightRule)
+        return heightTwips is > 0 || heightRule is not null
+            ? new WordTableRowPresentation(heightTwips, heightRule)
             : null;
     }
 

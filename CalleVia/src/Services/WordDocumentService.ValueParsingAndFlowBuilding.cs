@@ -41,26 +41,26 @@ public sealed partial class WordDocumentService
         // must not have.
         var expectedCount = format == NumberFormatValues.Bullet ? 6 : 5;
         var start = level.GetFirstChild<StartNumberingValue>();
-        var numbering = level.GetFirstChild<NumberingFormat>();
+        var numberingFormat = level.GetFirstChild<NumberingFormat>();
         var text = level.GetFirstChild<LevelText>();
         var alignment = level.GetFirstChild<LevelJustification>();
-        var paragraph = level.GetFirstChild<PreviousParagraphProperties>();
-        var indent = paragraph?.GetFirstChild<Indentation>();
+        var paragraphProperties = level.GetFirstChild<PreviousParagraphProperties>();
+        var indent = paragraphProperties?.GetFirstChild<Indentation>();
         // The child count is checked first so that any element not listed below, such as a restart
         // or suffix, rejects the level. Indent must be exactly 720 left and 360 hanging twips,
         // 36pt and 18pt.
         if (level.ChildElements.Count != expectedCount ||
             start?.Val?.Value is not > 0 ||
             !HasOnlyAttributes(start, "val") ||
-            numbering?.Val?.Value != format ||
-            !HasOnlyAttributes(numbering, "val") ||
+            numberingFormat?.Val?.Value != format ||
+            !HasOnlyAttributes(numberingFormat, "val") ||
             text?.Val?.Value != (format == NumberFormatValues.Bullet ? "•" : "%1.") ||
             !HasOnlyAttributes(text, "val") ||
             alignment?.Val?.Value != LevelJustificationValues.Left ||
             !HasOnlyAttributes(alignment, "val") ||
-            paragraph is null ||
-            paragraph.ChildElements.Count != 1 ||
-            paragraph.GetAttributes().Count != 0 ||
+            paragraphProperties is null ||
+            paragraphProperties.ChildElements.Count != 1 ||
+            paragraphProperties.GetAttributes().Count != 0 ||
             indent?.Left?.Value != "720" ||
             indent.Hanging?.Value != "360" ||
             !HasOnlyAttributes(indent, "left", "hanging"))
@@ -205,23 +205,23 @@ public sealed partial class WordDocumentService
         {
             // Consecutive paragraphs join one WPF List only while marker kind, level, start number
             // and source numbering id all match. A change in any of them starts a new list.
-            if (blocks[index] is WordParagraph { List: { } graph } graphParagraph)
+            if (blocks[index] is WordParagraph { List: { } listInfo } graphParagraph)
             {
                 var list = new System.Windows.Documents.List
                 {
-                    MarkerStyle = graph.MarkerKind == WordListMarkerKind.Bullet
+                    MarkerStyle = listInfo.MarkerKind == WordListMarkerKind.Bullet
                         ? TextMarkerStyle.Disc
                         : TextMarkerStyle.Decimal,
-                    StartIndex = System.Math.Max(1, graph.StartNumber),
+                    StartIndex = System.Math.Max(1, listInfo.StartNumber),
                     Margin = new Thickness(0, 0, 0, 8)
                 };
-                list.SetValue(SourceListInfoProperty, graph);
+                list.SetValue(SourceListInfoProperty, listInfo);
                 while (index < blocks.Count &&
-                       blocks[index] is WordParagraph { List: { } itemGraph } item &&
-                       itemGraph.MarkerKind == graph.MarkerKind &&
-                       itemGraph.Level == graph.Level &&
-                       itemGraph.StartNumber == graph.StartNumber &&
-                       itemGraph.SourceNumberingId == graph.SourceNumberingId)
+                       blocks[index] is WordParagraph { List: { } itemListInfo } item &&
+                       itemListInfo.MarkerKind == listInfo.MarkerKind &&
+                       itemListInfo.Level == listInfo.Level &&
+                       itemListInfo.StartNumber == listInfo.StartNumber &&
+                       itemListInfo.SourceNumberingId == listInfo.SourceNumberingId)
                 {
                     var itemBlock = new ListItem();
                     itemBlock.Blocks.Add(CreateFlowParagraph(item, defaultStyle, defaultForeground));
