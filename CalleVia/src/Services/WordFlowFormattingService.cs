@@ -185,8 +185,8 @@ public sealed class WordFlowFormattingService
 			// Replace top-level blocks in one editor transaction. A flow
 			// document cannot live in two places at once, so detach all
 			// prepared blocks before adding them to the editor collection.
-			var results = result.FlowDocument.Blocks.Cast<Block>().ToArray();
-			foreach (var block in results)
+			var blocks = result.FlowDocument.Blocks.Cast<Block>().ToArray();
+			foreach (var block in blocks)
 				result.FlowDocument.Blocks.Remove(block);
 			editor.BeginChange();
 			try
@@ -194,7 +194,7 @@ public sealed class WordFlowFormattingService
 				// Clearing and refilling inside BeginChange and EndChange makes the replacement a
 				// single undo unit.
 				editor.Document.Blocks.Clear();
-				foreach (var block in results)
+				foreach (var block in blocks)
 					editor.Document.Blocks.Add(block);
 				if (styled is { } resultRange)
 				{
@@ -416,15 +416,15 @@ public sealed class WordFlowFormattingService
 				// one preceding paragraph's inline content must not also style
 				// the following zero-length paragraph. Keep a fully selected
 				// empty paragraph in multi-paragraph selections.
-				var end = !ReferenceEquals(paragraph, selection.End.Paragraph) ||
+				var endKeepsParagraph = !ReferenceEquals(paragraph, selection.End.Paragraph) ||
 					ContentOffset(paragraph, selection.End) != 0;
 				// The start paragraph is excluded when the selection begins at its very end.
-				var start = !ReferenceEquals(paragraph, selection.Start.Paragraph) ||
+				var startKeepsParagraph = !ReferenceEquals(paragraph, selection.Start.Paragraph) ||
 					ContentOffset(paragraph, selection.Start) !=
 					ContentOffset(paragraph, paragraph.ContentEnd);
 				// A selection that starts and ends in the same paragraph always keeps that
 				// paragraph, even when it is empty.
-				if (ReferenceEquals(selection.Start.Paragraph, selection.End.Paragraph) || (end && start))
+				if (ReferenceEquals(selection.Start.Paragraph, selection.End.Paragraph) || (endKeepsParagraph && startKeepsParagraph))
 					yield return paragraph;
 			}
 		}

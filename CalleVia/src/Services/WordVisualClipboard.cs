@@ -41,8 +41,8 @@ internal static class WordVisualClipboard
             {
                 // This is a character count, not a byte count, so it is compared against the same
                 // char-based cap.
-                var markdownBytes = markdown.Length;
-                if (markdownBytes > 0 && markdownBytes <= MaximumClipboardLength)
+                var markdownLength = markdown.Length;
+                if (markdownLength > 0 && markdownLength <= MaximumClipboardLength)
                 {
                     // autoConvert is false so the private format is not offered under other format
                     // names.
@@ -125,8 +125,8 @@ internal static class WordVisualClipboard
             // Markdown that parses with a warning or to an empty graph is rejected so partial
             // formatting is never pasted.
             if (parsed.Warning is not null || parsed.Graph.IsEmpty) return null;
-            var word = DocumentConversionOutput.ToWordGraph(parsed.Graph, default);
-            return new WordDocumentService(null).CreateFlowDocument(word);
+            var wordGraph = DocumentConversionOutput.ToWordGraph(parsed.Graph, default);
+            return new WordDocumentService(null).CreateFlowDocument(wordGraph);
         }
         catch (Exception exception) when (exception is InvalidDataException or NotSupportedException or ArgumentException or InvalidOperationException or System.Xml.XmlException)
         {
@@ -146,13 +146,13 @@ internal static class WordVisualClipboard
             && selection.End.CompareTo(targetDocument.ContentEnd.GetInsertionPosition(LogicalDirection.Backward)) >= 0;
         // True when the selection lies within one top-level paragraph, from its first to its last
         // insertion position.
-        bool caretInsideSupportedParagraph = paragraph?.Parent == targetDocument
+        bool selectsWholeParagraph = paragraph?.Parent == targetDocument
             && selection.Start.CompareTo(paragraph.ContentStart.GetInsertionPosition(LogicalDirection.Forward)) <= 0
             && selection.End.CompareTo(paragraph.ContentEnd.GetInsertionPosition(LogicalDirection.Backward)) >= 0
             && selection.End.CompareTo(paragraph.ElementEnd) <= 0;
         if (source.Blocks.FirstBlock is null) return false;
 
-        if (selectsCompleteSupportedBlocks || caretInsideSupportedParagraph)
+        if (selectsCompleteSupportedBlocks || selectsWholeParagraph)
         {
             var targetBlocks = selectsCompleteSupportedBlocks
                 ? targetDocument.Blocks.ToArray()
