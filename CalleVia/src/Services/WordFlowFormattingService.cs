@@ -185,7 +185,7 @@ public sealed class WordFlowFormattingService
 			// Replace top-level blocks in one editor transaction. A flow
 			// document cannot live in two places at once, so detach all
 			// prepared blocks before adding them to the editor collection.
-			var blocks = result.FlowDocument.Blocks.Cast<Block>().ToArray();
+			var blocks = result.FlowDocument.Blocks.ToArray();
 			foreach (var block in blocks)
 				result.FlowDocument.Blocks.Remove(block);
 			editor.BeginChange();
