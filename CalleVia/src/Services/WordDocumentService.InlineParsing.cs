@@ -234,8 +234,8 @@ public sealed partial class WordDocumentService
         var extent = inline.Extent;
         // Open XML extents are in EMUs, 9525 per pixel at 96 DPI, so a Cx of 952500 gives a width
         // of 100; a missing or non-positive extent falls back to 160 by 120.
-        var width = extent?.Cx?.Value is > 0 ? extent.Cx.Value / 9525d : 160d;
-        var height = extent?.Cy?.Value is > 0 ? extent.Cy.Value / 9525d : 120d;
+        var width = extent?.Cx?.Value is > 0 ? extent.Cx.Value / (double)EmusPerDip : 160d;
+        var height = extent?.Cy?.Value is > 0 ? extent.Cy.Value / (double)EmusPerDip : 120d;
         return new WordImage(
             copy.ToArray(),
             imagePart.ContentType,

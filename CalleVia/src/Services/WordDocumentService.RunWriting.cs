@@ -207,8 +207,8 @@ public sealed partial class WordDocumentService
         var relationshipId = mainPart.GetIdOfPart(imagePart);
         // Image sizes are in pixels; 9525 EMUs per pixel at 96 DPI, so a 100-pixel width gives
         // 952500 EMUs. The floor of 1 keeps a zero or tiny size from writing an empty extent.
-        var cx = Math.Max(1L, (long)Math.Round(source.Width * 9525));
-        var cy = Math.Max(1L, (long)Math.Round(source.Height * 9525));
+        var cx = Math.Max(1L, (long)Math.Round(source.Width * EmusPerDip));
+        var cy = Math.Max(1L, (long)Math.Round(source.Height * EmusPerDip));
         var name = $"Picture {drawingId}";
 
         var picture = new DocumentFormat.OpenXml.Drawing.Pictures.Picture(
