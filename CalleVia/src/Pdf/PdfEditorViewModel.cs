@@ -488,14 +488,14 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
                 ReportStatusNotice("The edited PDF word must remain inside the page.");
                 return false;
             }
-            var addedId = Guid.NewGuid();
+            var addOperationId = Guid.NewGuid();
             var addedObjectId = Guid.NewGuid();
             if (!Apply(new PdfReplaceTextGroupOperation(
                     Guid.NewGuid(),
                     selection.PageIndex,
                     selection.Id,
                     fragments,
-                    addedId,
+                    addOperationId,
                     addedObjectId,
                     replacement,
                     selection.Style.Matrix is { } matrix ? new PdfEditorPoint(matrix.E, matrix.F) : new(bounds.X, bounds.Y),
@@ -1067,13 +1067,13 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
             var completedPages = 0;
             var incompletePages = 0;
             var limitReached = false;
-            var pageMatchGeneration = 0L;
+            var nextSortOrder = 0L;
             var pages = Pages.ToArray();
 
-            for (var pageNumber = 0; pageNumber < pages.Length; pageNumber++)
+            for (var pagePosition = 0; pagePosition < pages.Length; pagePosition++)
             {
                 token.ThrowIfCancellationRequested();
-                var page = pages[pageNumber];
+                var page = pages[pagePosition];
                 // The page list is snapshotted above because the loop awaits and edits may reorder
                 // or delete pages meanwhile. Pages deleted since the snapshot are skipped rather
                 // than searched.
@@ -1138,7 +1138,7 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
                     var after = CreateSearchContext(textObject.Text, pdfMatch.End, request.ContextCharacters, leading: false);
                     var matchedText = textObject.Text.Substring(pdfMatch.Start, pdfMatch.Length);
                     results.Add(new DocumentSearchHit(
-                        locationLabel: $"Page {pageNumber + 1:N0}",
+                        locationLabel: $"Page {pagePosition + 1:N0}",
                         leadingContext: before,
                         matchedText: matchedText,
                         trailingContext: after,
@@ -1153,7 +1153,7 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
                             pdfMatch.Length,
                             textObject.Bounds),
                         navigationMode: EditorMode.Visual,
-                        sortOrder: pageMatchGeneration++));
+                        sortOrder: nextSortOrder++));
                 }
                 if (pageMatches.LimitReached)
                 {

@@ -401,9 +401,9 @@ public partial class PdfPageSurface
         // The object selection highlight is clipped to the canvas, and nothing is drawn when it
         // lies wholly off the page.
         var selectionBounds = transform.ToDisplay(PdfTextFragmentUtilities.GetCohesiveSelectionBounds(currentSelection));
-        var clippedSelectionBounds = new Rect(0, 0,
+        var canvasBounds = new Rect(0, 0,
             Math.Max(0, OverlayCanvas.ActualWidth), Math.Max(0, OverlayCanvas.ActualHeight));
-        selectionBounds.Intersect(clippedSelectionBounds);
+        selectionBounds.Intersect(canvasBounds);
         if (selectionBounds.IsEmpty) return;
 
         var accentBrush = FindResource("SelectionBrush") as Brush ?? Brushes.DodgerBlue;
@@ -555,12 +555,12 @@ public partial class PdfPageSurface
                     sourceSpan.Matrix.C, sourceSpan.Matrix.D,
                     sourceSpan.Matrix.E - originX,
                     sourceSpan.Matrix.F - originY);
-                // The point size is the ratio of the horizontal to the vertical matrix scale; a
+                // The horizontal scale is the ratio of the horizontal to the vertical matrix scale; a
                 // near-zero vertical scale (below 0.0001) falls back to 1 to avoid dividing by
                 // zero.
-                double fontScale = Math.Sqrt(localMatrix.C * localMatrix.C + localMatrix.D * localMatrix.D);
-                double pointSize = fontScale > 0.0001
-                    ? Math.Sqrt(localMatrix.A * localMatrix.A + localMatrix.B * localMatrix.B) / fontScale
+                double verticalScale = Math.Sqrt(localMatrix.C * localMatrix.C + localMatrix.D * localMatrix.D);
+                double horizontalScale = verticalScale > 0.0001
+                    ? Math.Sqrt(localMatrix.A * localMatrix.A + localMatrix.B * localMatrix.B) / verticalScale
                     : 1.0;
                 string standardFont = PdfDocumentWorkspace.NormalizeStandardFont(sourceSpan.FontName);
                 style = new PdfEditorTextStyle(sourceSpan.FontName, sourceSpan.FontSize,
@@ -568,7 +568,7 @@ public partial class PdfPageSurface
                            (sourceSpan.FillColor.Green << 8) | sourceSpan.FillColor.Blue),
                     localMatrix, standardFont.Contains("Bold", StringComparison.Ordinal),
                     standardFont.Contains("Italic", StringComparison.Ordinal) ||
-                    standardFont.Contains("Oblique", StringComparison.Ordinal), pointSize);
+                    standardFont.Contains("Oblique", StringComparison.Ordinal), horizontalScale);
             }
 
             DrawText(new PdfEditorTextObject(
@@ -792,12 +792,12 @@ public partial class PdfPageSurface
         {
             // Delete on a selected block opens the editor and removes the selected range inside
             // it, so the deletion goes through the normal pending-edit and validation path.
-            if (BeginEditingBlockFromKeyboard(activeBlock) && _inlineEditor is { } dynamicEditor)
+            if (BeginEditingBlockFromKeyboard(activeBlock) && _inlineEditor is { } editor)
             {
                 var selection = Page.Owner.TextSelection
                     ?? new PdfEditorTextSelection(activeBlock.Id, 0, activeBlock.Text.Length);
-                dynamicEditor.Select(selection.Start, selection.Length);
-                dynamicEditor.SelectedText = string.Empty;
+                editor.Select(selection.Start, selection.Length);
+                editor.SelectedText = string.Empty;
             }
             e.Handled = true;
             return;
@@ -1570,11 +1570,11 @@ public partial class PdfPageSurface
     private void ApplyEditorSelection(PdfEditorTextSelection selection)
     {
         if (_inlineEditor is null || _editingBlock?.Id != selection.BlockId || Page is null) return;
-        int anchor = Math.Clamp(selection.Start, 0, _inlineEditor.Text.Length);
-        int end = Math.Clamp(selection.End, anchor, _inlineEditor.Text.Length);
+        int start = Math.Clamp(selection.Start, 0, _inlineEditor.Text.Length);
+        int end = Math.Clamp(selection.End, start, _inlineEditor.Text.Length);
         // TextBox selection has no direction, so it gets the ordered range while the owner keeps
         // the true anchor and active offsets.
-        _inlineEditor.Select(anchor, end - anchor);
+        _inlineEditor.Select(start, end - start);
         Page.Owner.UpdateTextSelection(new PdfEditorTextSelection(
             selection.BlockId,
             Math.Clamp(selection.AnchorOffset, 0, _inlineEditor.Text.Length),

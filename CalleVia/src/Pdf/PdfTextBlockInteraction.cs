@@ -89,11 +89,11 @@ internal static class PdfTextBlockInteraction
             .First();
         // Past a glyph's horizontal midpoint the caret goes after it; in right-to-left text the
         // test is mirrored so the left half means after.
-        bool high = block.SourceBlock?.WritingMode
+        bool afterGlyph = block.SourceBlock?.WritingMode
             == PdfTextWritingMode.HorizontalRightToLeft
             ? point.X < (closest.Bounds.X + closest.Bounds.Right) / 2
             : point.X >= (closest.Bounds.X + closest.Bounds.Right) / 2;
-        int candidate = high
+        int candidate = afterGlyph
             ? closest.Start + closest.Length
             : closest.Start;
         return NormalizeCaretOffset(
