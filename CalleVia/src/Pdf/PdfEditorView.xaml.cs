@@ -466,8 +466,7 @@ public partial class PdfEditorView : UserControl, IAsyncDisposable
             (int)Math.Ceiling(page.Descriptor.DisplayWidthPoints / 72.0 * dpi),
             1,
             viewModel.MaximumRenderWidthPixels);
-        var source = await viewModel.Workspace.RenderPageAsync(page.PageIndex, renderWidth, cancellationToken).ConfigureAwait(true);
-        var image = source;
+        var image = await viewModel.Workspace.RenderPageAsync(page.PageIndex, renderWidth, cancellationToken).ConfigureAwait(true);
         // A frozen bitmap can be read from the thread-pool thread below. An unfrozen one belongs
         // to the UI thread.
         if (image.CanFreeze && !image.IsFrozen)
