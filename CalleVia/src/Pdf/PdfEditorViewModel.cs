@@ -52,7 +52,7 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
     private double _deviceScale = 1.0;
 
     public ObservableCollection<PdfEditorPageViewModel> Pages { get; } = [];
-    public PdfEditHistory History { get; } = new(5000);
+    public PdfEditHistory History { get; } = new(PdfEditHistory.DefaultMaximumEntries);
     public int MaximumRenderWidthPixels { get; init; } = 8192;
 
     public PdfEditorViewModel(IPdfEditorWorkspace workspace, bool ownsWorkspace)
@@ -846,7 +846,7 @@ internal sealed class PdfEditorViewModel : ObservableObject, IAsyncDisposable
             message = "PDF text size must be between 1 and 500 points.";
             return false;
         }
-        if (!double.IsFinite(normalizedStyle.HorizontalScale) || normalizedStyle.HorizontalScale is < 0.55 or > 4)
+        if (!double.IsFinite(normalizedStyle.HorizontalScale) || normalizedStyle.HorizontalScale is < PdfTextLayoutFitter.MinimumReadableHorizontalScale or > 4)
         {
             message = "PDF text horizontal scale must be between 55% and 400%.";
             return false;

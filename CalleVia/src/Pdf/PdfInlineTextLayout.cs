@@ -67,7 +67,7 @@ internal static class PdfInlineTextLayout
             block.Style.IsBold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
         double fontSize = Math.Max(1, PdfTextFragmentUtilities.EffectiveFontSize(block.Style, firstLine?.Bounds ?? block.Bounds) * transform.Scale);
         double horizontalScale = double.IsFinite(block.Style.HorizontalScale)
-            ? Math.Clamp(block.Style.HorizontalScale, 0.55, 4) : 1;
+            ? Math.Clamp(block.Style.HorizontalScale, PdfTextLayoutFitter.MinimumReadableHorizontalScale, 4) : 1;
         TextAlignment alignment = block.SourceBlock?.WritingMode == PdfTextWritingMode.HorizontalRightToLeft
             ? TextAlignment.Right : TextAlignment.Left;
         bool nativePdfium = block.Source == PdfEditorTextSource.Native
@@ -94,7 +94,7 @@ internal static class PdfInlineTextLayout
                 FormattedText sized = Format(metricSample.Text.TrimEnd(), fontSize);
                 Rect sizedInk = sized.BuildGeometry(new Point()).Bounds;
                 if (!sizedInk.IsEmpty && sizedInk.Width > 0 && visible.Width > 0)
-                    horizontalScale = Math.Clamp(visible.Width * transform.Scale / sizedInk.Width, 0.55, 4);
+                    horizontalScale = Math.Clamp(visible.Width * transform.Scale / sizedInk.Width, PdfTextLayoutFitter.MinimumReadableHorizontalScale, 4);
             }
             alignment = InferAlignment(block.Lines, fontSize / transform.Scale, alignment);
         }

@@ -442,7 +442,7 @@ public partial class PdfPageSurface
         // Non-finite horizontal scales fall back to 1, and finite ones are clamped to 0.55–4.0 to
         // keep extreme stretch factors readable.
         double horizontalScale = double.IsFinite(item.Style.HorizontalScale)
-            ? Math.Clamp(item.Style.HorizontalScale, 0.55, 4.0) : 1.0;
+            ? Math.Clamp(item.Style.HorizontalScale, PdfTextLayoutFitter.MinimumReadableHorizontalScale, 4.0) : 1.0;
 
         var text = new TextBlock
         {
