@@ -420,10 +420,10 @@ internal sealed class HtmlEditorSanitizer
 
                 // Markers are honored only when the owner attribute equals this session's token.
                 // Markers without that owner are dropped at the end without restoring values.
-                var restoreHyperlink = persistenceMode &&
+                var restoreOwnedMarkers = persistenceMode &&
                     string.Equals(element.GetAttribute("data-ixberex-owner"), persistenceCatalog!.SessionToken, StringComparison.Ordinal);
                 var restoredImageSource = false;
-                if (restoreHyperlink && element.LocalName.Equals("a", StringComparison.OrdinalIgnoreCase))
+                if (restoreOwnedMarkers && element.LocalName.Equals("a", StringComparison.OrdinalIgnoreCase))
                 {
                     var displayHref = element.GetAttribute("data-ixberex-href");
                     if (displayHref is not null && IsSafeDisplayLink(displayHref))
@@ -435,7 +435,7 @@ internal sealed class HtmlEditorSanitizer
                     }
                 }
 
-                if (restoreHyperlink && element.LocalName.Equals("img", StringComparison.OrdinalIgnoreCase))
+                if (restoreOwnedMarkers && element.LocalName.Equals("img", StringComparison.OrdinalIgnoreCase))
                 {
                     var originalSource = element.GetAttribute("data-ixberex-original-src");
                     if (originalSource is not null && IsSafePersistedResourceSource(originalSource))
@@ -449,7 +449,7 @@ internal sealed class HtmlEditorSanitizer
                     }
                 }
 
-                if (restoreHyperlink && element.LocalName.Equals("form", StringComparison.OrdinalIgnoreCase))
+                if (restoreOwnedMarkers && element.LocalName.Equals("form", StringComparison.OrdinalIgnoreCase))
                 {
                     var originalAction = element.GetAttribute("data-ixberex-original-action");
                     if (originalAction is not null && IsSafePersistedResourceSource(originalAction))
@@ -463,7 +463,7 @@ internal sealed class HtmlEditorSanitizer
                     element.RemoveAttribute("aria-disabled");
                 }
 
-                if (restoreHyperlink && element.HasAttribute("data-ixberex-disabled-control"))
+                if (restoreOwnedMarkers && element.HasAttribute("data-ixberex-disabled-control"))
                 {
                     element.RemoveAttribute("data-ixberex-disabled-control");
                     // Only controls marked by this session get disabled removed. Controls that
@@ -586,7 +586,7 @@ internal sealed class HtmlEditorSanitizer
                         continue;
                     }
 
-                    if (persistenceMode && restoreHyperlink && element.LocalName.Equals("form", StringComparison.OrdinalIgnoreCase) && name.Equals("action", StringComparison.OrdinalIgnoreCase) &&
+                    if (persistenceMode && restoreOwnedMarkers && element.LocalName.Equals("form", StringComparison.OrdinalIgnoreCase) && name.Equals("action", StringComparison.OrdinalIgnoreCase) &&
                         IsSafePersistedResourceSource(attribute.Value))
                     {
                         continue;

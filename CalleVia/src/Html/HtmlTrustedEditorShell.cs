@@ -451,7 +451,7 @@ internal static class HtmlTrustedEditorShell
         // only when it carries this page's nonce. Images may come from the page's own origin, plus
         // data: URLs when allowDataImages is set. Fonts, media, connections, frames, workers,
         // forms and base changes are all denied.
-        string[] mediaDirectives =
+        string[] policyDirectives =
         {
             "default-src 'none'" + Semicolon,
             "script-src 'nonce-" + nonce + "'" + Semicolon,
@@ -463,7 +463,7 @@ internal static class HtmlTrustedEditorShell
         };
         // This exact policy string is also handed to the returned document. It is not only placed
         // in the meta element.
-        var contentSecurityPolicy = string.Join(' ', mediaDirectives);
+        var contentSecurityPolicy = string.Join(' ', policyDirectives);
         var serializerOptions = new JsonSerializerOptions
         {
             Encoder = JavaScriptEncoder.Default
@@ -495,10 +495,10 @@ internal static class HtmlTrustedEditorShell
             .Replace("__DEFAULT_FONT_FAMILY__", "\"Segoe UI Variable Text\", \"Segoe UI\", sans-serif", StringComparison.Ordinal)
             .Replace("__DEFAULT_FONT_SIZE__", "16px", StringComparison.Ordinal)
             .Replace("__DEFAULT_LINE_HEIGHT__", "1.6", StringComparison.Ordinal)
-            .Replace("__CANVAS__", NormalizeCssColor(theme.CanvasColor), StringComparison.Ordinal)
-            .Replace("__FOREGROUND__", NormalizeCssColor(theme.ForegroundColor), StringComparison.Ordinal)
-            .Replace("__SELECTION__", NormalizeCssColor(theme.SelectionColor), StringComparison.Ordinal)
-            .Replace("__SELECTION_FOREGROUND__", NormalizeCssColor(theme.SelectionForegroundColor), StringComparison.Ordinal);
+            .Replace("__CANVAS__", ValidateCssColor(theme.CanvasColor), StringComparison.Ordinal)
+            .Replace("__FOREGROUND__", ValidateCssColor(theme.ForegroundColor), StringComparison.Ordinal)
+            .Replace("__SELECTION__", ValidateCssColor(theme.SelectionColor), StringComparison.Ordinal)
+            .Replace("__SELECTION_FOREGROUND__", ValidateCssColor(theme.SelectionForegroundColor), StringComparison.Ordinal);
         // The page is encoded as UTF-8, which matches its meta charset. The policy is returned
         // alongside the bytes so the host can apply it to the response as well.
         return new HtmlTrustedShellDocument(uri, contentSecurityPolicy, Encoding.UTF8.GetBytes(html), projection);
@@ -523,7 +523,7 @@ internal static class HtmlTrustedEditorShell
     /// Returns the input unchanged when it is a valid hex colour and throws otherwise. No
     /// conversion or lowercasing takes place.
     /// </summary>
-    private static string NormalizeCssColor(string value)
+    private static string ValidateCssColor(string value)
     {
         // Null, empty and whitespace-only colours throw before the length test, which indexes
         // value[0].

@@ -212,21 +212,21 @@ internal sealed class WebView2HtmlHost : IHtmlWebViewHost, IAsyncDisposable
 
     private void ConfigureCore(CoreWebView2 core)
     {
-        CoreWebView2Settings s = core.Settings;
-        s.IsScriptEnabled = true;
-        s.IsWebMessageEnabled = true;
-        s.AreHostObjectsAllowed = false;
-        s.AreDevToolsEnabled = false;
-        s.AreDefaultContextMenusEnabled = false;
-        s.AreDefaultScriptDialogsEnabled = false;
-        s.AreBrowserAcceleratorKeysEnabled = false;
-        s.IsStatusBarEnabled = false;
-        s.IsZoomControlEnabled = false;
-        s.IsBuiltInErrorPageEnabled = false;
-        s.IsGeneralAutofillEnabled = false;
-        s.IsPasswordAutosaveEnabled = false;
-        s.IsSwipeNavigationEnabled = false;
-        s.IsPinchZoomEnabled = false;
+        CoreWebView2Settings settings = core.Settings;
+        settings.IsScriptEnabled = true;
+        settings.IsWebMessageEnabled = true;
+        settings.AreHostObjectsAllowed = false;
+        settings.AreDevToolsEnabled = false;
+        settings.AreDefaultContextMenusEnabled = false;
+        settings.AreDefaultScriptDialogsEnabled = false;
+        settings.AreBrowserAcceleratorKeysEnabled = false;
+        settings.IsStatusBarEnabled = false;
+        settings.IsZoomControlEnabled = false;
+        settings.IsBuiltInErrorPageEnabled = false;
+        settings.IsGeneralAutofillEnabled = false;
+        settings.IsPasswordAutosaveEnabled = false;
+        settings.IsSwipeNavigationEnabled = false;
+        settings.IsPinchZoomEnabled = false;
         core.IsMuted = true;
         // A "*" filter over every context and source kind sends every request through
         // Core_WebResourceRequested, which answers each one itself.
