@@ -915,7 +915,7 @@ internal sealed class EmailDocumentEditorController :
             IsStrictMode = false
         });
         using IHtmlDocument document = parser.ParseDocument(html);
-        var blockedCid = 0;
+        var blockedImageSources = 0;
         // ToArray takes a copy of the matches so that attributes can be removed while iterating.
         // Every image source is stripped, whatever its scheme. The count is of images that had a
         // source, not only images that used cid.
@@ -923,7 +923,7 @@ internal sealed class EmailDocumentEditorController :
         {
             if (element.HasAttribute("src") || element.HasAttribute("srcset"))
             {
-                blockedCid++;
+                blockedImageSources++;
             }
             element.RemoveAttribute("src");
             element.RemoveAttribute("srcset");
@@ -955,7 +955,7 @@ internal sealed class EmailDocumentEditorController :
             VisualEditRefusalReason = persist ? null : reason,
             Warnings = projection.Warnings
                 .Concat(persist ? [] : [reason])
-                .Concat(blockedCid == 0 ? [] : [$"{blockedCid:N0} image source(s) were blocked before rendering."])
+                .Concat(blockedImageSources == 0 ? [] : [$"{blockedImageSources:N0} image source(s) were blocked before rendering."])
                 .Distinct(StringComparer.Ordinal).ToArray()
         };
     }

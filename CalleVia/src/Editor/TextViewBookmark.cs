@@ -12,12 +12,12 @@ namespace CalleVia.Editor
         /// <summary>
         /// Analysis is not captured; Apply clears it so it is rebuilt for the restored text.
         /// </summary>
-        internal static TextViewBookmark Capture(DocumentSession s) => new(s.Format, s.DisplayName, s.Path, s.LastWriteTimeUtc, s.LastSavedText, s.Markdown, s.NeedsConversionSave, s.IsDirty, s.IsWelcome, s.IsReadOnly, s.EncodingName, s.EncodingCodePage, s.HasByteOrderMark, s.Mode, s.Generation);
-        internal void Apply(DocumentSession s)
+        internal static TextViewBookmark Capture(DocumentSession session) => new(session.Format, session.DisplayName, session.Path, session.LastWriteTimeUtc, session.LastSavedText, session.Markdown, session.NeedsConversionSave, session.IsDirty, session.IsWelcome, session.IsReadOnly, session.EncodingName, session.EncodingCodePage, session.HasByteOrderMark, session.Mode, session.Generation);
+        internal void Apply(DocumentSession session)
         {
-            s.Format = Format; s.DisplayName = Name; s.Path = Path; s.LastWriteTimeUtc = LastWrite; s.LastSavedText = Saved; s.Markdown = Content;
-            s.NeedsConversionSave = NeedsSave; s.IsDirty = Dirty; s.IsWelcome = Welcome; s.IsReadOnly = ReadOnly;
-            s.EncodingName = EncodingName; s.EncodingCodePage = CodePage; s.HasByteOrderMark = Bom; s.Mode = Mode; s.Generation = Generation; s.Analysis = null;
+            session.Format = Format; session.DisplayName = Name; session.Path = Path; session.LastWriteTimeUtc = LastWrite; session.LastSavedText = Saved; session.Markdown = Content;
+            session.NeedsConversionSave = NeedsSave; session.IsDirty = Dirty; session.IsWelcome = Welcome; session.IsReadOnly = ReadOnly;
+            session.EncodingName = EncodingName; session.EncodingCodePage = CodePage; session.HasByteOrderMark = Bom; session.Mode = Mode; session.Generation = Generation; session.Analysis = null;
         }
     }
 

@@ -216,9 +216,9 @@ public partial class EmailMessageView : UserControl, IAsyncDisposable
         textBox.IsReadOnly = !canEdit;
         textBox.IsReadOnlyCaretVisible = true;
         var safeReason = string.IsNullOrWhiteSpace(reason) ? null : SafeHeader(reason, string.Empty, 2048);
-        var unavailableHelp = safeReason
+        var capabilityHelp = safeReason
             ?? (canEdit ? $"Editable {FormatHeaderName(header)} field" : $"Read-only {FormatHeaderName(header)} field");
-        _headerCapabilityHelp[header] = unavailableHelp;
+        _headerCapabilityHelp[header] = capabilityHelp;
         _headerCapabilityReasons[header] = safeReason;
         // An active validation error keeps priority over capability help for the tooltip and help
         // text. The help is still stored so it returns once the error clears.
@@ -230,7 +230,7 @@ public partial class EmailMessageView : UserControl, IAsyncDisposable
         else
         {
             textBox.ToolTip = safeReason;
-            AutomationProperties.SetHelpText(textBox, unavailableHelp);
+            AutomationProperties.SetHelpText(textBox, capabilityHelp);
         }
     }
 

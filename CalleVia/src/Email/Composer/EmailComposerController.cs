@@ -1235,11 +1235,11 @@ public sealed class EmailComposerController :
                     }
                     // Trailing whitespace is trimmed so that repeated signature changes do not
                     // pile up blank lines between the text and the signature block.
-                    var visibleBodyEnd = bodyContent.TrimEnd();
+                    var trimmedBodyContent = bodyContent.TrimEnd();
                     // The signature always goes at the end of the body content, wrapped in the
                     // start and end markers on their own lines, so the next change can find and
                     // remove it.
-                    bodyContent = $"{visibleBodyEnd}{Environment.NewLine}{SignatureStartMarker}{Environment.NewLine}{selected.Html}{Environment.NewLine}{SignatureEndMarker}{Environment.NewLine}";
+                    bodyContent = $"{trimmedBodyContent}{Environment.NewLine}{SignatureStartMarker}{Environment.NewLine}{selected.Html}{Environment.NewLine}{SignatureEndMarker}{Environment.NewLine}";
                 }
 
                 // The head and everything after the body span are kept byte for byte. Only the
