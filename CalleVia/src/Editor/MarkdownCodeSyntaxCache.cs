@@ -80,7 +80,7 @@ internal sealed class MarkdownCodeSyntaxCache
             var line = block.Lines.Lines[i];
             // Cap the buffer at about 200,000 characters; lines past the cap get no entry and so
             // have no spans.
-            if (builder.Length >= 200_000) break;
+            if (builder.Length >= CodeSyntaxHighlighter.MaxAnalyzedCharacters) break;
             lines.Add((line.Line + 1, builder.Length, line.Slice.Start, line.Slice.Length));
             builder.Append(line.Slice).Append('\n');
         }

@@ -199,7 +199,7 @@ public sealed partial class MarkdownColorizer : DocumentColorizingTransformer
                     // Scales the editor's current size by the heading size relative to a 16 base.
                     // At 14 and a heading size of 24, the result is 14 * 24 / 16 = 21.
                     element.TextRunProperties.SetFontRenderingEmSize(
-                        size * DocumentTypography.HeadingFontSize(level) / 16);
+                        size * DocumentTypography.HeadingFontSize(level) / DocumentTypography.BodyFontSize);
                 });
                 // Applied after the whole-line run, so the # markers take the accent colour over
                 // the heading colour.

@@ -32,8 +32,8 @@ internal sealed class PdfDocumentEditorController : DocumentEditorControllerBase
     /// The 25–400 percent bounds are only checked here; ZoomIn, ZoomOut and SetZoom pass straight
     /// through to the editor.
     /// </summary>
-    public bool CanZoomIn => Editor.ZoomPercent < 400;
-    public bool CanZoomOut => Editor.ZoomPercent > 25;
+    public bool CanZoomIn => Editor.ZoomPercent < Pdf.PdfEditorViewModel.MaximumZoomPercent;
+    public bool CanZoomOut => Editor.ZoomPercent > Pdf.PdfEditorViewModel.MinimumZoomPercent;
     public override FrameworkElement Surface => Editor;
     public override IInputElement EditingTarget => Editor;
     public override Models.EditorMode Mode => Models.EditorMode.Visual;

@@ -876,7 +876,7 @@ public partial class EmailMessageView : UserControl, IAsyncDisposable
         value ??= string.Empty;
         // Oversized values throw rather than truncate, so a header is never silently shortened
         // while being edited. Earlier fields in the same call may already have been assigned.
-        if (value.Length > 64 * 1024)
+        if (value.Length > EmailAuthoringLimits.MaxEditableHeaderCharacters)
         {
             throw new InvalidDataException("The email header exceeds the bounded authoring surface limit.");
         }
