@@ -173,12 +173,11 @@ internal sealed class TextDocumentEditorController : DocumentEditorControllerBas
             "text-visual-paragraph:",
             StringComparison.Ordinal))
         {
-            DocumentSearchNavigationResult result =
+            return ValueTask.FromResult(
                 FlowDocumentSearchMap.TrySelect(VisualEditor, locator, true)
                     ? DocumentSearchNavigationResult.Success()
                     : DocumentSearchNavigationResult.Stale(
-                        "The document changed after this result was found.");
-            return ValueTask.FromResult(result);
+                        "The document changed after this result was found."));
         }
         // Before selecting, the hit is checked: the range must still lie inside the text and still
         // hold the text that was found. For example, with Offset 10 and Length 5 in a 12-character

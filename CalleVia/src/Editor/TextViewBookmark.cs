@@ -2,7 +2,6 @@ using CalleVia.Models;
 using CalleVia.Services;
 using ICSharpCode.AvalonEdit.Document;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 
 namespace CalleVia.Editor
 {
@@ -38,7 +37,7 @@ namespace CalleVia.Editor
             // Both views are watched; each handler acts only in its own modes, so an edit echoed
             // into the other view is not applied twice.
             editor.SourceDocument.Changed += OnSourceEdit;
-            ((TextBoxBase)editor.VisualEditor).TextChanged += OnVisualEdit;
+            editor.VisualEditor.TextChanged += OnVisualEdit;
         }
         private void OnSourceEdit(object? sender, DocumentChangeEventArgs change)
         {
@@ -106,7 +105,7 @@ namespace CalleVia.Editor
         public void Dispose()
         {
             _editor.SourceDocument.Changed -= OnSourceEdit;
-            ((TextBoxBase)_editor.VisualEditor).TextChanged -= OnVisualEdit;
+            _editor.VisualEditor.TextChanged -= OnVisualEdit;
         }
     }
 }

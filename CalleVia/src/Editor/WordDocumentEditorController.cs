@@ -97,12 +97,11 @@ internal sealed class WordDocumentEditorController : DocumentEditorControllerBas
                 DocumentSearchNavigationResult.Unavailable(
                     "This Word result has an unsupported location."));
         }
-        DocumentSearchNavigationResult result =
+        return ValueTask.FromResult(
             FlowDocumentSearchMap.TrySelect(VisualEditor, locator, true)
                 ? DocumentSearchNavigationResult.Success()
                 : DocumentSearchNavigationResult.Stale(
-                    "The Word document changed after this result was found.");
-        return ValueTask.FromResult(result);
+                    "The Word document changed after this result was found."));
     }
 
     public void ClearSearch()

@@ -107,9 +107,8 @@ internal sealed class HtmlRendererWarmup : IDisposable
         _disposed = true;
         // Cancelling first stops any initialization still running before the spare is removed.
         _lifetime.Cancel();
-        var host = TakeUnusedHost();
         // Unobserved fire-and-forget.
-        _ = host?.DisposeAsync();
+        _ = TakeUnusedHost()?.DisposeAsync();
         _lifetime.Dispose();
     }
 }
