@@ -196,8 +196,7 @@ public static partial class ExactPixelIcon
                 return;
             }
 
-            var dpi = VisualTreeHelper.GetDpi(_image);
-            Apply(dpi);
+            Apply(VisualTreeHelper.GetDpi(_image));
         }
 
         private void Loaded(object sender, RoutedEventArgs args)
