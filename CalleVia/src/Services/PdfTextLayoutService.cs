@@ -289,9 +289,9 @@ public sealed class PdfTextLayoutService
             // A producer hyphen is either flagged by the producer or arrives as the U+0002 control
             // character. It survives as a real "-" only when it ends the segment, follows a
             // letter, and is small: at most 0.55 of the reference size wide and 0.30 of it tall.
-            bool providerHyphen = glyph.IsProducerDiscretionaryHyphen ||
+            bool producerHyphen = glyph.IsProducerDiscretionaryHyphen ||
                 string.Equals(glyph.Text, "\u0002", StringComparison.Ordinal);
-            if (!providerHyphen)
+            if (!producerHyphen)
             {
                 accepted.Add(glyph);
                 continue;
@@ -563,7 +563,7 @@ public sealed class PdfTextLayoutService
         }).ToArray();
         Dictionary<int, int> sourceIndexByObject = sourceByObject.ToDictionary(item => item.SourceObjectIndex, item => item.SourceSpanIndex);
 
-        var lineText = new StringBuilder();
+        var blockText = new StringBuilder();
         var lines = new List<PdfTextLineDescriptor>(rawLines.Count);
         for (int lineIndex = 0; lineIndex < rawLines.Count; lineIndex++)
         {
@@ -593,10 +593,10 @@ public sealed class PdfTextLayoutService
                 rawLine,
                 sourceIndexByObject,
                 objectByIndex,
-                lineText.Length,
+                blockText.Length,
                 omitProducerHyphen);
             lines.Add(line);
-            lineText.Append(line.Text);
+            blockText.Append(line.Text);
 
             // A native wrap boundary is represented by one generated space
             // separator unless the lines are already separated.
@@ -618,14 +618,14 @@ public sealed class PdfTextLayoutService
                 if (upperAlreadySeparated || lowerBeginsWithWhitespace)
                     continue;
 
-                int blockStart = lineText.Length;
-                lineText.Append(' ');
+                int separatorStart = blockText.Length;
+                blockText.Append(' ');
                 // The generated wrap space has zero-size bounds at the line's right end on its
                 // baseline, and -1 as its source indexes to mark it as generated. Because its
                 // glyph is added after the line was built, the line Id is recomputed from a
                 // fingerprint that includes it. The line's Text is left unchanged.
                 var separator = new PdfTextGlyphDescriptor(
-                    blockStart,
+                    separatorStart,
                     1,
                     " ",
                     new PdfRectangle(
@@ -654,11 +654,11 @@ public sealed class PdfTextLayoutService
 
             // The check runs after each line rather than once at the end, so an oversized block
             // fails before the remaining lines are built.
-            if (lineText.Length > _limits.MaxTextCharactersPerBlock)
+            if (blockText.Length > _limits.MaxTextCharactersPerBlock)
                 throw new PdfDocumentSecurityException("A logical PDF text block exceeds the text safety limit.");
         }
 
-        string text = lineText.ToString();
+        string text = blockText.ToString();
         PdfRectangle bounds = Union(rawLines.Select(item => item.Bounds));
         IGrouping<string, PdfTextSourceSpan>[] styleGroups = sourceByObject
             .GroupBy(item => StyleKey(item))
@@ -718,10 +718,10 @@ public sealed class PdfTextLayoutService
             reconstructionRefusals.Add("Incomplete character mapping prevents safe reconstruction.");
         }
 
-        // A block can be reconstructed only when there are no edit refusals. The consensus flag
-        // additionally requires that there are no reflow refusals.
-        bool canReconstruct = refusals.Count == 0;
-        bool parallelFacilityConsensus = canReconstruct && reconstructionRefusals.Count == 0;
+        // A block is safely editable only when there are no edit refusals. It can be reconstructed
+        // only when, in addition, there are no reflow refusals.
+        bool isSafelyEditable = refusals.Count == 0;
+        bool canReconstruct = isSafelyEditable && reconstructionRefusals.Count == 0;
         string fingerprint = ComputeBlockFingerprint(page.Id, text, bounds, sourceByObject, lines);
         return new PdfTextBlockDescriptor(
             GuidFromFingerprint(fingerprint),
@@ -736,10 +736,10 @@ public sealed class PdfTextLayoutService
             sourceByObject,
             new PdfTextStyleDescriptor(style.FontName, style.FontSize, style.FillColor, style.Matrix),
             singleStyle,
-            canReconstruct,
+            isSafelyEditable,
             refusals.Count == 0 ? null : string.Join(" ", refusals.Distinct(StringComparer.Ordinal)),
             fingerprint,
-            parallelFacilityConsensus,
+            canReconstruct,
             reconstructionRefusals.Count == 0 ? null : string.Join(" ", reconstructionRefusals.Distinct(StringComparer.Ordinal)));
     }
 
@@ -785,7 +785,7 @@ public sealed class PdfTextLayoutService
         RawLine raw,
         IReadOnlyDictionary<int, int> sourceIndexByObject,
         IReadOnlyDictionary<int, PdfTextObjectDescriptor> objectByIndex,
-        int blockStart,
+        int lineStart,
         bool omitDiscretionaryHyphen)
     {
         PdfNativeTextGlyph[] ordered = raw.Glyphs.Any(item => ContainsRightToLeftText(item.Text))
@@ -808,7 +808,7 @@ public sealed class PdfTextLayoutService
             if (omitDiscretionaryHyphen && glyph.IsProducerDiscretionaryHyphen)
             {
                 glyphs.Add(new PdfTextGlyphDescriptor(
-                    blockStart + text.Length,
+                    lineStart + text.Length,
                     0,
                     string.Empty,
                     glyph.Bounds,
@@ -835,7 +835,7 @@ public sealed class PdfTextLayoutService
                 if (sourceGap > 0 && endExclusive >= 0 && endExclusive <= sourceText.Length - sourceGap)
                 {
                     string separator = sourceText.Substring(endExclusive, sourceGap);
-                    int start = blockStart + text.Length;
+                    int start = lineStart + text.Length;
                     text.Append(separator);
                     glyphs.Add(new PdfTextGlyphDescriptor(
                         start,
@@ -859,7 +859,7 @@ public sealed class PdfTextLayoutService
                 medianWidth,
                 objectByIndex))
             {
-                int start = blockStart + text.Length;
+                int start = lineStart + text.Length;
                 text.Append(' ');
                 glyphs.Add(new PdfTextGlyphDescriptor(
                     start, 1, " ",
@@ -867,7 +867,7 @@ public sealed class PdfTextLayoutService
                     new PdfPoint(previous.Bounds.Right, raw.Baseline), -1, -1, 0, true));
             }
 
-            int glyphStart = blockStart + text.Length;
+            int glyphStart = lineStart + text.Length;
             text.Append(glyph.Text);
             glyphs.Add(new PdfTextGlyphDescriptor(
                 glyphStart, glyph.Text.Length, glyph.Text, glyph.Bounds, glyph.BaselineOrigin,
@@ -876,10 +876,10 @@ public sealed class PdfTextLayoutService
         }
 
         string lineText = text.ToString();
-        IReadOnlyList<PdfTextWordDescriptor> words = BuildWords(blockStart, lineText, glyphs);
+        IReadOnlyList<PdfTextWordDescriptor> words = BuildWords(lineStart, lineText, glyphs);
         string lineFingerprint = ComputeLineFingerprint(pageId, lineText, raw.Bounds, glyphs);
         return new PdfTextLineDescriptor(
-            GuidFromFingerprint(lineFingerprint), blockStart, lineText.Length, lineText, raw.Bounds,
+            GuidFromFingerprint(lineFingerprint), lineStart, lineText.Length, lineText, raw.Bounds,
             raw.Baseline, words, glyphs);
     }
 
@@ -1394,11 +1394,11 @@ public sealed class PdfTextLayoutService
 
     private static bool HasConsecutiveColumnText(RawLine upper, RawLine lower)
     {
-        int upperText = upper.Glyphs.Count(glyph => glyph.Text.Any(char.IsLetterOrDigit));
-        int lowerText = lower.Glyphs.Count(glyph => glyph.Text.Any(char.IsLetterOrDigit));
+        int upperTextGlyphs = upper.Glyphs.Count(glyph => glyph.Text.Any(char.IsLetterOrDigit));
+        int lowerTextGlyphs = lower.Glyphs.Count(glyph => glyph.Text.Any(char.IsLetterOrDigit));
         // Table lanes join only when both lines have at least 16 letter or digit glyphs, and the
         // lower line follows within 4 page text characters. Short numeric cells never qualify.
-        if (upperText < 16 || lowerText < 16)
+        if (upperTextGlyphs < 16 || lowerTextGlyphs < 16)
             return false;
 
         int continuationCharacters =
