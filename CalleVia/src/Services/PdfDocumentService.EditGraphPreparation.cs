@@ -461,10 +461,10 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
                 blockOperation.ReplacementText));
         }
 
-        var report = new PdfEditGraph(Array.AsReadOnly(refreshedOperations.ToArray()));
-        ValidateEditGraph(document, report);
-        var execution = CreatePreflightedExecutionGraph(document, report, cancellationToken);
-        return new(report, execution);
+        var canonicalGraph = new PdfEditGraph(Array.AsReadOnly(refreshedOperations.ToArray()));
+        ValidateEditGraph(document, canonicalGraph);
+        var execution = CreatePreflightedExecutionGraph(document, canonicalGraph, cancellationToken);
+        return new(canonicalGraph, execution);
     }
 
     private PdfEditGraph CreatePreflightedExecutionGraph(

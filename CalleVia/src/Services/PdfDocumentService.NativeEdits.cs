@@ -290,10 +290,10 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
                 }
             }
         };
-        const ulong saveReplaceObjects = 10;
+        const ulong saveFlags = 10;
         // A failure captured in the callback takes priority over the generic IOException, so the
         // caller sees the real cause, such as cancellation.
-        if (fpdf_save.FPDF_SaveAsCopy(document, writer, saveReplaceObjects) == 0) throw callbackFailure ?? new IOException("PDFium could not serialize the edited PDF.");
+        if (fpdf_save.FPDF_SaveAsCopy(document, writer, saveFlags) == 0) throw callbackFailure ?? new IOException("PDFium could not serialize the edited PDF.");
         stream.Flush(true);
     }
 }

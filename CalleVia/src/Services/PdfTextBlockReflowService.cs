@@ -272,12 +272,12 @@ internal sealed class PdfTextBlockReflowService
             // never needs a collision check.
             if (expansion <= 0.25) continue;
             PdfTextSourceSpan source = block.SourceSpans[sourceIndex];
-            var glyphs2 = glyphs
+            var sourceGlyphs = glyphs
                 .Where(glyph => glyph.SourceSpanIndex == sourceIndex && glyph.Length > 0)
                 .ToArray();
             var line = block.Lines.FirstOrDefault(candidate =>
                 candidate.Glyphs.Any(glyph => glyph.SourceSpanIndex == sourceIndex));
-            if (line is null || glyphs2.Length == 0)
+            if (line is null || sourceGlyphs.Length == 0)
                 return ReconstructOrRefuse(block,
                     "The edited native run has incomplete collision geometry.");
 
@@ -293,7 +293,7 @@ internal sealed class PdfTextBlockReflowService
                 .Select(glyph => glyph.Bounds.Left)
                 .DefaultIfEmpty(block.Bounds.Right + Math.Max(.5, source.FontSize * .2))
                 .Min();
-            double measuredFontSize = EffectiveFontSize(source, glyphs2);
+            double measuredFontSize = EffectiveFontSize(source, sourceGlyphs);
             double horizontalTolerance = Math.Max(.25, measuredFontSize * .18);
             if (source.Bounds.Right + expansion >
                 nextLeft + horizontalTolerance)

@@ -115,7 +115,7 @@ internal static class PlainTextVisualDocument
         foreach (var block in document.Blocks)
         {
             var blockContentStartOffset = document.ContentStart.GetOffsetToPosition(block.ContentStart);
-            var terminatorContentEndOffset = document.ContentStart.GetOffsetToPosition(block.ContentEnd);
+            var blockContentEndOffset = document.ContentStart.GetOffsetToPosition(block.ContentEnd);
 
             // Positions before this paragraph's content, such as its opening tag, map to the end
             // of the previous line ending.
@@ -125,7 +125,7 @@ internal static class PlainTextVisualDocument
             }
 
             var blockStart = block.ContentStart;
-            while (requestedIndex < requested.Length && requested[requestedIndex] <= terminatorContentEndOffset)
+            while (requestedIndex < requested.Length && requested[requestedIndex] <= blockContentEndOffset)
             {
                 var documentPosition = document.ContentStart.GetPositionAtOffset(requested[requestedIndex]);
                 // Measures only from the last resolved position, so each piece of text is counted
