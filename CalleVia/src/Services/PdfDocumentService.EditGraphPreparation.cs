@@ -43,7 +43,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
                     cancellationToken.ThrowIfCancellationRequested();
                     var pageObject = fpdf_edit.FPDFPageGetObject(page, objectIndex);
                     // Type 1 is the text page-object type; only text objects are described.
-                    if (pageObject is null || fpdf_edit.FPDFPageObjGetType(pageObject) != 1)
+                    if (pageObject is null || fpdf_edit.FPDFPageObjGetType(pageObject) != PdfPageObjectText)
                     {
                         continue;
                     }
@@ -102,7 +102,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
                     continue;
                 }
                 var objectType = fpdf_edit.FPDFPageObjGetType(pageObject);
-                if (objectType == 1)
+                if (objectType == PdfPageObjectText)
                 {
                     // Text objects are keyed by native handle so each glyph can be traced back to
                     // its page-object index; the handle is only valid while this page stays

@@ -32,7 +32,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 FpdfPageobjectT? textObject = fpdf_edit.FPDFPageGetObject(page, i);
-                if (textObject is not null && fpdf_edit.FPDFPageObjGetType(textObject) == 1)
+                if (textObject is not null && fpdf_edit.FPDFPageObjGetType(textObject) == PdfPageObjectText)
                     descriptors.Add(DescribeTextObject(descriptor, i, textObject, textPage));
             }
 
@@ -49,7 +49,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
     private static bool IsTextObjectFontEmbedded(FpdfPageT page, int objectIndex)
     {
         FpdfPageobjectT? textObject = fpdf_edit.FPDFPageGetObject(page, objectIndex);
-        if (textObject is null || fpdf_edit.FPDFPageObjGetType(textObject) != 1)
+        if (textObject is null || fpdf_edit.FPDFPageObjGetType(textObject) != PdfPageObjectText)
             return false;
         FpdfFontT? font = fpdf_edit.FPDFTextObjGetFont(textObject);
         return font is not null && fpdf_edit.FPDFFontGetIsEmbedded(font) == 1;
@@ -148,7 +148,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
                 throw new InvalidDataException("PDFium could not initialize a fidelity bitmap.");
 
             // Annotations, LCD text and limited image cache.
-            const int renderFlags = 0x01 | 0x02 | 0x200;
+            const int renderFlags = RenderAnnotations | RenderLcdText | RenderLimitedImageCache;
             fpdfview.FPDF_RenderPageBitmap(
                 bitmap, page, 0, 0, pixelWidth, pixelHeight, 0, renderFlags);
 

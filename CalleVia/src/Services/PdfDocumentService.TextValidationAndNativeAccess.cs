@@ -133,7 +133,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
             || !double.IsFinite(operation.Origin.X)
             || !double.IsFinite(operation.Origin.Y)
             || !double.IsFinite(horizontalScale)
-            || horizontalScale is < MinimumHorizontalTextScale or > 4d
+            || horizontalScale is < MinimumHorizontalTextScale or > MaximumHorizontalTextScale
             || (operation.MaximumWidthPoints is double maximumWidth
                 && (!double.IsFinite(maximumWidth)
                     || maximumWidth <= 0d
