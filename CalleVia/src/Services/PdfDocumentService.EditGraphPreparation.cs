@@ -389,14 +389,11 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
                 continue;
             }
 
-            IReadOnlyList<PdfEditOperation> patch;
             // When no native patch can be made, the block is always rebuilt; this path never
             // refuses. Passing default means the rebuild cannot be cancelled.
-            patch = TryCreateNativeBlockPatch(blockOperation, out var nativePatch)
+            expanded.AddRange(TryCreateNativeBlockPatch(blockOperation, out var nativePatch)
                 ? nativePatch!
-                : CreateReconstructedBlockPatch(blockOperation, default);
-
-            expanded.AddRange(patch);
+                : CreateReconstructedBlockPatch(blockOperation, default));
             // The limit is checked after each expansion, so one block that expands into many
             // operations is stopped before the graph grows further.
             if (expanded.Count > _limits.MaxEditOperations)
