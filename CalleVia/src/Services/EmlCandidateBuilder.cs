@@ -266,12 +266,12 @@ public sealed class EmlCandidateBuilder
         // Subject is kept as typed; address headers are strictly parsed and reformatted so the
         // written value is canonical.
         if (header == EmailMutableHeader.Subject) return value;
-        var parser = new ParserOptions
+        var parserOptions = new ParserOptions
         {
             AddressParserComplianceMode = RfcComplianceMode.Strict,
             MaxAddressGroupDepth = limits.MaxAddressGroupDepth,
         };
-        return InternetAddressList.Parse(parser, value).ToString(FormatOptions.Default, true);
+        return InternetAddressList.Parse(parserOptions, value).ToString(FormatOptions.Default, true);
     }
 
     private static byte[] EncodeHeader(string name, string value, string newline)
@@ -400,8 +400,8 @@ public sealed class EmlCandidateBuilder
         // every line after a newline are checked.
         if (body.AsSpan().StartsWith(marker))
             return true;
-        var deliveredLineMarker = Encoding.ASCII.GetBytes(newline + "--" + boundary);
-        return IndexOf(body, deliveredLineMarker) >= 0;
+        var markerAfterNewline = Encoding.ASCII.GetBytes(newline + "--" + boundary);
+        return IndexOf(body, markerAfterNewline) >= 0;
     }
 
     private static bool HasOverlongLine(byte[] bytes)

@@ -84,11 +84,11 @@ public sealed class EmlDocumentService
             EmailBodyCandidate? plainBody = plain.Part is null ? null : ReadBody((TextPart)plain.Entity, plain.Part, EmailBodyKind.PlainText);
             EmailBodyCandidate? htmlBody = html.Part is null ? null : ReadBody((TextPart)html.Entity, html.Part, EmailBodyKind.Html);
             var others = leaves.Where(leaf => leaf.Part != plain.Part && leaf.Part != html.Part).ToArray();
-            var contentIds = others.Where(leaf => leaf.Part.ContentId is not null).ToArray();
-            var cids = contentIds.Select(leaf => new EmailCidResourceLink(leaf.Part.ContentId!, leaf.Part.PartId, leaf.Part.ContentType,
+            var contentIdLeaves = others.Where(leaf => leaf.Part.ContentId is not null).ToArray();
+            var cids = contentIdLeaves.Select(leaf => new EmailCidResourceLink(leaf.Part.ContentId!, leaf.Part.PartId, leaf.Part.ContentType,
                 leaf.Part.RawReference.BodyLength,
                 htmlBody?.Text.Contains("cid:" + leaf.Part.ContentId, StringComparison.OrdinalIgnoreCase) == true,
-                contentIds.Count(other => string.Equals(other.Part.ContentId, leaf.Part.ContentId, StringComparison.OrdinalIgnoreCase)) > 1)).ToArray();
+                contentIdLeaves.Count(other => string.Equals(other.Part.ContentId, leaf.Part.ContentId, StringComparison.OrdinalIgnoreCase)) > 1)).ToArray();
             var attachments = others.Select(leaf => new EmailAttachmentInfo(leaf.Part.PartId, leaf.Part.FileName ?? string.Empty,
                 leaf.Part.ContentType, leaf.Part.ContentId, leaf.Part.RawReference.BodyLength, DecodedSize(leaf.Entity), !leaf.Part.IsAttachment)).ToArray();
             var security = ReadSecurity(message);

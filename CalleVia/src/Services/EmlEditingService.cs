@@ -95,17 +95,17 @@ public sealed class EmlCandidateDocument
             throw new ArgumentOutOfRangeException(nameof(maxBytes));
         }
 
-        var headerBytesToRead = Math.Min(maxBytes, _bytes.Length);
+        var projectedByteCount = Math.Min(maxBytes, _bytes.Length);
         const string byteProjectionMode = "ISO-8859-1 byte projection";
         var projectionMode = byteProjectionMode;
         string decoded;
         try
         {
             var utf8 = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
-            decoded = utf8.GetString(_bytes, 0, headerBytesToRead);
+            decoded = utf8.GetString(_bytes, 0, projectedByteCount);
             // A decode that does not encode back to exactly the same bytes is treated like invalid
             // UTF-8 and falls to the catch path.
-            if (!utf8.GetBytes(decoded).AsSpan().SequenceEqual(_bytes.AsSpan(0, headerBytesToRead)))
+            if (!utf8.GetBytes(decoded).AsSpan().SequenceEqual(_bytes.AsSpan(0, projectedByteCount)))
             {
                 throw new DecoderFallbackException();
             }
@@ -116,27 +116,27 @@ public sealed class EmlCandidateDocument
         {
             // A prefix cut may split a trailing valid multi-byte sequence. Back off to the largest valid UTF-8
             // prefix within the same byte budget instead of replacing an otherwise assigned character.
-            while (headerBytesToRead > 0 && headerBytesToRead < _bytes.Length && headerBytesToRead + 3 >= maxBytes)
+            while (projectedByteCount > 0 && projectedByteCount < _bytes.Length && projectedByteCount + 3 >= maxBytes)
             {
                 try
                 {
-                    var lastValid = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true).GetString(_bytes, 0, headerBytesToRead);
-                    return new EmlSourceTextProjection(lastValid, "UTF-8 exact round-trip", headerBytesToRead, headerBytesToRead < _bytes.Length);
+                    var lastValid = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true).GetString(_bytes, 0, projectedByteCount);
+                    return new EmlSourceTextProjection(lastValid, "UTF-8 exact round-trip", projectedByteCount, projectedByteCount < _bytes.Length);
                 }
                 catch (DecoderFallbackException)
                 {
-                    headerBytesToRead--;
+                    projectedByteCount--;
                 }
             }
 
             // Raw MIME is a byte stream. Use latin-1 as an explicit byte projection for malformed byte sequences.
-            headerBytesToRead = Math.Min(maxBytes, _bytes.Length);
-            decoded = Encoding.Latin1.GetString(_bytes, 0, headerBytesToRead);
+            projectedByteCount = Math.Min(maxBytes, _bytes.Length);
+            decoded = Encoding.Latin1.GetString(_bytes, 0, projectedByteCount);
         }
 
         // The final flag reports truncation whenever fewer bytes were shown than the message
         // holds.
-        return new EmlSourceTextProjection(decoded, projectionMode, headerBytesToRead, headerBytesToRead < _bytes.Length);
+        return new EmlSourceTextProjection(decoded, projectionMode, projectedByteCount, projectedByteCount < _bytes.Length);
     }
     internal ReadOnlyMemory<byte> BytesMemory => _bytes;
     internal IReadOnlyDictionary<EmailMutableHeader, string> ExpectedHeaders { get; }
