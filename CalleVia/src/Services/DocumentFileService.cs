@@ -43,10 +43,10 @@ public sealed class DocumentFileService
         byte[] prefix = new byte[4];
         int read = await stream.ReadAsync(prefix.AsMemory(), cancellationToken);
         // At most four bytes were read, so a shorter file is detected from whatever bytes it has.
-        var (detectedEncoding, marker, hasMarker) = DetectEncoding(prefix.AsSpan(0, read));
+        var (detectedEncoding, markerLength, hasMarker) = DetectEncoding(prefix.AsSpan(0, read));
         // Skips exactly the byte-order mark, so it is neither decoded into the text nor detected
         // twice. Automatic detection is turned off for the same reason.
-        stream.Position = marker;
+        stream.Position = markerLength;
         try
         {
             using var reader = new StreamReader(stream, detectedEncoding, detectEncodingFromByteOrderMarks: false, bufferSize: 32 * 1024, leaveOpen: true);

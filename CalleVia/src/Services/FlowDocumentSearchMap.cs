@@ -109,7 +109,7 @@ public static class FlowDocumentSearchMap
             var source = CreateParagraphText(paragraph);
             var isThematicBreak = paragraph.Tag is MarkdownVisualElementMetadata { Kind: MarkdownVisualElementKind.ThematicBreak };
             List<(Run Run, int Start, int End)>? runs = null;
-            Dictionary<Run, List<(int Start, int Length, string Text)>>? edge = null;
+            Dictionary<Run, List<(int Start, int Length, string Text)>>? spansByRun = null;
             var cursor = 0;
             foreach (var offset in DocumentTextReplacer.Offsets(source, segmentKey, query, hit))
             {
@@ -139,13 +139,13 @@ public static class FlowDocumentSearchMap
                 // grow by 4 characters stop the whole call.
                 if ((long)(replaced + 1) * (replacement.Length - query.Length) > 16_000_000)
                     return new(0, 0, "Replacement would add over 16 million characters. Use a narrower search.");
-                edge ??= [];
+                spansByRun ??= [];
                 for (var index = cursor; index < next; index++)
                 {
                     var (run, runStart, runEnd) = runs[index];
                     var localStart = Math.Max(offset, runStart) - runStart;
                     var localLength = Math.Min(runEnd, end) - runStart - localStart;
-                    if (!edge.TryGetValue(run, out var spans)) edge.Add(run, spans = []);
+                    if (!spansByRun.TryGetValue(run, out var spans)) spansByRun.Add(run, spans = []);
                     // The first run of a match receives the full replacement text and every later
                     // run it covers is emptied, so a match spanning two runs keeps the first run's
                     // formatting.
@@ -155,7 +155,7 @@ public static class FlowDocumentSearchMap
             }
             // Spans in each run were added in increasing offset order, and the rebuild below
             // depends on that order.
-            if (edge is not null) foreach (var (run, spans) in edge)
+            if (spansByRun is not null) foreach (var (run, spans) in spansByRun)
             {
                 var oldText = run.Text; var changed = new StringBuilder(oldText.Length);
                 var at = 0;

@@ -12,8 +12,8 @@ namespace CalleVia.Services;
 /// </summary>
 internal static class HtmlConversionReader
 {
-    private const string Tables = "Table cells become consecutive text paragraphs.";
-    private const string Styles = "Custom fonts, colors and advanced character styles use the destination's typography.";
+    private const string TableWarning = "Table cells become consecutive text paragraphs.";
+    private const string StyleWarning = "Custom fonts, colors and advanced character styles use the destination's typography.";
 
     internal static DocumentConversionSource Read(string html, bool fromMarkdown, CancellationToken cancellationToken = default)
     {
@@ -65,7 +65,7 @@ internal static class HtmlConversionReader
                         Add(new(element.TextContent.TrimEnd('\n')), preserve: true);
                         break;
                     case "table":
-                        Warnings.Add(Tables);
+                        Warnings.Add(TableWarning);
                         foreach (var cell in element.QuerySelectorAll("td, th"))
                             ReadBlocks(cell, IxberexDocumentBlockKind.Paragraph, 0);
                         break;
@@ -115,7 +115,7 @@ internal static class HtmlConversionReader
                     if (link is null) Warnings.Add("Unsupported links become ordinary text.");
                     break;
                 case "code" or "kbd" or "samp" or "s" or "del" or "strike" or "sub" or "sup" or "mark" or "font":
-                    Warnings.Add(Styles);
+                    Warnings.Add(StyleWarning);
                     break;
                 case "input":
                     Warnings.Add("Form controls and task checkboxes are left out.");

@@ -56,14 +56,14 @@ public sealed class HtmlDocumentService
         return new HtmlDocumentWorkspace(this, Decode(null, null, bytes));
     }
 
-    public bool TryApplyDefaultTypography(HtmlDocumentOpenResult document, out string typographyApplied)
+    public bool TryApplyDefaultTypography(HtmlDocumentOpenResult document, out string styledSource)
     {
         ArgumentNullException.ThrowIfNull(document);
         return HtmlDefaultTypographyPolicy.TryApply(
             document.Source,
             document.Encoding,
             new HtmlSourceAnalysis(document.SourceMap, document.Newlines, document.Diagnostics),
-            out typographyApplied);
+            out styledSource);
     }
 
     /// <summary>
@@ -231,7 +231,7 @@ public sealed class HtmlDocumentService
     {
         (Encoding encoding, HtmlSourceEncoding observed) = DetectEncoding(bytes);
         int offset = observed.ByteOrderMarkLength;
-        List<HtmlParseDiagnostic> replacement = [];
+        List<HtmlParseDiagnostic> replacementDiagnostics = [];
         string source;
         try
         {
@@ -241,7 +241,7 @@ public sealed class HtmlDocumentService
         catch (DecoderFallbackException)
         {
             source = encoding.GetString(bytes, offset, bytes.Length - offset);
-            replacement.Add(new HtmlParseDiagnostic(
+            replacementDiagnostics.Add(new HtmlParseDiagnostic(
                 "HTML_ENCODING_REPLACEMENT",
                 $"Some bytes are not valid {observed.WebName} and were shown as replacement characters.",
                 HtmlParseDiagnosticSeverity.Warning,
@@ -253,7 +253,7 @@ public sealed class HtmlDocumentService
                 $"The HTML source exceeds the {Limits.MaxSourceCharacters:N0}-character editing safety limit.");
         HtmlSourceAnalysis analysis = AnalyzeSource(source, Limits);
         return new HtmlDocumentOpenResult(path, lastWriteTimeUtc, bytes, SHA256.HashData(bytes), source, observed,
-            analysis.Newlines, analysis.SourceMap, replacement.Concat(analysis.Diagnostics));
+            analysis.Newlines, analysis.SourceMap, replacementDiagnostics.Concat(analysis.Diagnostics));
     }
 
     /// <summary>
