@@ -67,8 +67,7 @@ internal static class EmailHtmlAuthoringPolicy
                 return false;
             }
 
-            var parser = new HtmlParser();
-            using var document = parser.ParseDocument(html);
+            using var document = new HtmlParser().ParseDocument(html);
             var nodeCount = 0;
             foreach (var element in document.All)
             {

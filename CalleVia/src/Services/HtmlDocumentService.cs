@@ -225,7 +225,7 @@ public sealed class HtmlDocumentService
         }
     }
 
-    private string Prefix(string source) => source[..(int)Math.Min(source.Length, Limits.CharsetScanBytes)];
+    private string Prefix(string source) => source[..Math.Min(source.Length, Limits.CharsetScanBytes)];
 
     private HtmlDocumentOpenResult Decode(string? path, DateTime? lastWriteTimeUtc, byte[] bytes)
     {
@@ -274,7 +274,7 @@ public sealed class HtmlDocumentService
         if (span is [0, (byte)'<', ..])
             return Observed(Encoding.BigEndianUnicode, 0, HtmlEncodingDeclarationKind.UnicodeHeuristic, string.Empty);
 
-        string prefix = Encoding.Latin1.GetString(bytes, 0, (int)Math.Min(bytes.Length, Limits.CharsetScanBytes));
+        string prefix = Encoding.Latin1.GetString(bytes, 0, Math.Min(bytes.Length, Limits.CharsetScanBytes));
         var declaration = FindDeclaredCharset(prefix);
         if (declaration is { Encoding: { } declared })
             return Observed(declared, 0, declaration.Value.Kind, declaration.Value.Label);
