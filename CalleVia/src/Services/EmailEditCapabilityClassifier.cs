@@ -107,7 +107,7 @@ public static class EmailEditCapabilityClassifier
                 "The message contains multiple " + name + " headers. CalleVia will not guess which one to replace.");
         if (headers.Length == 0) return EmailFieldCapability.Editable;
         EmailHeaderField existing = headers[0];
-        if (existing.DecodedValue.Length > 65536)
+        if (existing.DecodedValue.Length > EmailAuthoringLimits.MaxEditableHeaderCharacters)
             return Locked("HeaderEditorLimit", "The existing " + name + " header exceeds the bounded editor limit and is preserved unchanged.");
         // A blank From in an X-Unsent draft stays editable; this check runs before the malformed
         // checks because an empty value would fail address parsing.

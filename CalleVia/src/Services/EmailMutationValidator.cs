@@ -61,7 +61,7 @@ internal static class EmailMutationValidator
             throw new EmlValidationException("HeaderInjection", EmailEditCapabilityClassifier.HeaderName(header) + " cannot contain control or bidirectional-override characters.");
         // 65536 matches the classifier's editor limit; the byte limit is checked separately
         // because multibyte text can exceed it at fewer characters.
-        if (value.Length > 65536 || Encoding.UTF8.GetByteCount(value) > limits.MaxHeaderLineBytes)
+        if (value.Length > EmailAuthoringLimits.MaxEditableHeaderCharacters || Encoding.UTF8.GetByteCount(value) > limits.MaxHeaderLineBytes)
             throw new EmlValidationException("HeaderTooLarge", EmailEditCapabilityClassifier.HeaderName(header) + " exceeds the header safety limit.");
         // A blank address header is accepted here; the blank-From rule is enforced by the caller.
         if (header == EmailMutableHeader.Subject || string.IsNullOrWhiteSpace(value)) return;
