@@ -29,7 +29,7 @@ public sealed class FindReplaceTests
         Assert.Equal(("…the ", "bet …"), (batch.Hits[2].LeadingContext, batch.Hits[2].TrailingContext));
         Assert.Equal((EditorMode.Write, 2L), (batch.Hits[3].NavigationMode, batch.Hits[3].SortOrder));
 
-        var exact = DocumentSearchMatcher.Search(new DocumentSearchRequest("alpha", MatchCase: true), Segments);
+        var exact = DocumentSearchMatcher.Search(new DocumentSearchRequest("alpha", matchCase: true), Segments);
         Assert.Equal(2, exact.Hits.Count);
         Assert.All(exact.Hits, hit => Assert.Equal("", hit.LocationLabel));
     }

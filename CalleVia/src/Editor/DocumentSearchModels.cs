@@ -17,7 +17,7 @@ public sealed record DocumentSearchRequest
         int maximumResults = DefaultMaximumResults,
         int contextCharacters = DefaultContextCharacters,
         bool includeLineAndColumn = false,
-        bool MatchCase = false)
+        bool matchCase = false)
     {
         ArgumentNullException.ThrowIfNull(query);
         if (query.Length > MaximumQueryCharacters)
@@ -55,7 +55,7 @@ public sealed record DocumentSearchRequest
         MaximumResults = maximumResults;
         ContextCharacters = contextCharacters;
         IncludeLineAndColumn = includeLineAndColumn;
-        this.MatchCase = MatchCase;
+        MatchCase = matchCase;
     }
 
     /// <summary>The exact text to match.</summary>

@@ -133,7 +133,7 @@ internal sealed class TextDocumentEditorController : DocumentEditorControllerBas
                 request.Scope,
                 request.MaximumResults,
                 request.ContextCharacters,
-                MatchCase: false);
+                matchCase: false);
         }
         else
         {

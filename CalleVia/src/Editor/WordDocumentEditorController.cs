@@ -72,7 +72,7 @@ internal sealed class WordDocumentEditorController : DocumentEditorControllerBas
             request.Scope,
             request.MaximumResults,
             request.ContextCharacters,
-            MatchCase: false);
+            matchCase: false);
         // Segments are built on the UI thread before the thread-pool search; resuming on the
         // captured context returns to the UI thread.
         return await Task.Run(

@@ -52,12 +52,12 @@ public sealed class HtmlDocumentWorkspace : IDocumentWorkspace
         _beforeVisualCommit = beforeVisualCommit;
         // The working copy may start out different from the baseline, so IsDirty can compare the
         // two and find a change even before any edit.
-        if (service.TryApplyDefaultTypography(document, out var typographyApplied))
+        if (service.TryApplyDefaultTypography(document, out var styledSource))
         {
             // The preview baseline is unchanged. Its clean current working copy receives
             // the default body typography, which formatter preflight may later dirty.
-            _currentSource = typographyApplied;
-            _currentAnalysis = HtmlDocumentService.AnalyzeSource(typographyApplied, _limits);
+            _currentSource = styledSource;
+            _currentAnalysis = HtmlDocumentService.AnalyzeSource(styledSource, _limits);
         }
         else
         {
