@@ -72,7 +72,6 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
 
     private Dictionary<int, FpdfPageobjectT> ResolveAndValidateTargets(FpdfPageT page, PdfPageDescriptor descriptor, IReadOnlyDictionary<int, PdfPageEditOperation[]> targeted, CancellationToken cancellationToken)
     {
-        const int textPageObjectType = 1;
         var count = fpdf_edit.FPDFPageCountObjects(page);
         var textPage = fpdf_text.FPDFTextLoadPage(page) ?? throw new PdfDocumentCompatibilityException("The page text layer could not be validated.");
         try
@@ -84,7 +83,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
                 // The unsigned comparison also rejects negative indices with a single check.
                 if ((uint)index >= (uint)count) throw new PdfDocumentCompatibilityException($"PDF text object {index} no longer exists in the source page.");
                 var pageObject = fpdf_edit.FPDFPageGetObject(page, index);
-                if (pageObject is null || fpdf_edit.FPDFPageObjGetType(pageObject) != textPageObjectType) throw new PdfDocumentCompatibilityException($"PDF object {index} is not a directly editable text object.");
+                if (pageObject is null || fpdf_edit.FPDFPageObjGetType(pageObject) != PdfPageObjectText) throw new PdfDocumentCompatibilityException($"PDF object {index} is not a directly editable text object.");
                 var inspected = DescribeTextObject(descriptor, index, pageObject, textPage);
                 if (!inspected.IsSafelyEditable) throw new PdfDocumentCompatibilityException(inspected.EditRefusalReason ?? "The PDF text object is not safely editable.");
                 // Every operation on one object has to carry the same expected fingerprint, and
@@ -137,7 +136,6 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
 
     private FpdfFontT GetOrLoadUnicodeFont(FpdfDocumentT document, string fontName, string text, IDictionary<string, FpdfFontT> loadedFonts)
     {
-        const int trueTypeFontType = 2;
         var asset = GetUnicodeFontAsset(fontName);
         // Glyph coverage is checked on every call, even when the font is cached, because each text
         // can use different code points.
@@ -147,7 +145,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
         unsafe
         {
             fixed (byte* data = asset.Data)
-                font = fpdf_edit.FPDFTextLoadFont(document, data, checked((uint)asset.Data.Length), trueTypeFontType, 1);
+                font = fpdf_edit.FPDFTextLoadFont(document, data, checked((uint)asset.Data.Length), PdfFontTrueType, 1);
         }
         if (font is null) throw new PdfDocumentCompatibilityException($"PDFium could not embed the {asset.DisplayName} Unicode fallback font.");
         loadedFonts.Add(fontName, font);
@@ -290,7 +288,7 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
                 }
             }
         };
-        const ulong saveFlags = 10;
+        const ulong saveFlags = SaveNoIncremental | SaveSubsetNewFonts;
         // A failure captured in the callback takes priority over the generic IOException, so the
         // caller sees the real cause, such as cancellation.
         if (fpdf_save.FPDF_SaveAsCopy(document, writer, saveFlags) == 0) throw callbackFailure ?? new IOException("PDFium could not serialize the edited PDF.");

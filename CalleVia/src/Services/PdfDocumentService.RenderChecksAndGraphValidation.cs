@@ -134,9 +134,8 @@ public sealed partial class PdfDocumentService : IAsyncDisposable
         if ((long)pixelWidth * pixelHeight > _limits.MaxRenderedPixels)
             throw new PdfDocumentSecurityException("A PDF fidelity render exceeds the pixel safety limit.");
 
-        const int bgraBitmapFormat = 4;
         FpdfBitmapT bitmap = fpdfview.FPDFBitmapCreateEx(
-            pixelWidth, pixelHeight, bgraBitmapFormat, nint.Zero, 0)
+            pixelWidth, pixelHeight, BitmapFormatBgra, nint.Zero, 0)
             ?? throw new OutOfMemoryException("PDFium could not allocate a fidelity bitmap.");
         try
         {
