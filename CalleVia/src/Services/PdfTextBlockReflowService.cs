@@ -83,7 +83,7 @@ internal sealed class PdfTextBlockReflowService
         if (wrappedLines.Count > 0)
         {
             // Preserve extra above-centered capacity when the edited text fits,
-            // but never allow the visible pataragraph to descend outside its
+            // but never allow the visible paragraph to descend outside its
             // original text block. A descender must remain above the original
             // block's bottom edge after the fallback font's descent is added.
             double requiredBaseline = baseline - ((wrappedLines.Count - 1) * lineSpacing);
@@ -822,8 +822,7 @@ internal sealed class PdfTextBlockReflowService
         if (glyphTypeface is null)
         {
             var file = new FileInfo(resolved);
-            const long maximumFontBytes = 32L * 1024 * 1024;
-            if (!file.Exists || file.Length <= 0 || file.Length > maximumFontBytes)
+            if (!file.Exists || file.Length <= 0 || file.Length > MaximumFontBytes)
                 throw new PdfDocumentCompatibilityException(
                     $"The system fallback font '{fileName}' is unavailable or too large.");
             glyphTypeface = TypefaceCache.GetOrAdd(resolved, selected =>

@@ -112,8 +112,8 @@ public sealed partial class WordDocumentService
         {
             issues.Add("unsupported-paragraph-formatting", "Duplicate paragraph properties cannot be preserved safely through editing.", WordCompatibilityIssueSeverity.LossRisk);
         }
-        // Every child outside the supported set is reported one by one, so each unsupported
-        // property gets its own issue.
+        // Every child outside the supported set is reported one by one; IssueCollector keeps only
+        // the first issue of each code.
         foreach (var child in properties.ChildElements)
         {
             if (child is not ParagraphStyleId and not NumberingProperties and not SpacingBetweenLines

@@ -220,8 +220,8 @@ public sealed partial class WordDocumentService
             }
             else
             {
-                // One issue is recorded per unsupported attribute, so the same code can appear
-                // several times for one element.
+                // Each unsupported attribute is reported; IssueCollector keeps only the first issue
+                // of each code.
                 issues.Add(issueCode, issueMessage, WordCompatibilityIssueSeverity.LossRisk);
             }
         }

@@ -573,7 +573,7 @@ namespace Ixberex.Editor.Email.Composer
                 // request's content.
                 if (!string.Equals(_state.Fingerprint, normalizedFingerprint, StringComparison.Ordinal))
                     throw new InvalidOperationException("The terminal receipt does not match the requested draft revision.");
-                // Any completion other than Succeeded returns the draft to Active so the user can
+                // Any completion other than Completed returns the draft to Active so the user can
                 // edit and try again. Success is final.
                 _terminalState = receipt.Completion == EmailComposerOperationCompletion.Completed
                     ? receipt.TerminalState
