@@ -121,12 +121,12 @@ public partial class MainWindow
         var before = TextViewBookmark.Capture(tab);
         var pair = outgoing.TextView;
         // Reuse the retained rendering only while it still matches the current Markdown.
-        var target_map = target == DocumentFormat.PlainText
+        var targetMap = target == DocumentFormat.PlainText
             ? pair is not null && string.Equals(before.Content, pair.Map.ToMarkdown(), StringComparison.Ordinal)
                 ? pair.Map
                 : await Task.Run(() => ReversibleMarkdownText.Create(before.Content))
             : pair!.Map;
-        var displayed = target == DocumentFormat.PlainText ? target_map.Text : GetRetainedMarkdown(tab)!;
+        var displayed = target == DocumentFormat.PlainText ? targetMap.Text : GetRetainedMarkdown(tab)!;
         // The map may have been built asynchronously. If the tab lost focus or was edited
         // meanwhile, the result is stale and the switch is abandoned.
         if (!ReferenceEquals(tab, _activeDocumentSession) || tab.Generation != before.Generation)
@@ -134,76 +134,76 @@ public partial class MainWindow
             ShowToast("The document changed while switching format. Please try again.");
             return;
         }
-        var parked_bookmark = pair?.Parked ?? new TextViewBookmark(
+        var parkedBookmark = pair?.Parked ?? new TextViewBookmark(
             target, Path.ChangeExtension(before.Name, ".txt"), null, null, string.Empty,
             displayed, true, true, false, false, "utf-8",
             Encoding.UTF8.CodePage, false, EditorMode.Visual, before.Generation);
         // If the retained view's path is open in another tab, never bind that path into this view:
         // keep the edit usable as unsaved text and clear the now-stale identity.
-        var conflicting = parked_bookmark.Path is null ? null : _documentSessionManager.FindByPath(parked_bookmark.Path);
+        var conflicting = parkedBookmark.Path is null ? null : _documentSessionManager.FindByPath(parkedBookmark.Path);
         if (conflicting is not null && !ReferenceEquals(conflicting, tab))
-            parked_bookmark = parked_bookmark with { Path = null, LastWrite = null, Saved = string.Empty, NeedsSave = true, ReadOnly = false };
+            parkedBookmark = parkedBookmark with { Path = null, LastWrite = null, Saved = string.Empty, NeedsSave = true, ReadOnly = false };
         var parked = outgoing.ParkedTextEditor;
-        var reuse_parked = parked is not null && parked_bookmark.Content == displayed &&
-            string.Equals(parked.Workspace.SourcePath, parked_bookmark.Path, StringComparison.OrdinalIgnoreCase);
-        var replacement = reuse_parked ? parked! : CreateTextViewState(parked_bookmark, displayed);
+        var reuseParked = parked is not null && parkedBookmark.Content == displayed &&
+            string.Equals(parked.Workspace.SourcePath, parkedBookmark.Path, StringComparison.OrdinalIgnoreCase);
+        var replacement = reuseParked ? parked! : CreateTextViewState(parkedBookmark, displayed);
         // The parked content is loaded first and its undo stack cleared, then the displayed text
         // is set. Undo therefore steps back to the parked baseline and no further.
-        if (!reuse_parked && target == DocumentFormat.PlainText && displayed != parked_bookmark.Content)
+        if (!reuseParked && target == DocumentFormat.PlainText && displayed != parkedBookmark.Content)
         {
             // Keep the parked content as the undo baseline, separate from text that really changed.
             var text = replacement.RequireText();
-            text.VisualReplacementHistory.RecordReplacement(parked_bookmark.Content);
-            text.SourceDocument.Text = parked_bookmark.Content;
+            text.VisualReplacementHistory.RecordReplacement(parkedBookmark.Content);
+            text.SourceDocument.Text = parkedBookmark.Content;
             text.SourceDocument.UndoStack.ClearAll();
             text.SourceDocument.Text = displayed;
         }
-        var previous_tracker = outgoing.TextTracker;
+        var previousTracker = outgoing.TextTracker;
         // Capture the pair's previous state so a failed switch can restore it.
-        var old_parked = pair?.Parked;
-        var old_map = pair?.Map;
+        var oldParked = pair?.Parked;
+        var oldMap = pair?.Map;
         // From here on, the editor states are swapped. Any exception restores the old state, map
         // and bookmark, then rethrows.
         try
         {
-            var committed_pair = pair ?? new ReversibleTextView(target_map, before);
-            committed_pair.Map = target_map;
-            committed_pair.Parked = before;
+            var committedPair = pair ?? new ReversibleTextView(targetMap, before);
+            committedPair.Map = targetMap;
+            committedPair.Parked = before;
             outgoing.ParkedTextEditor = null;
             outgoing.TextView = null;
             _documentEditorStates[tab.Id] = replacement;
             replacement.ParkedTextEditor = outgoing;
-            replacement.TextView = committed_pair;
+            replacement.TextView = committedPair;
             // The generation is bumped so that pending typing checks captured before the switch
             // are ignored.
-            var displayed_bookmark = parked_bookmark with
+            var displayedBookmark = parkedBookmark with
             {
-                Content = displayed, Dirty = parked_bookmark.NeedsSave || !string.Equals(parked_bookmark.Saved, displayed, StringComparison.Ordinal),
+                Content = displayed, Dirty = parkedBookmark.NeedsSave || !string.Equals(parkedBookmark.Saved, displayed, StringComparison.Ordinal),
                 Generation = before.Generation + 1
             };
-            displayed_bookmark.Apply(tab);
+            displayedBookmark.Apply(tab);
             tab.ConversionNote = target == DocumentFormat.PlainText ? "Markdown formatting is available when you switch back in this tab." : null;
             ActivateDocumentSession(tab, false, true);
-            previous_tracker?.Dispose();
+            previousTracker?.Dispose();
             outgoing.TextTracker = null;
-            if (target == DocumentFormat.PlainText) replacement.TextTracker = new ReversibleTextTracker(replacement.RequireText(), target_map);
+            if (target == DocumentFormat.PlainText) replacement.TextTracker = new ReversibleTextTracker(replacement.RequireText(), targetMap);
         }
         catch
         {
             replacement.ParkedTextEditor = null;
             replacement.TextView = null;
             outgoing.TextView = pair;
-            if (pair is not null) { pair.Map = old_map; pair.Parked = old_parked; }
+            if (pair is not null) { pair.Map = oldMap; pair.Parked = oldParked; }
             outgoing.ParkedTextEditor = parked;
             _documentEditorStates[tab.Id] = outgoing;
             before.Apply(tab);
             ActivateDocumentSession(tab, false, true);
-            if (!reuse_parked) await replacement.DisposeAsync();
+            if (!reuseParked) await replacement.DisposeAsync();
             throw;
         }
         // The old parked editor is disposed only after a successful commit, and never when it
         // became the replacement.
-        if (!reuse_parked && parked is not null) await parked.DisposeAsync();
+        if (!reuseParked && parked is not null) await parked.DisposeAsync();
         ShowToast(target == DocumentFormat.PlainText ? "Text view · Markdown formatting retained" : "Markdown formatting restored");
     }
 
