@@ -13,7 +13,7 @@ namespace CalleVia;
 /// </summary>
 public partial class MainWindow
 {
-    private bool _documentFindPreserveHistory;
+    private bool _documentFindPreserveSelection;
 
     private bool IsDocumentFindOpen => DocumentFindPanel is { Visibility: Visibility.Visible };
 
@@ -23,8 +23,8 @@ public partial class MainWindow
         timer.Tick += (_, _) =>
         {
             timer.Stop();
-            var preserveHistory = _documentFindPreserveHistory;
-            _ = ExecuteGuardedAsync(() => RefreshDocumentFindAsync(preserveHistory));
+            var preserveSelection = _documentFindPreserveSelection;
+            _ = ExecuteGuardedAsync(() => RefreshDocumentFindAsync(preserveSelection));
         };
         DocumentFindTextBox.MaxLength = DocumentSearchRequest.MaximumQueryCharacters;
         DocumentFindTextBox.TextChanged += (_, _) => ScheduleDocumentFindRefresh(force: true);
@@ -79,21 +79,21 @@ public partial class MainWindow
     /// running; forced requests (a new query, a scope change, a replace) always go through. The
     /// selected row is kept only when every request merged into the refresh asked to keep it.
     /// </summary>
-    private void ScheduleDocumentFindRefresh(bool force = false, bool preserveHistory = false)
+    private void ScheduleDocumentFindRefresh(bool force = false, bool preserveSelection = false)
     {
         if (_documentFindTimer is null || !IsDocumentFindOpen || (_isCapturingDocumentFindSnapshot && !force)) return;
-        _documentFindPreserveHistory = (!_documentFindTimer.IsEnabled || _documentFindPreserveHistory) && preserveHistory;
+        _documentFindPreserveSelection = (!_documentFindTimer.IsEnabled || _documentFindPreserveSelection) && preserveSelection;
         _documentFindTimer.Stop();
         _documentFindTimer.Start();
     }
 
-    private async Task RefreshDocumentFindAsync(bool preserveHistory)
+    private async Task RefreshDocumentFindAsync(bool preserveSelection)
     {
         _documentFindCancellation?.Cancel();
         _documentFindCancellation?.Dispose();
         var cancellation = _documentFindCancellation = new CancellationTokenSource();
         var generation = ++_documentFindGeneration;
-        var selectedIndex = preserveHistory ? DocumentFindResultsGrid.SelectedIndex : -1;
+        var selectedIndex = preserveSelection ? DocumentFindResultsGrid.SelectedIndex : -1;
         ClearDocumentFindControllerPresentation();
         var query = DocumentFindTextBox.Text;
         var rows = new List<DocumentFindResultRow>();
@@ -163,7 +163,7 @@ public partial class MainWindow
     private void HandleActiveDocumentChangedForFind()
     {
         if (_isNavigatingDocumentFindResult) return;
-        ScheduleDocumentFindRefresh(force: true, preserveHistory: _documentFindScope == DocumentSearchScope.AllOpenDocuments);
+        ScheduleDocumentFindRefresh(force: true, preserveSelection: _documentFindScope == DocumentSearchScope.AllOpenDocuments);
     }
 
     private static DocumentSession[] ResolveDocumentFindSessions(
@@ -238,7 +238,7 @@ public partial class MainWindow
             var result = await search.NavigateToAsync(row.Hit, cancellation.Token);
             if (result.Succeeded) return;
             ShowToast(result.Notice ?? "This result is no longer available.");
-            if (result.Status == DocumentSearchNavigationStatus.Stale) ScheduleDocumentFindRefresh(force: true, preserveHistory: true);
+            if (result.Status == DocumentSearchNavigationStatus.Stale) ScheduleDocumentFindRefresh(force: true, preserveSelection: true);
         }
         finally
         {

@@ -40,8 +40,8 @@ public partial class MainWindow
             return false;
         }
 
-        var editorState = GetEditorState(session).RequireHtml();
-        var workspace = editorState.TypedWorkspace;
+        var controller = GetEditorState(session).RequireHtml();
+        var workspace = controller.TypedWorkspace;
         string? destination = saveAs ? null : session.Path;
         var allowExplicitUtf8Conversion = false;
         string? protectedDestination = null;
@@ -133,7 +133,7 @@ public partial class MainWindow
                 session.IsWelcome = false;
                 // Dirty state is read back from the editor because edits may have arrived during
                 // the await.
-                session.IsDirty = editorState.IsDirty;
+                session.IsDirty = controller.IsDirty;
                 // Shell fields mirror only the active tab; a background tab keeps its state in the
                 // session alone.
                 if (ReferenceEquals(session, _activeDocumentSession))
@@ -145,9 +145,9 @@ public partial class MainWindow
                     _hasByteOrderMark = session.HasByteOrderMark;
                     EncodingText.Text = FormatEncodingName(session.EncodingCodePage, session.HasByteOrderMark, session.EncodingName);
                     RefreshSourceAccessStatus(true);
-                    SetDirty(editorState.IsDirty, true);
+                    SetDirty(controller.IsDirty, true);
                     UpdateDocumentFormatUi(session);
-                    RefreshHtmlDocumentStatus(session, editorState);
+                    RefreshHtmlDocumentStatus(session, controller);
                 }
                 AddRecentFile(session.Path);
 
@@ -155,7 +155,7 @@ public partial class MainWindow
                 // during the write.
                 ShowToast(result.UsedExplicitLossyConversion
                     ? $"Saved {session.DisplayName} as UTF-8"
-                    : editorState.IsDirty
+                    : controller.IsDirty
                         ? $"Saved {session.DisplayName} · newer edits remain unsaved"
                         : $"Saved {session.DisplayName}");
                 return true;
@@ -193,14 +193,14 @@ public partial class MainWindow
             }
             if (recoverableFailure is HtmlSourceConflictException or HtmlDestinationConflictException)
             {
-                var replaceProtected = MessageBox.Show(
+                var saveCopy = MessageBox.Show(
                     this,
                     "The HTML file changed outside CalleVia. The newer disk file will not be overwritten.\n\nSave your edits as a separate copy?",
                     "HTML file changed",
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Warning,
                     MessageBoxResult.Yes);
-                if (replaceProtected != MessageBoxResult.Yes)
+                if (saveCopy != MessageBoxResult.Yes)
                 {
                     ShowToast("HTML save canceled · external changes preserved");
                     return false;

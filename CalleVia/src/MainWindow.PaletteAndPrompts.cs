@@ -344,9 +344,8 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         var isPdfDocument = format == Models.DocumentFormat.Pdf;
         var isHtmlDocument = format == Models.DocumentFormat.Html;
         var isEmailDocument = format == Models.DocumentFormat.EmailRfc822;
-        // Despite the variable name, "normal" and "underline" are counted here too. Outside Word
-        // documents these six Word-only commands are hidden.
-        var textAlignmentCommand = commandId is "normal" or "underline" or "align-left" or "align-center" or "align-right" or "align-justify";
+        // Outside Word documents these six Word-only commands are hidden.
+        var wordOnlyCommand = commandId is "normal" or "underline" or "align-left" or "align-center" or "align-right" or "align-justify";
         // PDF: every editing, mode and auto-save command is hidden. File, find, view and help
         // commands stay. Read-only blocks only the save commands.
         if (isPdfDocument)
@@ -438,7 +437,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
         // Any other format, such as Markdown, keeps every command except the Word-only ones.
         if (!isWordDocument)
         {
-            return !textAlignmentCommand;
+            return !wordOnlyCommand;
         }
         // Word: mode switching, zoom, auto-save, tables and code blocks are hidden. Read-only also
         // hides all formatting and the save commands.
@@ -457,7 +456,7 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
             case "code-block":
                 return false;
         }
-        var formattingCommand = textAlignmentCommand || commandId is "heading-1" or "heading-2" or "heading-3" or "heading-4" or "heading-5" or "heading-6" or "numbering" or "bold" or "italic" or "bullets";
+        var formattingCommand = wordOnlyCommand || commandId is "heading-1" or "heading-2" or "heading-3" or "heading-4" or "heading-5" or "heading-6" or "numbering" or "bold" or "italic" or "bullets";
         return !isReadOnly || (!formattingCommand && commandId != "save" && commandId != "save-as");
     }
 
@@ -524,19 +523,19 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
 
         // Typing is blocked on both surfaces while the retained-Markdown prompt is open. The
         // finally block restores the earlier states even if the prompt throws.
-        var imeSurface = GetEditorState(session).Controller.Surface;
-        bool imeSurfaceEnabled = imeSurface.IsEnabled;
+        var activeSurface = GetEditorState(session).Controller.Surface;
+        bool surfaceWasEnabled = activeSurface.IsEnabled;
         bool sourceWasReadOnly = Editor.IsReadOnly;
         try
         {
-            imeSurface.IsEnabled = false;
+            activeSurface.IsEnabled = false;
             Editor.IsReadOnly = true;
             return await ConfirmRetainedMarkdownAsync(session);
         }
         finally
         {
             Editor.IsReadOnly = sourceWasReadOnly;
-            imeSurface.IsEnabled = imeSurfaceEnabled;
+            activeSurface.IsEnabled = surfaceWasEnabled;
         }
     }
 

@@ -309,7 +309,7 @@ public partial class MainWindow
         (ReferenceEquals(tab, _activeDocumentSession) && _isDirty) || tab.IsDirty || controller.IsDirty;
 
     /// <summary>"Export as Markdown…": writes the tab's retained Markdown to a file the user picks.</summary>
-    private async Task MarkdownFileActionsAsync()
+    private async Task ExportRetainedMarkdownAsync()
     {
         if (_activeDocumentSession is not { } session || GetRetainedMarkdown(session) is not { } markdown)
             return;

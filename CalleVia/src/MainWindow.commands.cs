@@ -306,7 +306,7 @@ public partial class MainWindow
             // caused by that navigation does not rebuild the results being navigated.
             if (!_isNavigatingDocumentFindResult)
             {
-                ScheduleDocumentFindRefresh(preserveHistory: true);
+                ScheduleDocumentFindRefresh(preserveSelection: true);
             }
             return;
         }
@@ -361,7 +361,7 @@ public partial class MainWindow
         UpdateEditingCommandTargets();
         if (!_isNavigatingDocumentFindResult)
         {
-            ScheduleDocumentFindRefresh(preserveHistory: true);
+            ScheduleDocumentFindRefresh(preserveSelection: true);
         }
     }
 

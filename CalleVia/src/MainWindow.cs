@@ -256,7 +256,7 @@ public partial class MainWindow
             0, -1, (DocumentPromptButtonRole.Suggested, DocumentPromptButtonRole.Default, DocumentPromptButtonRole.Default)));
         if (choice == 0) return await SaveDocumentAsync(requestedSession: tab);
         // Exporting opens its own flow and returns false, so the retained view is not deleted yet.
-        if (choice == 1) { MarkdownFileActionsAsync(); return false; }
+        if (choice == 1) { ExportRetainedMarkdownAsync(); return false; }
         return choice == 2;
     }
 

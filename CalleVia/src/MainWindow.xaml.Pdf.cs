@@ -83,7 +83,7 @@ public partial class MainWindow
     private async Task<bool> SavePdfDocumentAsync(DocumentSession session, bool saveAs, bool automatic)
     {
         if (automatic) return false;
-        PdfDocumentEditorController state = GetEditorState(session).RequirePdf(); PdfEditorView editor = state.Editor; PdfDocumentWorkspace workspace = state.TypedWorkspace; PdfDocumentOpenResult document = workspace.Document;
+        PdfDocumentEditorController controller = GetEditorState(session).RequirePdf(); PdfEditorView editor = controller.Editor; PdfDocumentWorkspace workspace = controller.TypedWorkspace; PdfDocumentOpenResult document = workspace.Document;
         // Any active content other than AcroForms blocks saving entirely; the user only gets an
         // explanation.
         if ((document.ActiveContent & ~PdfActiveContent.AcroForm) != PdfActiveContent.None)
@@ -254,13 +254,13 @@ public partial class MainWindow
         IInputElement? previouslyFocused = Keyboard.FocusedElement;
         _wordSaveRiskCompletion = new TaskCompletionSource<WordSaveRiskChoice>(TaskCreationOptions.RunContinuationsAsynchronously);
         WordSaveRiskOverlay.Visibility = Visibility.Visible;
-        if (TryGetPdfSessionByDocument(document, out PdfEditorView? pdfEditor) && pdfEditor is not null) pdfEditor.IsEnabled = false;
+        if (TryGetPdfEditorByDocument(document, out PdfEditorView? pdfEditor) && pdfEditor is not null) pdfEditor.IsEnabled = false;
         CommandManager.InvalidateRequerySuggested(); WordSaveRiskCancelButton.Focus();
         try { await _wordSaveRiskCompletion.Task; }
         finally { _wordSaveRiskCompletion = null; WordSaveRiskOverlay.Visibility = Visibility.Collapsed; WordSaveRiskChooseLocationButton.Visibility = Visibility.Visible; WordSaveRiskCancelButton.Content = "Cancel"; if (pdfEditor is not null) pdfEditor.IsEnabled = true; RestoreFocus(previouslyFocused); CommandManager.InvalidateRequerySuggested(); }
     }
 
-    private bool TryGetPdfSessionByDocument(PdfDocumentOpenResult document, out PdfEditorView? editor)
+    private bool TryGetPdfEditorByDocument(PdfDocumentOpenResult document, out PdfEditorView? editor)
     {
         editor = _documentEditorStates.Values.Select(state => state.Controller as PdfDocumentEditorController)
             .Where(controller => controller is not null).FirstOrDefault(candidate => ReferenceEquals(candidate!.TypedWorkspace.Document, document))?.Editor;
