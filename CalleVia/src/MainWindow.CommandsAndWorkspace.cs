@@ -461,11 +461,10 @@ public partial class MainWindow
                         openingVisualEditor.IsReadOnly = true;
                     SaveStateText.Text = "Opening…";
 
-                    IDocumentWorkspace openedDocument = await formatAdapter.OpenAsync(absolutePath);
                     // The cast relies on Markup and PlainText adapters always returning a
                     // TextDocumentWorkspace. Any other type would throw here, and the finally
                     // block would then restore the editor state.
-                    openedWorkspace = (TextDocumentWorkspace)openedDocument;
+                    openedWorkspace = (TextDocumentWorkspace)await formatAdapter.OpenAsync(absolutePath);
                     // This is checked again after the await, because the active editor's state may
                     // have changed while the file was loading. On refusal, the opened workspace is
                     // disposed in the finally block.

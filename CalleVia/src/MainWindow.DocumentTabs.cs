@@ -591,10 +591,9 @@ public partial class MainWindow : Window
         try
         {
             SaveStateText.Text = "Opening email message…";
-            IDocumentWorkspace workspace = await _documentFormatAdapters
+            openedWorkspace = (EmlDocumentWorkspace)await _documentFormatAdapters
                 .Get(DocumentFormat.EmailRfc822)
                 .OpenAsync(normalizedPath);
-            openedWorkspace = (EmlDocumentWorkspace)workspace;
 
             if (!await PrepareActiveEditorForTransitionAsync("opening another document"))
             {

@@ -842,8 +842,7 @@ public partial class MainWindow
             return baseName;
         }
 
-        var nameWithoutExtension = Path.GetFileNameWithoutExtension(baseName);
-        return nameWithoutExtension + " - CalleVia Copy.docx";
+        return Path.GetFileNameWithoutExtension(baseName) + " - CalleVia Copy.docx";
     }
 
     private void LoadWelcomeDocument()

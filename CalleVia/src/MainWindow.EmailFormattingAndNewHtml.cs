@@ -764,8 +764,7 @@ public partial class MainWindow
             var adapter = _documentFormatAdapters.Get(DocumentFormat.Html);
             // The file is opened before the current editor is prepared. A failed read therefore
             // leaves the active document untouched.
-            var workspaceResult = await adapter.OpenAsync(fullPath).ConfigureAwait(true);
-            openedWorkspace = (HtmlDocumentWorkspace)workspaceResult;
+            openedWorkspace = (HtmlDocumentWorkspace)await adapter.OpenAsync(fullPath).ConfigureAwait(true);
             string openedPath = openedWorkspace.SourcePath
                 ?? throw new InvalidDataException("The opened HTML workspace did not retain its source path.");
 

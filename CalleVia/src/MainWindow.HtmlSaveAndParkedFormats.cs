@@ -318,9 +318,8 @@ public partial class MainWindow
             // Only these exception types leave the tab open with a toast; any other exception
             // propagates to the caller.
             var prefix = editor is HtmlDocumentEditorController ? "HTML stayed open" : editor is EmailDocumentEditorController ? "Email stayed open" : "Document stayed open";
-            var message = prefix + " · " + exception.Message;
             // The switch has not begun yet; retain the complete live editor state.
-            ShowToast(message);
+            ShowToast(prefix + " · " + exception.Message);
             return false;
         }
     }

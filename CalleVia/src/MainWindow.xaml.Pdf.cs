@@ -48,8 +48,8 @@ public partial class MainWindow
             // that is about to be replaced.
             Editor.IsReadOnly = true; if (openingVisualEditor is not null) openingVisualEditor.IsReadOnly = true;
             SaveStateText.Text = "Opening PDF…";
-            IDocumentWorkspace opened = await _documentFormatAdapters.Get(DocumentFormat.Pdf).OpenAsync(normalized, CancellationToken.None);
-            openedWorkspace = (PdfDocumentWorkspace)opened; PdfDocumentOpenResult openedDocument = openedWorkspace.Document;
+            openedWorkspace = (PdfDocumentWorkspace)await _documentFormatAdapters.Get(DocumentFormat.Pdf).OpenAsync(normalized, CancellationToken.None);
+            PdfDocumentOpenResult openedDocument = openedWorkspace.Document;
             // Returning here still runs the finally block, which disposes the opened workspace
             // because ownership was not yet transferred.
             if (!await PrepareActiveEditorForTransitionAsync("opening another document")) return;
