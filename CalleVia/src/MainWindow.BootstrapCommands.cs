@@ -187,16 +187,16 @@ private void UndoActiveSurface()
     }
 
     /// <summary>
-    /// The 50 to 200 bounds are assumed to match the range TextZoom.Clamp enforces; changing one
-    /// without the other leaves the buttons enabled when zoom cannot move.
+    /// The bounds are TextZoom.MinimumPercent and TextZoom.MaximumPercent, the range
+    /// TextZoom.Clamp enforces.
     /// </summary>
     private bool CanZoomInActiveDocument()
         => ActiveZoomController?.CanZoomIn
-           ?? (IsActiveTextDocument && _textZoomPercent < 200);
+           ?? (IsActiveTextDocument && _textZoomPercent < TextZoom.MaximumPercent);
 
     private bool CanZoomOutActiveDocument()
         => ActiveZoomController?.CanZoomOut
-           ?? (IsActiveTextDocument && _textZoomPercent > 50);
+           ?? (IsActiveTextDocument && _textZoomPercent > TextZoom.MinimumPercent);
 
     private bool CanResetActiveDocumentZoom()
         => ActiveZoomController is not null || IsActiveTextDocument;
@@ -231,7 +231,7 @@ private void UndoActiveSurface()
             UpdateNativeZoomChrome(nativeZoom);
             return Task.CompletedTask;
         }
-        return SetTextZoomTask(100);
+        return SetTextZoomTask(TextZoom.DefaultPercent);
     }
 
     private void UpdatePdfZoomChrome(PdfEditorView pdfEditor)
@@ -732,11 +732,11 @@ private void UndoActiveSurface()
             DocumentTabBar.Visibility = Visibility.Visible;
             Toolbar.Visibility = Visibility.Visible;
             StatusBar.Visibility = Visibility.Visible;
-            TitleBarRow.Height = new GridLength(36);
-            DocumentTabRow.Height = new GridLength(36);
+            TitleBarRow.Height = new GridLength(StandardTitleBarHeight);
+            DocumentTabRow.Height = new GridLength(StandardDocumentTabStripHeight);
             ToolbarRow.Height = new GridLength(StandardToolbarHeight);
             StatusRow.Height = new GridLength(StandardStatusBarHeight);
-            Chrome.CaptionHeight = 36;
+            Chrome.CaptionHeight = StandardCaptionHeight;
             ApplyAuxiliaryPanelVisibility();
             WindowState = _windowStateBeforeFocus;
             FocusActiveSurface();

@@ -33,7 +33,7 @@ namespace CalleVia;
 
 public partial class MainWindow : Window
 {
-   private double _documentFindPanelHeight = 228;
+   private double _documentFindPanelHeight = DefaultDocumentFindPanelHeight;
    private long _replaceResultsGeneration = -1;
    private int _nextReplaceIndex = -1;
 
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
    private string _lastSavedText = string.Empty;
    private int _encodingCodePage = Encoding.UTF8.CodePage;
    private EditorMode _editorMode = EditorMode.Visual;
-   private int _textZoomPercent = 100;
+   private int _textZoomPercent = TextZoom.DefaultPercent;
    private string _visualMarkdown = string.Empty;
    private bool _isSidebarRequested = true;
    private bool _isOutlinePanelRequested = true;

@@ -453,17 +453,17 @@ public partial class MainWindow
             }
             UpdateNativeZoomChrome(zoomController);
         }
-        else if (IsActiveTextDocument && zoomIn && _textZoomPercent < 200)
+        else if (IsActiveTextDocument && zoomIn && _textZoomPercent < TextZoom.MaximumPercent)
         {
             SetTextZoom(TextZoom.Increase(_textZoomPercent), true, true);
         }
-        else if (IsActiveTextDocument && zoomOut && _textZoomPercent > 50)
+        else if (IsActiveTextDocument && zoomOut && _textZoomPercent > TextZoom.MinimumPercent)
         {
             SetTextZoom(TextZoom.Decrease(_textZoomPercent), true, true);
         }
         else if (IsActiveTextDocument && zoomReset)
         {
-            SetTextZoom(100, true, true);
+            SetTextZoom(TextZoom.DefaultPercent, true, true);
         }
 
         return true;

@@ -37,7 +37,7 @@ namespace CalleVia.Views
             ValidateLevel(level);
             var text = new AccessText { Text = label };
             text.FontSize = (level == 0
-                ? 16d
+                ? DocumentTypography.BodyFontSize
                 : DocumentTypography.HeadingFontSize(level)) *
                 TextZoom.ToScale(zoomPercent);
             // Levels 1 and 2 are bold, 3 to 6 semi-bold, body text normal.
