@@ -83,7 +83,7 @@ internal static class MarkdownSelectionFormatting
                             !HasKind(p, MarkdownVisualElementKind.CodeBlock));
         // Paragraph styling needs every paragraph to sit directly in the document or a section, so
         // list items, table cells and rules are excluded.
-        bool closed = writable && paragraphs.All(p =>
+        bool styleable = writable && paragraphs.All(p =>
             p.Parent is FlowDocument or Section &&
             !HasKind(p, MarkdownVisualElementKind.ThematicBreak));
         int? heading = paragraphs.Count == 0 ? null : Heading(paragraphs[0]);
@@ -96,7 +96,7 @@ internal static class MarkdownSelectionFormatting
 
         return new MarkdownFormattingSelection(
             writable,
-            closed,
+            styleable,
             heading,
             Property(editor.Selection, TextElement.FontWeightProperty, FontWeights.Bold),
             Property(editor.Selection, TextElement.FontStyleProperty, FontStyles.Italic),

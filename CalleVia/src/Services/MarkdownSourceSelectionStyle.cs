@@ -36,7 +36,7 @@ internal static class MarkdownSourceSelectionStyle
         var text = new StringBuilder();
         int? changeStart = null;
         var changeEnd = 0;
-        var breakedTrailingSaves = false;
+        var trailingBreakAdded = false;
 
         foreach (var block in selected.Cast<LeafBlock>())
         {
@@ -63,12 +63,12 @@ internal static class MarkdownSourceSelectionStyle
             var attachedAfter = prefix.Length == 0 && headingPrefix.Length != 0 && effectiveEnd == innerEnd;
             // If the previous block has already inserted a separating line ending, adding another
             // one here would make a double gap.
-            if (attachedBefore && !breakedTrailingSaves)
+            if (attachedBefore && !trailingBreakAdded)
             {
                 var previousLine = editor.Document.GetLineByOffset(block.Span.Start).PreviousLine;
                 if (previousLine is not null && !string.IsNullOrWhiteSpace(editor.Document.GetText(previousLine))) text.Append(lineEnding);
             }
-            breakedTrailingSaves = false;
+            trailingBreakAdded = false;
 
             // The block already carries the requested style, so it is copied unchanged and only
             // the selection range is recorded.
@@ -107,16 +107,16 @@ internal static class MarkdownSourceSelectionStyle
                 if (nextLine is not null && !string.IsNullOrWhiteSpace(editor.Document.GetText(nextLine)))
                 {
                     text.Append(lineEnding);
-                    breakedTrailingSaves = true;
+                    trailingBreakAdded = true;
                 }
             }
             copied = block.Span.End + 1;
         }
 
         if (changeStart is null) return false;
-        var replacement2 = text.ToString();
+        var rewritten = text.ToString();
         // The document is left untouched when nothing changed, which keeps the undo history clean.
-        if (!source.AsSpan(replaceStart, copied - replaceStart).SequenceEqual(replacement2.AsSpan())) editor.Document.Replace(replaceStart, copied - replaceStart, replacement2);
+        if (!source.AsSpan(replaceStart, copied - replaceStart).SequenceEqual(rewritten.AsSpan())) editor.Document.Replace(replaceStart, copied - replaceStart, rewritten);
         editor.Select(replaceStart + changeStart!.Value, changeEnd - changeStart.Value);
         editor.Focus();
         return true;

@@ -1095,9 +1095,9 @@ public sealed class MarkdownVisualDocumentService
                     destination.Add(CreateLink(destinationUrl, null, new Run(autolink.Url)));
                     break;
                 case LinkInline link:
-                    var value = CreateLink(link.Url ?? string.Empty, link.Title, null);
-                    AppendInlines(value.Inlines, link, allowTableLineBreaks);
-                    destination.Add(value);
+                    var hyperlink = CreateLink(link.Url ?? string.Empty, link.Title, null);
+                    AppendInlines(hyperlink.Inlines, link, allowTableLineBreaks);
+                    destination.Add(hyperlink);
                     break;
                 case EmphasisInline emphasis:
                     var kind = emphasis.DelimiterChar == '~'
@@ -1105,13 +1105,13 @@ public sealed class MarkdownVisualDocumentService
                         : emphasis.DelimiterCount >= 2
                             ? MarkdownVisualElementKind.Strong
                             : MarkdownVisualElementKind.Emphasis;
-                    var value2 = new Span
+                    var span = new Span
                     {
                         Tag = new MarkdownVisualElementMetadata(kind)
                     };
-                    StyleEmphasis(value2, kind);
-                    AppendInlines(value2.Inlines, emphasis, allowTableLineBreaks);
-                    destination.Add(value2);
+                    StyleEmphasis(span, kind);
+                    AppendInlines(span.Inlines, emphasis, allowTableLineBreaks);
+                    destination.Add(span);
                     break;
                 default: throw new NotSupportedException("Visual mode cannot create a " + inline.GetType().Name + " inline.");
             }

@@ -106,7 +106,7 @@ internal sealed class ReversibleMarkdownText
         // An edit that exactly reverses the previous one, or repeats the next
         // one, moves through the stored history instead of rebuilding the
         // piece tree.
-        Edit previous, next1;
+        Edit previous, nextEdit;
         // The undo test is symmetric. At the same offset, the text now being removed must equal
         // what the previous edit inserted, and the text being inserted must equal what it removed.
         // The stored Before tree is then reused, not rebuilt.
@@ -116,12 +116,12 @@ internal sealed class ReversibleMarkdownText
             _root = previous.Before;
             _cursor--;
         }
-        else if (_cursor < _history.Count && (next1 = _history[_cursor]).Offset == offset &&
-            next1.Removed == removed && next1.Inserted == insertedText)
+        else if (_cursor < _history.Count && (nextEdit = _history[_cursor]).Offset == offset &&
+            nextEdit.Removed == removed && nextEdit.Inserted == insertedText)
         {
             // Redo reuses the After tree that was built the first time, so re-applying an edit
             // keeps its earlier escaping.
-            _root = next1.After;
+            _root = nextEdit.After;
             _cursor++;
         }
         else
@@ -415,16 +415,16 @@ internal sealed class ReversibleMarkdownText
             }
             // Slice each overlapping child; the group keeps its own decoration.
             var result = new List<Piece>();
-            int child = 0;
+            int childStart = 0;
             foreach (Piece piece in _children)
             {
                 // This is the overlap of the child's range with the requested range in parent
                 // coordinates. For example, a child at 5..9 against a slice of 7..12 gives 7..9,
                 // which becomes a local slice from 2 of length 2.
-                int start1 = Math.Max(child, start), end = Math.Min(child + piece.Length, start + length);
-                if (start1 < end)
-                    result.Add(piece.Slice(start1 - child, end - start1));
-                child += piece.Length;
+                int overlapStart = Math.Max(childStart, start), end = Math.Min(childStart + piece.Length, start + length);
+                if (overlapStart < end)
+                    result.Add(piece.Slice(overlapStart - childStart, end - overlapStart));
+                childStart += piece.Length;
             }
             return WithChildren(result, clipped: true);
         }
@@ -455,15 +455,15 @@ internal sealed class ReversibleMarkdownText
                 // the leaf unescaped, unless the combined text now looks like Markdown syntax.
                 if (_source == _text && text.IndexOfAny(MarkdownPunctuation.ToCharArray()) < 0)
                 {
-                    string literal1 = _text[..offset] + text + _text[(offset + count)..];
+                    string editedLiteral = _text[..offset] + text + _text[(offset + count)..];
                     // If any of these characters appears anywhere in the result, the whole leaf is
                     // escaped. This is broader than the insertion test, because surrounding text
                     // may now combine with the insertion.
-                    if (literal1.IndexOfAny(['#', '*', '_', '[', ']', '<', '>', '~', '=', '-', '+', '|', '\\', '`', '&']) >= 0 ||
-                        BeginsNumberedList(literal1) ||
-                        literal1.Split('\n').Skip(1).Any(line => BeginsNumberedList(line.TrimStart(' '))))
-                        return Literal(literal1);
-                    return Verbatim(literal1);
+                    if (editedLiteral.IndexOfAny(['#', '*', '_', '[', ']', '<', '>', '~', '=', '-', '+', '|', '\\', '`', '&']) >= 0 ||
+                        BeginsNumberedList(editedLiteral) ||
+                        editedLiteral.Split('\n').Skip(1).Any(line => BeginsNumberedList(line.TrimStart(' '))))
+                        return Literal(editedLiteral);
+                    return Verbatim(editedLiteral);
                 }
                 // A leaf with escaped source is split around the edit. The untouched sides are
                 // re-encoded by Slice, and the inserted text is escaped as a literal.
@@ -476,26 +476,26 @@ internal sealed class ReversibleMarkdownText
                 // A single resulting piece is returned directly, with no wrapping group.
                 return result.Count == 1 ? result[0] : Group("", result, "");
             }
-            int child = 0;
+            int childStart = 0;
             bool done = false;
             bool multiline = text.IndexOfAny(['\r', '\n']) >= 0;
             foreach (Piece piece in _children)
             {
-                int childEnd = child + piece.Length;
-                if (!done && piece.Length > 0 && offset >= child && offset + count <= childEnd)
+                int childEnd = childStart + piece.Length;
+                if (!done && piece.Length > 0 && offset >= childStart && offset + count <= childEnd)
                 {
                     // An edit inside one child is passed to it, unless it is a
                     // caret at a child edge or a line break into a decorated child.
-                    if ((count > 0 || (offset > child && offset < childEnd) ||
+                    if ((count > 0 || (offset > childStart && offset < childEnd) ||
                             _children.Length == 1 || piece._heading) &&
                         !(multiline &&
                             (piece._prefix.Length > 0 || piece._suffix.Length > 0)))
                     {
-                        Piece replacement = piece.Replace(offset - child, count, text);
+                        Piece replacement = piece.Replace(offset - childStart, count, text);
                         if (replacement.Length > 0)
                             result.Add(replacement);
                         done = true;
-                        child = childEnd;
+                        childStart = childEnd;
                         continue;
                     }
                 }
@@ -504,7 +504,7 @@ internal sealed class ReversibleMarkdownText
                 {
                     result.Add(piece);
                 }
-                else if (child >= offset + count)
+                else if (childStart >= offset + count)
                 {
                     // The first child wholly after the edit receives the inserted text in front of
                     // it, once only.
@@ -517,8 +517,8 @@ internal sealed class ReversibleMarkdownText
                 {
                     // A child that partly overlaps the edit keeps only its slices outside the
                     // removed range.
-                    if (offset > child)
-                        result.Add(piece.Slice(0, offset - child));
+                    if (offset > childStart)
+                        result.Add(piece.Slice(0, offset - childStart));
                     if (!done && text.Length > 0)
                         result.Add(Literal(text));
                     done = true;
@@ -526,7 +526,7 @@ internal sealed class ReversibleMarkdownText
                     // longer a heading and loses its decoration.
                     if (childEnd > offset + count)
                     {
-                        Piece suffix = piece.Slice(offset + count - child, childEnd - offset - count);
+                        Piece suffix = piece.Slice(offset + count - childStart, childEnd - offset - count);
                         // Stripping the heading marker happens only on the part after the break.
                         // The part before it still holds the marker, in its own slice.
                         if (multiline && suffix._heading && suffix._children is not null)
@@ -534,7 +534,7 @@ internal sealed class ReversibleMarkdownText
                         result.Add(suffix);
                     }
                 }
-                child = childEnd;
+                childStart = childEnd;
             }
             // The edit is at the very end, or fell on no child, so the insertion is appended.
             if (!done && text.Length > 0)

@@ -14,7 +14,7 @@ public static partial class CodeSyntaxHighlighter
         /// <summary>Mojo argument conventions; each is a keyword only where a name follows, as in "owned value".</summary>
         private static readonly HashSet<string> OwnershipKeywords = new(StringComparer.Ordinal) { "owned", "borrowed", "inout", "mut", "read", "ref", "out", "deinit" };
         /// <summary>Mojo function effects, written after a parameter list.</summary>
-        private static readonly HashSet<string> TechKeywords = new(StringComparer.Ordinal) { "raises", "capturing", "escaping" };
+        private static readonly HashSet<string> EffectKeywords = new(StringComparer.Ordinal) { "raises", "capturing", "escaping" };
 
         /// <summary>
         /// Returns false for any language but Python and Mojo, which then goes to the general
@@ -121,7 +121,7 @@ public static partial class CodeSyntaxHighlighter
             if (word is "self" or "cls") return CodeSyntaxTokenKind.SelfParameter;
             char next = NextNonWhitespace(code, end, limit);
             if (mojo && OwnershipKeywords.Contains(word) && IsIdentifierStart(next)) return CodeSyntaxTokenKind.OwnershipKeyword;
-            if (mojo && TechKeywords.Contains(word)) return CodeSyntaxTokenKind.TechKeyword;
+            if (mojo && EffectKeywords.Contains(word)) return CodeSyntaxTokenKind.TechKeyword;
             if (language.Keywords.Contains(word))
             {
                 return ImportKeywords.Contains(word) ? CodeSyntaxTokenKind.ImportKeyword

@@ -95,20 +95,20 @@ internal sealed class TypingAssistanceService(HttpClient? client = null, Func<st
       // Equal word counts let words be paired by position, so no word can be added, dropped or
       // merged.
       if(before.Count != after.Count) return false;
-      int unchanged = 0, afterIndex = 0, correctionLimit = 0, fixedWords = 0;
+      int beforeGapStart = 0, afterGapStart = 0, changedGaps = 0, fixedWords = 0;
       // Walks one slot past the last word so the trailing gap after the final word is compared
       // too; the final pass checks only that gap and then breaks.
       for(var index = 0; index <= before.Count; ++index)
       {
          var beforeEnd = index == before.Count ? original.Length : before[index].Index;
          var afterEnd = index == after.Count ? revised.Length : after[index].Index;
-         var gap = original.AsSpan(unchanged, beforeEnd - unchanged);
+         var gap = original.AsSpan(beforeGapStart, beforeEnd - beforeGapStart);
          // Each gap between words may differ only by commas and periods, by at most two
          // characters, in at most four gaps, and never between two adjacent numbers, since a comma
          // or period there would change the number.
-         if(!gap.SequenceEqual(revised.AsSpan(afterIndex, afterEnd - afterIndex))
-            && (!PreservedCharacters(gap).Equals(PreservedCharacters(revised.AsSpan(afterIndex, afterEnd - afterIndex)), StringComparison.Ordinal)
-               || Math.Abs(gap.Length - afterEnd + afterIndex) > 2 || ++correctionLimit > 4
+         if(!gap.SequenceEqual(revised.AsSpan(afterGapStart, afterEnd - afterGapStart))
+            && (!PreservedCharacters(gap).Equals(PreservedCharacters(revised.AsSpan(afterGapStart, afterEnd - afterGapStart)), StringComparison.Ordinal)
+               || Math.Abs(gap.Length - afterEnd + afterGapStart) > 2 || ++changedGaps > 4
                || index > 0 && index < before.Count && char.IsDigit(before[index - 1].Value[0]) && char.IsDigit(before[index].Value[0]))) return false;
          if(index == before.Count) break;
          var from = before[index].Value;
@@ -118,8 +118,8 @@ internal sealed class TypingAssistanceService(HttpClient? client = null, Func<st
          if(from != to && (++fixedWords > 2 || !from.All(char.IsLetter) || !to.All(char.IsLetter)
             || index != 0 && char.IsUpper(from[0]) || char.IsUpper(from[0]) != char.IsUpper(to[0])
             || !IsSmallSpellingEdit(from, to))) return false;
-         unchanged = before[index].Index + before[index].Length;
-         afterIndex = after[index].Index + after[index].Length;
+         beforeGapStart = before[index].Index + before[index].Length;
+         afterGapStart = after[index].Index + after[index].Length;
       }
       return true;
    }

@@ -101,9 +101,9 @@ internal static partial class VisualClipboardText
         if (blocks.Length == 0) return false;
         // A single body paragraph pasted inside one paragraph is spliced inline rather than
         // replacing blocks.
-        if (blocks is [Paragraph inline] && IsBodyParagraph(inline) && ReferenceEquals(start, end))
+        if (blocks is [Paragraph pastedParagraph] && IsBodyParagraph(pastedParagraph) && ReferenceEquals(start, end))
         {
-            if (inline.Inlines.Count == 0) return false;
+            if (pastedParagraph.Inlines.Count == 0) return false;
 
             TextElement? parent = startPointer.Parent as TextElement;
             bool protectedInline = false;
@@ -132,9 +132,9 @@ internal static partial class VisualClipboardText
             Run marker = new(string.Empty, selection.Start);
             InlineCollection destination = marker.SiblingInlines;
             // A snapshot is taken because each inline is detached from the source as it is moved.
-            foreach (Inline value in inline.Inlines.ToArray())
+            foreach (Inline value in pastedParagraph.Inlines.ToArray())
             {
-                inline.Inlines.Remove(value);
+                pastedParagraph.Inlines.Remove(value);
                 destination.InsertBefore(marker, value);
             }
             // The caret is captured before the marker is removed, with backward gravity so it ends
