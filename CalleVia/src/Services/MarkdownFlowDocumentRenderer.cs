@@ -160,11 +160,10 @@ public sealed class MarkdownFlowDocumentRenderer
     {
         var line = new Border { Height = 2, SnapsToDevicePixels = true };
         SetThemeResource(line, Border.BackgroundProperty, "BorderBrush");
-        var container = new BlockUIContainer(line)
+        return new BlockUIContainer(line)
         {
             Margin = new Thickness(0, 16, 0, 16)
         };
-        return container;
     }
 
     private static Section CreateCodeBlock(CodeBlock codeBlock)

@@ -176,8 +176,7 @@ public sealed class MarkdownVisualDocumentService
         // The state captures the canonical serialization of the freshly built document, so
         // ToMarkdown can detect "nothing changed" by string comparison and hand back the untouched
         // source instead of re-normalized Markdown.
-        var state = new VisualDocumentState(source, SerializeDocumentCore(document), ClampZoom(zoomScale));
-        document.Tag = state;
+        document.Tag = new VisualDocumentState(source, SerializeDocumentCore(document), ClampZoom(zoomScale));
         return document;
     }
 
@@ -828,8 +827,7 @@ public sealed class MarkdownVisualDocumentService
             // the grid stays rectangular.
             for (var c = 0; c < columnCount; c++)
             {
-                var cell = CreateTableCell(cells.ElementAtOrDefault(c), sourceRow.IsHeader, GetTableAlignment(tableBlock, c));
-                row.Cells.Add(cell);
+                row.Cells.Add(CreateTableCell(cells.ElementAtOrDefault(c), sourceRow.IsHeader, GetTableAlignment(tableBlock, c)));
             }
             rows.Rows.Add(row);
         }
@@ -1315,7 +1313,7 @@ public sealed class MarkdownVisualDocumentService
 
         var headerIndex = Array.FindIndex(
             rows,
-            row => ((TableRow)row).Tag is MarkdownVisualElementMetadata
+            row => row.Tag is MarkdownVisualElementMetadata
             {
                 Kind: MarkdownVisualElementKind.TableHeaderRow
             });

@@ -743,7 +743,7 @@ public static class MarkdownVisualFormatting
             return;
         // The children are copied to an array first, because the collection changes while they are
         // moved out.
-        foreach (var block in quote.Blocks.Cast<Block>().ToArray())
+        foreach (var block in quote.Blocks.ToArray())
         {
             quote.Blocks.Remove(block);
             parent.InsertBefore(quote, block);
@@ -949,7 +949,7 @@ public static class MarkdownVisualFormatting
     {
         // The collection is copied before iteration because empty items are removed while walking
         // it.
-        foreach (var inline in inlines.Cast<Inline>().ToArray())
+        foreach (var inline in inlines.ToArray())
         {
             if (inline is Span span)
             {
