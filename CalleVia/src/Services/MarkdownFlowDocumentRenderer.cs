@@ -49,8 +49,8 @@ public sealed class MarkdownFlowDocumentRenderer
         {
             Background = Brushes.Transparent,
             FontFamily = ThemeFont("FontFamily.Body", "Segoe UI Variable Text"),
-            FontSize = 16,
-            LineHeight = 25.6,
+            FontSize = DocumentTypography.BodyFontSize,
+            LineHeight = DocumentTypography.BodyLineHeight,
             ColumnWidth = double.PositiveInfinity
         };
         // Colours and padding are set as theme references rather than fixed values, so they follow
@@ -146,10 +146,10 @@ public sealed class MarkdownFlowDocumentRenderer
         var paragraph = new Paragraph
         {
             Margin = new Thickness(0, 0, 0, 13),
-            LineHeight = 25.6
+            LineHeight = DocumentTypography.BodyLineHeight
         };
         // Paragraph inline code is sized from 16, the document's body font size.
-        AppendInlines(paragraph.Inlines, paragraphBlock.Inline, baseDirectory, 16);
+        AppendInlines(paragraph.Inlines, paragraphBlock.Inline, baseDirectory, DocumentTypography.BodyFontSize);
         return paragraph;
     }
 
@@ -158,11 +158,11 @@ public sealed class MarkdownFlowDocumentRenderer
     /// </summary>
     private static BlockUIContainer CreateThematicBreak()
     {
-        var line = new Border { Height = 2, SnapsToDevicePixels = true };
+        var line = new Border { Height = DocumentTypography.ThematicBreakThickness, SnapsToDevicePixels = true };
         SetThemeResource(line, Border.BackgroundProperty, "BorderBrush");
         return new BlockUIContainer(line)
         {
-            Margin = new Thickness(0, 16, 0, 16)
+            Margin = new Thickness(0, DocumentTypography.ThematicBreakSpacing, 0, DocumentTypography.ThematicBreakSpacing)
         };
     }
 
@@ -371,7 +371,7 @@ public sealed class MarkdownFlowDocumentRenderer
                         var run = new Run(code.Content)
                         {
                             FontFamily = ThemeFont("FontFamily.PresentedCode", "Lucida Console, Consolas, Courier New"),
-                            FontSize = containingFontSize * 0.9
+                            FontSize = containingFontSize * DocumentTypography.PresentedCodeFontScale
                         };
                         SetThemeResource(run, TextElement.BackgroundProperty, "CodeSurfaceBrush");
                         SetThemeResource(run, TextElement.ForegroundProperty, "CodeForegroundBrush");

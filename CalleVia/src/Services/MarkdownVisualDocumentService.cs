@@ -163,7 +163,7 @@ public sealed class MarkdownVisualDocumentService
         {
             PagePadding = new Thickness(0),
             ColumnWidth = double.PositiveInfinity,
-            LineHeight = 25.6d,
+            LineHeight = DocumentTypography.BodyLineHeight,
             Background = Brushes.Transparent
         };
         document.SetResourceReference(TextElement.FontFamilyProperty, "FontFamily.Body");
@@ -256,8 +256,8 @@ public sealed class MarkdownVisualDocumentService
     {
         ArgumentNullException.ThrowIfNull(document);
         var scale = ClampZoom(zoomScale);
-        document.FontSize = 16d * scale;
-        document.LineHeight = 25.6d * scale;
+        document.FontSize = DocumentTypography.BodyFontSize * scale;
+        document.LineHeight = DocumentTypography.BodyLineHeight * scale;
         ApplyZoomToBlocks(document.Blocks, scale);
         if (document.Tag is VisualDocumentState state)
         {
@@ -737,7 +737,7 @@ public sealed class MarkdownVisualDocumentService
         {
             Tag = new MarkdownVisualElementMetadata(MarkdownVisualElementKind.Paragraph),
             Margin = new Thickness(0, 0, 0, 13),
-            LineHeight = 25.6d
+            LineHeight = DocumentTypography.BodyLineHeight
         };
         AppendInlines(paragraph.Inlines, source?.Inline);
         return paragraph;
@@ -757,8 +757,8 @@ public sealed class MarkdownVisualDocumentService
 
     private static void ApplyThematicBreakZoom(Block block, double scale)
     {
-        var baseline = 16d * scale;
-        block.BorderThickness = new Thickness(0, 2d * scale, 0, 0);
+        var baseline = DocumentTypography.ThematicBreakSpacing * scale;
+        block.BorderThickness = new Thickness(0, DocumentTypography.ThematicBreakThickness * scale, 0, 0);
         block.Margin = new Thickness(0, baseline, 0, 0);
         block.LineHeight = baseline;
     }
@@ -772,7 +772,7 @@ public sealed class MarkdownVisualDocumentService
             Margin = new Thickness(0, 4, 0, 18),
             Padding = new Thickness(12, 8, 12, 8),
             BorderThickness = new Thickness(1),
-            FontSize = 14.4d,
+            FontSize = DocumentTypography.PresentedCodeFontSize,
             FontWeight = FontWeights.Normal,
             LineHeight = 23.04d
         };
@@ -902,7 +902,7 @@ public sealed class MarkdownVisualDocumentService
             Margin = new Thickness(0, 4, 0, 18),
             Padding = new Thickness(14, 10, 14, 10),
             BorderThickness = new Thickness(2, 0, 0, 0),
-            LineHeight = 25.6d
+            LineHeight = DocumentTypography.BodyLineHeight
         };
         paragraph.SetResourceReference(TextElement.FontFamilyProperty, "FontFamily.Code");
         paragraph.SetResourceReference(TextElement.ForegroundProperty, "CodeForegroundBrush");
@@ -1137,9 +1137,9 @@ public sealed class MarkdownVisualDocumentService
     {
         // A detached element has no inherited size yet, so 16 is used as the base; 0.9 of it gives
         // 14.4 for inline code.
-        var baseSize = element.Parent is null ? 16d : element.FontSize;
+        var baseSize = element.Parent is null ? DocumentTypography.BodyFontSize : element.FontSize;
         element.SetResourceReference(TextElement.FontFamilyProperty, "FontFamily.PresentedCode");
-        element.FontSize = baseSize * 0.9d;
+        element.FontSize = baseSize * DocumentTypography.PresentedCodeFontScale;
         element.SetResourceReference(TextElement.ForegroundProperty, "CodeForegroundBrush");
         element.SetResourceReference(TextElement.BackgroundProperty, "CodeSurfaceBrush");
     }
@@ -1758,18 +1758,18 @@ public sealed class MarkdownVisualDocumentService
             }
             else if (block.Tag is MarkdownVisualElementMetadata { Kind: MarkdownVisualElementKind.CodeBlock })
             {
-                block.FontSize = 14.4d * scale;
+                block.FontSize = DocumentTypography.PresentedCodeFontSize * scale;
                 block.LineHeight = 23.04d * scale;
             }
             else if (block.Tag is MarkdownVisualElementMetadata
                      { Kind: MarkdownVisualElementKind.RawMarkdownBlock })
             {
-                block.FontSize = 16d * scale;
-                block.LineHeight = 25.6d * scale;
+                block.FontSize = DocumentTypography.BodyFontSize * scale;
+                block.LineHeight = DocumentTypography.BodyLineHeight * scale;
             }
             else
             {
-                block.LineHeight = 25.6d * scale;
+                block.LineHeight = DocumentTypography.BodyLineHeight * scale;
             }
 
             // Inline code carries a local font size, so it must be recomputed from the paragraph's
@@ -1801,7 +1801,7 @@ public sealed class MarkdownVisualDocumentService
             var resolvedFontSize = containingFontSize;
             if (inline.Tag is MarkdownVisualElementMetadata { Kind: MarkdownVisualElementKind.InlineCode })
             {
-                resolvedFontSize = containingFontSize * 0.9d;
+                resolvedFontSize = containingFontSize * DocumentTypography.PresentedCodeFontScale;
                 inline.FontSize = resolvedFontSize;
             }
 

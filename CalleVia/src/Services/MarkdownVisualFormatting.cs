@@ -124,14 +124,14 @@ public static class MarkdownVisualFormatting
         {
             // Inline code in a body paragraph is rescaled to the 16-point base times zoom, while
             // in a heading it follows the heading font size.
-            var codeFontSize = 16.0 * zoomScale;
+            var codeFontSize = DocumentTypography.BodyFontSize * zoomScale;
             paragraph.Tag = new MarkdownVisualElementMetadata(MarkdownVisualElementKind.Paragraph);
             paragraph.ClearValue(TextElement.FontSizeProperty);
             paragraph.ClearValue(TextElement.FontWeightProperty);
             paragraph.ClearValue(TextElement.FontFamilyProperty);
             paragraph.ClearValue(TextElement.ForegroundProperty);
             paragraph.Margin = new Thickness(0, 0, 0, 13);
-            paragraph.LineHeight = 25.6 * zoomScale;
+            paragraph.LineHeight = DocumentTypography.BodyLineHeight * zoomScale;
             MarkdownVisualDocumentService.RescaleInlineCode(paragraph.Inlines, codeFontSize);
             return;
         }
@@ -419,7 +419,7 @@ public static class MarkdownVisualFormatting
         var paragraphs = MarkdownSelectionFormatting.Paragraphs(editor.Selection);
         // An empty selection, or one longer than 256 paragraphs, yields an empty list, which
         // callers treat as "do nothing".
-        if (paragraphs.Count is > 256 or 0)
+        if (paragraphs.Count is > MarkdownSelectionFormatting.MaxParagraphs or 0)
             return Array.Empty<Paragraph>();
 
         var parent = paragraphs[0].Parent;
@@ -661,7 +661,7 @@ public static class MarkdownVisualFormatting
             var zoomScale = GetZoomScale(editor.Document);
             // Fenced code is both a font change and a block-surface change.
             paragraph.SetResourceReference(TextElement.FontFamilyProperty, "FontFamily.PresentedCode");
-            paragraph.FontSize = 14.4 * zoomScale;
+            paragraph.FontSize = DocumentTypography.PresentedCodeFontSize * zoomScale;
             paragraph.FontWeight = FontWeights.Normal;
             paragraph.LineHeight = 23.04 * zoomScale;
             paragraph.SetResourceReference(TextElement.ForegroundProperty, "CodeForegroundBrush");
@@ -799,7 +799,7 @@ public static class MarkdownVisualFormatting
                     {
                         Tag = new MarkdownVisualElementMetadata(MarkdownVisualElementKind.Paragraph),
                         Margin = new Thickness(0, 0, 0, 13),
-                        LineHeight = 25.6 * GetZoomScale(editor.Document)
+                        LineHeight = DocumentTypography.BodyLineHeight * GetZoomScale(editor.Document)
                     };
                     blocks.InsertAfter(insertedBlock, following);
                 }
@@ -900,7 +900,7 @@ public static class MarkdownVisualFormatting
     /// Zoom is derived from the document font size against a 16-point base and clamped to between
     /// 0.5 and 2. For example, a font size of 20 gives a scale of 1.25, and 40 gives 2.
     /// </summary>
-    private static double GetZoomScale(FlowDocument document) => Math.Clamp(document.FontSize / 16.0, 0.5, 2.0);
+    private static double GetZoomScale(FlowDocument document) => Math.Clamp(document.FontSize / DocumentTypography.BodyFontSize, 0.5, 2.0);
 
     private static InlineFormattingContext CaptureInlineFormatting(TextPointer start, TextPointer end)
     {
