@@ -72,6 +72,12 @@ public sealed class WordConversionTests : IDisposable
         var sentence = ReversibleMarkdownText.Create("See 1. below\n");
         sentence.ApplyEdit(4, 0, "\n");
         Assert.Equal("See \n1\\. below\n", sentence.ToMarkdown());
+
+        // Text typed inside a fenced code block or a table cell stays in that block.
+        var blocks = ReversibleMarkdownText.Create("```cs\nint a = 1;\n```\n\n| A | B |\n|---|---|\n| 1 | 2 |\n");
+        blocks.Synchronize(blocks.Text.Replace("1;", "1 * 2;"));
+        blocks.Synchronize(blocks.Text.Replace("B 1", "B 10"));
+        Assert.Equal("```cs\nint a = 1 * 2;\n```\n\n| A | B |\n|---|---|\n| 10 | 2 |\n", blocks.ToMarkdown());
     }
 
     // Save in Multiple Formats writes a Markdown tab's .txt copy as the tab's Text-view text.

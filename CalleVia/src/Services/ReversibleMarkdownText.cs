@@ -207,13 +207,13 @@ internal sealed class ReversibleMarkdownText
                 children.Add(Piece.Verbatim(source[cursor..(block.Span.End + 1)]));
             return Piece.Group("", children, "");
         }
-        return OpaqueBlock(raw);
+        return OpaqueBlock(raw, block);
     }
 
-    private static Piece OpaqueBlock(string raw) =>
+    private static Piece OpaqueBlock(string raw, Block? block = null) =>
         // Plain-text rendering ends with a line break; trim it but keep the
         // block's own spaces.
-        Piece.Opaque(raw, Markdown.ToPlainText(raw, Pipeline).TrimEnd('\r', '\n'));
+        Piece.Opaque(raw, Markdown.ToPlainText(raw, Pipeline).TrimEnd('\r', '\n'), block is not null, block is CodeBlock);
 
     private static Piece ReadInline(Inline inline, string source)
     {
@@ -274,15 +274,19 @@ internal sealed class ReversibleMarkdownText
         private readonly bool _editedEmphasis;
         private readonly bool _heading;
         private readonly bool _code;
+        // An opaque block, such as a fenced code block or a table, is edited inside its source.
+        private readonly bool _block, _codeBlock;
         internal int Length { get; }
 
-        private Piece(string source, string text, bool code = false)
+        private Piece(string source, string text, bool code = false, bool block = false, bool codeBlock = false)
         {
             _source = source;
             _text = text;
             _prefix = _suffix = "";
             Length = text.Length;
             _code = code;
+            _block = block;
+            _codeBlock = codeBlock;
         }
 
         private Piece(string prefix, Piece[] children, string suffix, bool heading,
@@ -304,7 +308,8 @@ internal sealed class ReversibleMarkdownText
         // Source and displayed text are identical.
         internal static Piece Verbatim(string text) => new(text, text);
 
-        internal static Piece Opaque(string source, string text) => new(source, text);
+        internal static Piece Opaque(string source, string text, bool block = false, bool codeBlock = false) =>
+            new(source, text, block: block, codeBlock: codeBlock);
 
         internal static Piece Group(string prefix, IEnumerable<Piece> children, string suffix,
             bool heading = false) =>
@@ -451,6 +456,11 @@ internal sealed class ReversibleMarkdownText
                 // punctuation, unless the result then contains Markdown syntax.
                 if (_code && text.IndexOfAny(['\r', '\n']) < 0)
                     return EditedCode(_text[..offset] + text + _text[(offset + count)..]);
+                // An edit inside an opaque block is made in the block's own source, so its fence or
+                // table syntax stays. Inserted text is escaped unless the block is code.
+                if (_block && SourceRange(offset, count) is (int from, int to))
+                    return new Piece(_source[..from] + (_codeBlock ? text : Literal(text)._source) + _source[to..],
+                        _text[..offset] + text + _text[(offset + count)..], block: true, codeBlock: _codeBlock);
                 // This is the fast path for plain leaves: an insertion with no punctuation keeps
                 // the leaf unescaped, unless the combined text now looks like Markdown syntax.
                 if (_source == _text && text.IndexOfAny(MarkdownPunctuation.ToCharArray()) < 0)
@@ -485,9 +495,10 @@ internal sealed class ReversibleMarkdownText
                 if (!done && piece.Length > 0 && offset >= childStart && offset + count <= childEnd)
                 {
                     // An edit inside one child is passed to it, unless it is a
-                    // caret at a child edge or a line break into a decorated child.
+                    // caret at the edge of a child other than a heading or an opaque block, or a
+                    // line break into a decorated child.
                     if ((count > 0 || (offset > childStart && offset < childEnd) ||
-                            _children.Length == 1 || piece._heading) &&
+                            _children.Length == 1 || piece._heading || piece._block) &&
                         !(multiline &&
                             (piece._prefix.Length > 0 || piece._suffix.Length > 0)))
                     {
@@ -542,6 +553,32 @@ internal sealed class ReversibleMarkdownText
             // A rebuilt emphasis group keeps its original delimiter style here, because it was not
             // clipped.
             return WithChildren(result);
+        }
+
+        // Maps displayed characters to source by matching the displayed text from its end to the
+        // last equal source characters, so a block's opening syntax takes none of them. An
+        // insertion goes right after the displayed character before it. Null when a character
+        // cannot be found.
+        private (int From, int To)? SourceRange(int offset, int count)
+        {
+            if (_text.Length == 0)
+                return null;
+            var starts = new int[_text.Length];
+            var ends = new int[_text.Length];
+            int next = _source.Length;
+            for (int i = _text.Length - 1; i >= 0; i--)
+            {
+                next = next == 0 ? -1 : _source.LastIndexOf(_text[i], next - 1);
+                if (next < 0)
+                    return null;
+                ends[i] = next + 1;
+                // A displayed line break stands for a whole CRLF in the source.
+                starts[i] = next > 0 && _text[i] == '\n' && _source[next - 1] == '\r' ? --next : next;
+            }
+            if (count > 0)
+                return (starts[offset], ends[offset + count - 1]);
+            int at = offset > 0 ? ends[offset - 1] : starts[0];
+            return (at, at);
         }
 
         private static bool BeginsNumberedList(string text)
